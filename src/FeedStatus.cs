@@ -66,7 +66,7 @@ internal class FeedStatus
             return FeedKind.Revogado;
         if (s == "plan_mt_only" || s == "plan_incompatible" || s == "invalid_platform" || s == "platform_not_allowed")
             return FeedKind.PlanoIncompativel;
-        if (s == "missing_email" || s == "invalid_email")
+        if (s == "missing_email" || s == "invalid_email" || s == "sem machineid/email")
             return FeedKind.EmailAusente;
         if (s == "not_found" || s == "no_license" || s == "license_not_found" || s == "unknown")
             return FeedKind.SemLicenca;
@@ -74,6 +74,10 @@ internal class FeedStatus
             return FeedKind.EmUso;
         if (s == "trial_domain_blocked") return FeedKind.TrialDominioBloqueado;
         if (s == "trial_rate_limited") return FeedKind.TrialLimiteTemporal;
+        if (s == "pay_gate") return FeedKind.PayGate;
+        if (s == "reactivation") return FeedKind.Reactivation;
+        if (s == "hibernated") return FeedKind.Hibernated;
+        if (s == "wrong_activation") return FeedKind.WrongActivation;
         // Any status starting with "http " counts as a network error, matching HTTP error texts
         // such as "http 503".
         if (s == "network_error" || s == "timeout" || s.StartsWith("http ") || s == "resposta_invalida")
@@ -101,6 +105,10 @@ internal class FeedStatus
                 case FeedKind.ErroRede: return I18n.T("feed.erro");
                 case FeedKind.TrialDominioBloqueado: return I18n.T("feed.dominio");
                 case FeedKind.TrialLimiteTemporal: return I18n.T("feed.limite_trial");
+                case FeedKind.PayGate: return I18n.T("feed.pagamento");
+                case FeedKind.Reactivation: return I18n.T("feed.reativar");
+                case FeedKind.Hibernated: return I18n.T("feed.hibernado");
+                case FeedKind.WrongActivation: return I18n.T("feed.ativacao_errada");
                 default: return I18n.T("feed.desconhecido");
             }
         }
@@ -124,10 +132,14 @@ internal class FeedStatus
                 case FeedKind.TrialUsado:
                 case FeedKind.Expirado:
                 case FeedKind.SemLicenca:
+                case FeedKind.PayGate:
+                case FeedKind.Reactivation:
+                case FeedKind.Hibernated:
                     return I18n.T("feed.assinar");
                 case FeedKind.LimiteAparelhos:
                 case FeedKind.Revogado:
                 case FeedKind.PlanoIncompativel:
+                case FeedKind.WrongActivation:
                     return I18n.T("feed.suporte");
                 case FeedKind.EmUso:
                     return I18n.T("feed.retry");

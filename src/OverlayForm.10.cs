@@ -15,6 +15,11 @@ namespace GammaOverlayNative
         // Handlers do painel principal (botoes, timer de status e fechamento da janela).
         private sealed partial class ac
         {
+            internal OverlayForm cd;                        // o overlay
+            internal Form f;                                // o painel
+            internal Button bOcultar;                       // botao Ocultar/Mostrar
+            internal System.Windows.Forms.Timer stat;       // timer de status do painel
+
             /// <summary>Calibra a zona selecionada; minimiza o painel so se ele cobrir a zona na tela.</summary>
             internal void df(object s, EventArgs e)
             {
@@ -444,6 +449,26 @@ namespace GammaOverlayNative
             }
             // An unknown code is shown as given; null becomes an empty string.
             return codigo ?? "";
+        }
+
+        /// <summary>Codigo do idioma na posicao <paramref name="indice"/> do combo (ordem de <see cref="Idiomas"/>).</summary>
+        public static string CodigoDoIndice(int indice)
+        {
+            return indice >= 0 && indice < Idiomas.Length ? Idiomas[indice] : Padrao;
+        }
+
+        /// <summary>Idioma em uso (o mesmo que <see cref="Lang"/>).</summary>
+        public static string TagAtual => Lang;
+
+        /// <summary>Traduz e troca cada {nome} pelo valor da propriedade de mesmo nome do objeto.
+        /// Ex.: Tf("st.off", new { m = "rede" }) troca {m} por "rede".</summary>
+        public static string Tf(string chave, object valores)
+        {
+            string texto = T(chave);
+            if (valores == null) return texto;
+            foreach (var prop in valores.GetType().GetProperties())
+                texto = texto.Replace("{" + prop.Name + "}", Convert.ToString(prop.GetValue(valores, null), CultureInfo.InvariantCulture));
+            return texto;
         }
 
         /// <summary>Os 3 nomes na ordem de <see cref="Idiomas"/>, prontos para o SetOptions do painel.</summary>

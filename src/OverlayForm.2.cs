@@ -118,6 +118,9 @@ public partial class OverlayForm : Form
                     feedMachineId = fm.GetString()!.Trim();
                 if (root.TryGetProperty("affiliate", out var fa) && fa.ValueKind == JsonValueKind.String)
                     feedAffiliate = fa.GetString()!.Trim();
+                // endereco da API do feed (sem barra final); ausente = o servidor fixo de FeedClient
+                if (root.TryGetProperty("feedUrl", out var fu) && fu.ValueKind == JsonValueKind.String)
+                    FeedClient.BaseUrlOverride = fu.GetString()!.Trim();
                 if (root.TryGetProperty("language", out var lg) && lg.ValueKind == JsonValueKind.String)
                     idiomaPedido = lg.GetString()!.Trim().ToLowerInvariant();
                 if (root.TryGetProperty("expiracao", out var exp) && exp.ValueKind == JsonValueKind.String)

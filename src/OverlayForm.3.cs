@@ -34,6 +34,7 @@ void AbrirConfig()
     // o mesmo desenho do overlay (não o padrão do Windows)
     f.Icon = this.Icon;
     janelaPrincipal = f;
+    var h = new ac { cd = this, f = f };   // handlers do painel (Ocultar, Salvar em todas, Calibrar selecionada)
 
     // janela principal com ABAS — não a lista de um metro de comprimento de antes.
     // Cada aba tem preenchimento VERTICAL e centrado, como a
@@ -118,10 +119,10 @@ void AbrirConfig()
     // Ações: assinar (abre o site) + revalidar. "Tenho uma chave" some — não há chave.
     var gLicAct = Grupo(I18n.T("lic.acoes"), 880);
     cfgLicAssinar = new Button { Text = I18n.T("lic.assinar"), Left = 14, Top = 26, Width = 420, Height = 30 };
-    cfgLicAssinar.Click += (s, e) => AbrirCheckoutAssinatura();
+    cfgLicAssinar.Click += (s, e) => AbrirCheckout();
     gLicAct.Controls.Add(cfgLicAssinar);
     cfgLicValidar = new Button { Text = I18n.T("lic.validar"), Left = 444, Top = 26, Width = 200, Height = 30 };
-    cfgLicValidar.Click += (s, e) => VerificarSessaoNoAr();
+    cfgLicValidar.Click += (s, e) => ForcarValidacao();
     gLicAct.Controls.Add(cfgLicValidar);
     cfgLicAjuda = new Label { Left = 14, Top = 66, Width = 840, Height = 42,
         ForeColor = System.Drawing.SystemColors.GrayText, Text = I18n.T("lic.dica_plano") };
@@ -183,7 +184,7 @@ void AbrirConfig()
     btn(gApp, I18n.T("b.diag")     + "   " + Hk(14), 14, false);
     btn(gApp, I18n.T("lic.assinar_ajuda") + "                    ", 22, false);   // o que faz quando não tem trial NEM chave
     var btDiagZip = new Button { Text = I18n.T("b.diag_zip"), Left = 14 + col * 430, Top = byA + lin * 34, Width = 420, Height = 28 };
-    btDiagZip.Click += (s, e) => { Program.Log("painel: diagnóstico zip"); RunMini((Action)(() => BaixarDiagnosticoZalrator(true)), f); };
+    btDiagZip.Click += (s, e) => { Program.Log("painel: diagnóstico zip"); RunMini((Action)(() => ExportarDiagnostico()), f); };
     gApp.Controls.Add(btDiagZip);
     col++; if (col >= 2) { col = 0; lin++; }   // grade de 2 colunas — ficava longo
     btn(gApp, I18n.T("b.encerrar")   + "   " + Hk(2), 2, false);
@@ -422,14 +423,14 @@ void AbrirConfig()
     PreencherGradeZonas();
     gEspBox.Controls.Add(cfgZonas);
     var btNew = new Button { Text = I18n.T("b.nova_zona") + "   ", Left = 12, Top = 220, Width = 240, Height = 26 };
-    btNew.Click += (s, e) => RunMini((Action)(() => SelecionarErigirZona()), this); gEspBox.Controls.Add(btNew);
+    btNew.Click += (s, e) => RunMini((Action)(() => SelecionarErigirZona()), f); gEspBox.Controls.Add(btNew);
     var btSel = new Button { Text = I18n.T("btn.ativa"), Left = 258, Top = 220, Width = 120, Height = 26 };
     btSel.Click += (s, e) =>
     {
         var idZ = SelIdZona(); if (string.IsNullOrEmpty(idZ)) { return; }
-        var aini = new ProcessStartInfo { FileName = Application.ExecutablePath, UseShellExecute = false };
-        aini.ArgumentList.Add("--ativa"); aini.ArgumentList.Add(idZ);
-        try { Process.Start(aini); } catch { }
+        activeZone = int.Parse(idZ);
+        Program.Log("painel: zona ativa = " + idZ);
+        Redraw();
         AvisarCfg("Zona ativa: " + idZ);
     };
     gEspBox.Controls.Add(btSel);
@@ -437,20 +438,19 @@ void AbrirConfig()
     btDel.Click += (s, e) =>
     {
         var idZ = SelIdZona(); if (string.IsNullOrEmpty(idZ)) { return; }
-        if (MessageBox.Show(I18n.T("msg.excluir_zona"), I18n.T("win.order_book"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { return; }
-        var aini = new ProcessStartInfo { FileName = Application.ExecutablePath, UseShellExecute = false };
-        aini.ArgumentList.Add("--remover"); aini.ArgumentList.Add(idZ);
-        try { Process.Start(aini); } catch { }
-        AvisarCfg(I18n.T("aviso.zona_removida") + ": " + idZ);
+        // RemoveActiveZone pede a confirmação (com o id e o ativo da zona)
+        activeZone = int.Parse(idZ);
+        int antes = zones.Count;
+        RemoveActiveZone();
+        if (zones.Count < antes) AvisarCfg(I18n.T("aviso.zona_removida") + ": " + idZ);
     };
     gEspBox.Controls.Add(btDel);
     var btCalSel = new Button { Text = I18n.T("b.calibrar_sel"), Left = 510, Top = 220, Width = 240, Height = 26 };
     btCalSel.Click += (s, e) =>
     {
         var idZ = SelIdZona(); if (string.IsNullOrEmpty(idZ)) { return; }
-        var aini = new ProcessStartInfo { FileName = Application.ExecutablePath, UseShellExecute = false };
-        aini.ArgumentList.Add("--calibrar-zona"); aini.ArgumentList.Add(idZ);
-        try { Process.Start(aini); AvisarCfg(I18n.T("aviso.calibrando_zona") + ": " + idZ + " — siga as instruções na tela do gráfico"); } catch { }
+        AvisarCfg(I18n.T("aviso.calibrando_zona") + ": " + idZ + " — siga as instruções na tela do gráfico");
+        h.df(s, e);
     };
     gEspBox.Controls.Add(btCalSel);
     FechaAltura(gEspBox);
@@ -476,7 +476,7 @@ void AbrirConfig()
                 I18n.T("bar.todas_pergunta"),
                 I18n.T("bar.todas_titulo"),
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { return; }
-        RunMini((Action)(() => ExecutarAcao(2)), f);   // ENCERRA também (detalhe: ficava FECHADO após aplicar)
+        h.dh(s, e);   // aplica o escopo em cada zona e grava
     };
     var btDiag = new Button { Text = I18n.T("bar.diag"), Width = 110, Height = WS_EX_TRANSPARENT };
     btDiag.Click += (s, e) => { Program.Log("painel: diagnóstico"); RunMini((Action)(() => ExecutarAcao(14)), f); };
@@ -487,7 +487,8 @@ void AbrirConfig()
     // Opacidade do GRÁFICO saiu da barra: vai para o Desenho — nesta barra
     // ficava fora das abas todas e ninguém sabia onde mexer.
     var bOcultar = new Button { Text = I18n.T("bar.ocultar"), Width = 130, Height = WS_EX_TRANSPARENT };
-    bOcultar.Click += (s, e) => OcultarEsteSoftware(f);
+    h.bOcultar = bOcultar;
+    bOcultar.Click += h.dj;
     var btMinimizar = new Button { Text = I18n.T("bar.minimizar"), Width = 170, Height = WS_EX_TRANSPARENT };
     btMinimizar.Click += (s, e) => f.WindowState = FormWindowState.Minimized;
     // Sair = fechar a janela (não "Encerrar!"): cada desmarque fora da caixa grava o
@@ -515,6 +516,7 @@ void AbrirConfig()
 
     bool configAberto = f.Visible;
     var stat = new System.Windows.Forms.Timer { Interval = 1000 };
+    h.stat = stat;
     // Uma instância por janela: antes, cada AbrirConfig empilhava um Timer 1 Hz que
     // o Dispose da janela SEguinte nunca parava — uns morriam no 1º tick (objeto
     // liberado) e o outro batia a cada segundo para sempre. Agora cada timer mora na SUA janela.
@@ -531,8 +533,8 @@ void AbrirConfig()
         // senão (modo assinatura do 0096) a licença lastreada.
         // A FLAG é a trava real: com a sessão no ar o motor não roda na rajada.
         bool modoTrial = TrialEstaLigado() || sessaoAoVivo;
-        if (modoTrial) REavisarEmbutido(feedState, feedSource);
-        else REavisarEmbutido(TrialMostrarComoLicenca() ? feedState : null, feedSource);
+        if (modoTrial) REavisarEmbutido(feedAuth, dataSource);
+        else REavisarEmbutido(TrialMostrarComoLicenca() ? feedAuth : null, dataSource);
         AtualizarTituloDesenho();
         AtualizarPainelJanela();
         // Com a licença VENCIDA o Gamma fica parado e NINGUÉM via o cartão — o usuário vê
@@ -582,6 +584,323 @@ void AbrirConfig()
     f.BringToFront();
     Program.Log("painel: aberto em " + f.Bounds + " TopMost=" + f.TopMost + " Visible=" + f.Visible
         + " Taskbar=" + f.ShowInTaskbar);
+}
+
+// cores padrão das barras GEX (botão "padrão" da aba Aparência)
+const string GEX_ETF_POS = "#3CDC82", GEX_ETF_NEG = "#EB5A5A", GEX_IDX_POS = "#50A0FF", GEX_IDX_NEG = "#FFA528";
+
+// aviso curto no título do painel (e no log)
+void AvisarCfg(string msg)
+{
+    Program.Log("painel: " + msg);
+    if (janelaPrincipal != null && !janelaPrincipal.IsDisposed)
+        janelaPrincipal.Text = I18n.T("win.painel") + "  —  " + msg;
+}
+
+// ação que pode pedir cliques no gráfico: roda com o painel minimizado; se ela não
+// deixou nenhum modo de clique ligado, o painel volta na hora
+void RunMini(Action acao, Form jan)
+{
+    if (jan != null && !jan.IsDisposed) jan.WindowState = FormWindowState.Minimized;
+    try { acao(); }
+    catch (Exception ex) { Program.Log("painel: ação falhou: " + ex); }
+    if (!CaminhoAlinhado()) RestaurarPainel();
+}
+
+void RestaurarPainel()
+{
+    if (janelaPrincipal == null || janelaPrincipal.IsDisposed) return;
+    if (janelaPrincipal.WindowState == FormWindowState.Minimized) janelaPrincipal.WindowState = FormWindowState.Normal;
+    janelaPrincipal.Activate();
+}
+
+void Comando(int id, bool minimizar)
+{
+    if (minimizar) RunMini((Action)(() => ExecutarAcao(id)), janelaPrincipal);
+    else ExecutarAcao(id);
+}
+
+// id da zona selecionada na grade, como texto ("" sem seleção)
+string SelIdZona()
+{
+    int id = ZonaSelecionada();
+    return id > 0 ? id.ToString() : "";
+}
+
+// grade da aba Zonas: uma linha por zona, a ativa selecionada
+void PreencherGradeZonas()
+{
+    if (cfgZonas == null || cfgZonas.IsDisposed) return;
+    cfgZonas.Rows.Clear();
+    foreach (Zone z in zones)
+    {
+        string estado = !calibs.ContainsKey(z.Id) ? I18n.T("zonas.sem_calib") : V(z.Id).Stale ? I18n.T("zonas.escala_mudou") : "ok";
+        int i = cfgZonas.Rows.Add(z.Id.ToString(), z.Rect.X + "," + z.Rect.Y + "  " + z.Rect.Width + "x" + z.Rect.Height,
+            z.Instrument, z.CoordFixo && z.Coordinate.Length > 0 ? z.Coordinate : "auto", ExpNomes[ExpFor(z.Id)],
+            NomeEscala(BarScaleModoFor(z.Id)), GexMinFor(z.Id).ToString("0.##", Inv) + "B", estado);
+        if (z.Id == activeZone) cfgZonas.CurrentCell = cfgZonas.Rows[i].Cells[0];
+    }
+}
+
+// depois de criar/remover zonas: grade e combo de escopo
+void AtualizarListasDeZonas()
+{
+    PreencherGradeZonas();
+    PreencherEscopo();
+}
+
+// combo de escopo: "Global" + uma entrada por zona; cfgEscopoIds guarda o id de cada item (-1 = global)
+void PreencherEscopo()
+{
+    if (cfgEscopo == null || cfgEscopo.IsDisposed) return;
+    int antes = EscopoId();
+    cfgEscopo.Items.Clear(); cfgEscopoIds.Clear();
+    cfgEscopo.Items.Add(I18n.T("escopo.global")); cfgEscopoIds.Add(-1);
+    foreach (Zone z in zones) { cfgEscopo.Items.Add(I18n.T("escopo.zona") + z.Id + "  (" + z.Instrument + ")"); cfgEscopoIds.Add(z.Id); }
+    cfgEscopo.SelectedIndex = Math.Max(0, cfgEscopoIds.IndexOf(antes));
+}
+
+// id da zona do escopo (-1 = global)
+int EscopoId()
+{
+    int ix = cfgEscopo == null || cfgEscopo.IsDisposed ? -1 : cfgEscopo.SelectedIndex;
+    return ix >= 0 && ix < cfgEscopoIds.Count ? cfgEscopoIds[ix] : -1;
+}
+
+// carrega os campos de Desenho/Aparência do escopo: valores da zona (o que ela não
+// redefine vem do global) ou os globais
+void CarregarEscopo()
+{
+    if (cfgExp == null || cfgExp.IsDisposed) return;
+    int id = EscopoId();   // zona sem valor próprio (ou id -1) devolve o global
+    cfgExp.SelectedIndex = ExpFor(id);
+    cfgFonte.SelectedIndex = FonteFor(id);
+    cfgZg.SelectedIndex = ZgFor(id);
+    cfgEscala.SelectedIndex = BarScaleModoFor(id);
+    cfgGexMin.Value = Math.Max(cfgGexMin.Minimum, Math.Min(cfgGexMin.Maximum, (decimal)Math.Round(GexMinFor(id))));
+    cfgLargGex.Value = Math.Max(cfgLargGex.Minimum, Math.Min(cfgLargGex.Maximum, (decimal)Math.Round(LargBarFor(id) * 100)));
+    cfgLargPano.Value = Math.Max(cfgLargPano.Minimum, Math.Min(cfgLargPano.Maximum, (decimal)Math.Round(LargPanoFor(id) * 100)));
+    cfgBarras.Checked = ShowBarsFor(id);
+    cfgPano.Checked = ShowPanoFor(id);
+    cfgLiquidez.Checked = ShowLiqFor(id);
+    cfgMostraSr.Checked = ShowSrFor(id);
+    cfgEstiloSr.SelectedIndex = SrEstiloFor(id);
+    cfgMostraBias.Checked = ShowBiasFor(id);
+    cfgRotFundo.Checked = RotuloFundoFor(id);
+    cfgRotFonte.Value = Math.Max(cfgRotFonte.Minimum, Math.Min(cfgRotFonte.Maximum, (decimal)Math.Round(RotuloFonteFor(id))));
+    cfgBarEsp.Value = Math.Max(cfgBarEsp.Minimum, Math.Min(cfgBarEsp.Maximum, (decimal)Math.Round(BarEspFor(id))));
+    cfgPanoEsp.Value = Math.Max(cfgPanoEsp.Minimum, Math.Min(cfgPanoEsp.Maximum, (decimal)Math.Round(PanoEspFor(id))));
+    cfgPanoFundo.Checked = PanoRotFundoFor(id);
+    cfgPanoFonte.Value = Math.Max(cfgPanoFonte.Minimum, Math.Min(cfgPanoFonte.Maximum, (decimal)Math.Round(PanoRotFonteFor(id))));
+    cfgRotCorPreview.BackColor = RotuloCorFor(id);
+    cfgPanoCorPreview.BackColor = PanoRotCorFor(id);
+}
+
+// grava os campos no escopo escolhido: nos globais ou nos valores próprios da zona
+void AplicarEscopo()
+{
+    var z = ZoneById(EscopoId());
+    if (z != null) AplicarEscopoEm(z);
+    else
+    {
+        expiracaoModo = cfgExp.SelectedIndex; fonteGex = cfgFonte.SelectedIndex; zgModo = cfgZg.SelectedIndex;
+        barScaleModo = cfgEscala.SelectedIndex; gexMinB = (double)cfgGexMin.Value;
+        largBarFrac = (double)cfgLargGex.Value / 100.0; largPanoFrac = (double)cfgLargPano.Value / 100.0;
+        showBars = cfgBarras.Checked; showPanorama = cfgPano.Checked; showLiquidez = cfgLiquidez.Checked;
+        showSr = cfgMostraSr.Checked; srEstiloModo = cfgEstiloSr.SelectedIndex; showBiasBox = cfgMostraBias.Checked;
+        rotuloFundo = cfgRotFundo.Checked; rotuloFontePt = (float)cfgRotFonte.Value; barEspessura = (double)cfgBarEsp.Value;
+        panoEspessura = (double)cfgPanoEsp.Value; panoRotFundo = cfgPanoFundo.Checked; panoRotFontePt = (float)cfgPanoFonte.Value;
+    }
+    barOpacidade = (int)cfgBarAlpha.Value;
+    ultimoSave = DateTime.Now;
+    ultimoEscopo = z != null ? I18n.T("escopo.zona") + z.Id : I18n.T("escopo.global");
+}
+
+// valores próprios da zona: o que fica igual ao global volta a herdar (-1 / ""); as cores
+// dos botões de cor são sempre globais
+void AplicarEscopoEm(Zone z)
+{
+    Func<int, int, int> sn = (v, g) => v == g ? -1 : v;
+    Func<double, double, double> dn = (v, g) => Math.Abs(v - g) < 1e-9 ? -1 : v;
+    Func<bool, bool, int> bn = (v, g) => v == g ? -1 : (v ? 1 : 0);
+    z.Expiracao = cfgExp.SelectedIndex == expiracaoModo ? "" : Opcoes.ExpNome(cfgExp.SelectedIndex);
+    z.Fonte = cfgFonte.SelectedIndex == fonteGex ? "" : Opcoes.FonteNome(cfgFonte.SelectedIndex);
+    z.ZgModo = cfgZg.SelectedIndex == zgModo ? "" : Opcoes.FonteNome(cfgZg.SelectedIndex);
+    z.BarScale = sn(cfgEscala.SelectedIndex, barScaleModo);
+    z.GexMin = dn((double)cfgGexMin.Value, gexMinB);
+    z.LargBarZ = dn((double)cfgLargGex.Value / 100.0, largBarFrac);
+    z.LargPanoZ = dn((double)cfgLargPano.Value / 100.0, largPanoFrac);
+    z.MostraBarras = bn(cfgBarras.Checked, showBars);
+    z.MostraPano = bn(cfgPano.Checked, showPanorama);
+    z.MostraLiquidez = bn(cfgLiquidez.Checked, showLiquidez);
+    z.MostraSr = bn(cfgMostraSr.Checked, showSr);
+    z.SrEstilo = cfgEstiloSr.SelectedIndex == srEstiloModo ? "" : (cfgEstiloSr.SelectedIndex == 1 ? "dashed" : cfgEstiloSr.SelectedIndex == 2 ? "dotted" : "solid");
+    z.MostraBias = bn(cfgMostraBias.Checked, showBiasBox);
+    z.RotuloFundoZ = bn(cfgRotFundo.Checked, rotuloFundo);
+    z.RotuloFonteZ = dn((double)cfgRotFonte.Value, Math.Round(rotuloFontePt));
+    z.BarEspZ = dn((double)cfgBarEsp.Value, barEspessura);
+    z.PanoEspZ = dn((double)cfgPanoEsp.Value, panoEspessura);
+    z.PanoRotFundoZ = bn(cfgPanoFundo.Checked, panoRotFundo);
+    z.PanoRotFonteZ = dn((double)cfgPanoFonte.Value, Math.Round(panoRotFontePt));
+    V(z.Id).Reiniciar();
+    Program.Log("config: escopo aplicado na zona " + z.Id + " (" + OpcoesDaZona(z) + ")");
+}
+
+// botão Salvar: grava o escopo escolhido (ou a zona dada); 0 = salvo, -1 = zona não existe mais, -2 = falhou ao gravar
+int AplicarNaZona(Zone? z)
+{
+    if (z != null && ZoneById(z.Id) == null) return -1;
+    if (z != null) AplicarEscopoEm(z);
+    return SalvarConfig() ? 0 : -2;
+}
+
+// título do grupo Desenho: diz o escopo; fora do Global o grupo fica escurecido
+void AtualizarTituloDesenho()
+{
+    if (cfgGrupoDesenho == null || cfgGrupoDesenho.IsDisposed) return;
+    var z = ZoneById(EscopoId());
+    string titulo = I18n.T("g.desenho") + (z != null ? "  —  " + I18n.T("escopo.zona") + z.Id + " (" + z.Instrument + ")" : "");
+    if (cfgGrupoDesenho.Text != titulo) cfgGrupoDesenho.Text = titulo;
+    cfgGrupoDesenho.BackColor = z != null ? SystemColors.ControlLight : SystemColors.Control;
+    if (janelaPrincipal != null && !janelaPrincipal.IsDisposed && StatusTitulo.Length > 0
+        && !janelaPrincipal.Text.EndsWith(StatusTitulo))
+        janelaPrincipal.Text = I18n.T("win.painel") + "  —  " + StatusTitulo;
+}
+
+// aba Dados (estado) e rótulos da licença
+void AtualizarStatusJanela()
+{
+    if (cfgStatus == null || cfgStatus.IsDisposed) return;
+    cfgStatus.Text = StatusLines();
+    REavisarEmbutido(feedAuth, dataSource);
+}
+
+// texto da caixa Estado: fonte, ativo, spot, idade do dado, último salvar e escopo
+string StatusLines()
+{
+    var d = data;
+    DateTime quando = dataSource == "feed" ? ultimoFeedOk : mtimeCarregado;
+    string idade = quando > DateTime.MinValue ? quando.ToString("HH:mm:ss") + " (" + (int)(DateTime.Now - quando).TotalMinutes + " min)" : "-";
+    return I18n.T("st.fonte") + NomeFonte() + (Program.ModoDev && jsonPathUsado.Length > 0 ? "  [" + jsonPathUsado + "]" : "") + "\r\n"
+        + I18n.T("st.ativo") + Instruments[instrumentIdx] + "   spot " + d.Spot.ToString("0.00", Inv) + "   ZG " + d.Zg.ToString("0.00", Inv)
+        + (d.Error.Length > 0 ? "   " + I18n.T("hud.erro") + d.Error : "") + "\r\n"
+        + I18n.T("st.idade") + idade + "   " + I18n.T("st.zonas") + zones.Count + "\r\n"
+        + I18n.T("st.salvo") + (ultimoSave > DateTime.MinValue ? ultimoSave.ToString("HH:mm:ss") + " (" + ultimoEscopo + ")" : "-");
+}
+
+// aba Painel: as linhas do HUD (DrawHud em modo coleta), cada uma na sua cor
+void AtualizarPainelJanela()
+{
+    if (cfgPainel == null || cfgPainel.IsDisposed) return;
+    bool naJanela = cfgHudGrafico == null || cfgHudGrafico.IsDisposed ? hudNaJanela : !cfgHudGrafico.Checked;
+    var linhas = new List<object[]>();
+    if (naJanela)
+    {
+        hudColetado = linhas;
+        try { DrawHud(null, cfgPainel.Font, cfgPainel.Font, Rectangle.Empty); }
+        finally { hudColetado = null; }
+    }
+    else linhas.Add(new object[] { I18n.T("painel.no_grafico"), cfgPainel.Font, Program.Dim });
+    string texto = string.Join("\n", linhas.Select(l => (string)l[0]));
+    if (cfgPainel.Text == texto) return;     // sem mudança: não pisca nem perde a rolagem
+    cfgPainel.Clear();
+    foreach (object[] l in linhas)
+    {
+        cfgPainel.SelectionColor = (Color)l[2];
+        cfgPainel.AppendText((cfgPainel.TextLength > 0 ? "\n" : "") + (string)l[0]);
+    }
+}
+
+// seletor de cor (classe ag): devolve "#RRGGBB"
+void EditarCorTexto(string atual, Action<string> aplicar)
+{
+    var seletor = new ag { p = new Panel { BackColor = CorDoTexto(atual, Color.White) }, aplicar = aplicar,
+        du = new ac { cd = this, f = janelaPrincipal } };
+    seletor.dv(this, EventArgs.Empty);
+}
+
+// volta a mostrar a amostra da cor do Panorama
+void AtualizarPrevTroca()
+{
+    if (cfgPanoCorPreview == null || cfgPanoCorPreview.IsDisposed) return;
+    cfgPanoCorPreview.BackColor = CorDoTexto(panoRotCor, Color.White);
+    cfgPanoCorPreview.Visible = true;
+}
+
+// escolhe um arquivo (modo dev); null quando cancelado
+string SelecionarArquivo(string atual, string ext)
+{
+    using (var dlg = new OpenFileDialog())
+    {
+        dlg.Filter = ext.ToUpperInvariant() + " (*." + ext + ")|*." + ext + "|*.*|*.*";
+        try
+        {
+            if (!string.IsNullOrEmpty(atual))
+            {
+                dlg.InitialDirectory = Path.GetDirectoryName(Path.GetFullPath(atual));
+                dlg.FileName = Path.GetFileName(atual);
+            }
+        }
+        catch { }
+        return dlg.ShowDialog(janelaPrincipal) == DialogResult.OK ? dlg.FileName : null;
+    }
+}
+
+// abre um link no navegador; sem navegador, mostra o link
+void AbrirUrl(string url)
+{
+    try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+    catch (Exception ex)
+    {
+        Program.Log("link: nao consegui abrir " + url + ": " + ex.Message);
+        MessageBox.Show(url, ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+}
+
+// marca do produto: o nome escrito (não há arquivo de logo)
+Image DesenharMarca(int largura, Color cor)
+{
+    int altura = largura * 105 / 300;
+    var bmp = new Bitmap(largura, altura);
+    using (Graphics g = Graphics.FromImage(bmp))
+    using (var fonte = new Font("Segoe UI", altura / 4f, FontStyle.Bold, GraphicsUnit.Pixel))
+    using (var fonteSub = new Font("Segoe UI", altura / 7f, FontStyle.Regular, GraphicsUnit.Pixel))
+    using (var pincel = new SolidBrush(cor))
+    using (var pincelAcento = new SolidBrush(Program.Accent))
+    {
+        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+        g.FillRectangle(pincelAcento, 0, altura / 8, altura / 12, altura * 3 / 4);
+        g.DrawString("GammaOrderBook", fonte, pincel, altura / 6f, altura / 8f);
+        g.DrawString("Overlay", fonteSub, pincelAcento, altura / 6f, altura / 8f + fonte.Height);
+    }
+    return bmp;
+}
+
+// modo "nova zona": arraste um retângulo sobre o gráfico (o overlay passa a receber o mouse)
+void SelecionarErigirZona()
+{
+    zoneDragMode = true;
+    zoneDragging = false;
+    long st = GetStyle(Handle).ToInt64();
+    SetStyle(Handle, (IntPtr)(st & ~WS_EX_TRANSPARENT));
+    interactive = true;
+    Program.Log("nova zona: arraste um retangulo sobre o grafico (" + Hk(16) + " cancela)");
+    Redraw();
+}
+
+// troca de idioma: grava a escolha, salva e abre o programa de novo já no idioma novo
+void EncerrarParaReiniciar(string nomeDoIdioma)
+{
+    int ix = Array.IndexOf(I18n.NomesDosIdiomas(), nomeDoIdioma);
+    idiomaPedido = I18n.CodigoDoIndice(ix);
+    SairDoPrograma(true);
+    if (!Program.Encerrando) return;
+    // a trava de instância única é solta antes, para a nova instância não ser recusada
+    try { Program.travaInstancia?.ReleaseMutex(); Program.travaInstancia?.Dispose(); Program.travaInstancia = null; } catch { }
+    var args = Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"");
+    try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, string.Join(" ", args)) { UseShellExecute = false }); }
+    catch (Exception ex) { Program.Log("idioma: nao consegui reabrir o programa: " + ex.Message); }
+    Program.Log("idioma: reiniciando em " + idiomaPedido);
 }
     }
 }

@@ -37,6 +37,24 @@ public partial class OverlayForm : Form {
   finally { checandoVersao = false; } });
 }
 
+// versao deste build: a do assembly (Version do csproj); sem ela, a de desenvolvimento
+static string VersaoAtual() {
+ var v = typeof(OverlayForm).Assembly.GetName().Version;
+ return v == null || v == new Version(0, 0, 0, 0) ? VersaoDesenvolvimento : v.ToString(3);
+}
+
+// "1.2.10" > "1.2.9": compara parte a parte como numero; parte ausente ou sem digitos = 0
+static bool EhMaisNova(string nova, string atual) {
+ string[] a = (nova ?? "").Trim().TrimStart('v', 'V').Split('.'), b = (atual ?? "").Trim().TrimStart('v', 'V').Split('.');
+ Func<string[], int, int> parte = (p, i) => { int n = 0;
+  if (i < p.Length) int.TryParse(new string(p[i].Trim().TakeWhile(char.IsDigit).ToArray()), out n); return n; };
+ for (int i = 0; i < Math.Max(a.Length, b.Length); i++) {
+  int x = parte(a, i), y = parte(b, i);
+  if (x != y) return x > y;
+ }
+ return false;
+}
+
 void AtualizarAvisoVersao() {
  try {
   if (lblVersaoNova == null || lblVersaoNova.IsDisposed) return;
@@ -113,7 +131,7 @@ static DataGridViewTextBoxColumn Coluna(string nome, string titulo, bool soLeitu
 }
 
 // ---------- gravacao ----------
-bool SalvarConfig() {
+bool SalvarConfig(bool calado = false) {
  try {
   // zonas: aplica o ativo e a coordenada escolhidos na grade
   foreach (DataGridViewRow row in cfgZonas.Rows) {
@@ -173,7 +191,7 @@ bool SalvarConfig() {
    + " refresh=" + refreshSeconds.ToString() + "s)");
   return true;
  } catch (Exception ex) {
-  MessageBox.Show(I18n.T("m.sem_salvar") + ex.Message, I18n.T("t.configuracao"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+  if (!calado) MessageBox.Show(I18n.T("m.sem_salvar") + ex.Message, I18n.T("t.configuracao"), MessageBoxButtons.OK, MessageBoxIcon.Error);
   Program.Log("config: erro ao salvar: " + ex); return false;
  }
 }
@@ -382,6 +400,7 @@ void AplicarRespostaFeed() {
   ultimoFeedOk = DateTime.Now;
   Program.Log("feed /data OK: " + (r.Json.Length / 1024) + " KB");
  } else if (r.Erro.Length > 0) Program.Log("feed FALHOU: " + r.Erro);
+ VerificarQuedaComEncerrar();   // com o painel fechado tambem: licenca caiu -> dado do feed sai da tela
 }
 
 bool PrecisaAssinar() {
@@ -391,6 +410,141 @@ bool PrecisaAssinar() {
  var k = feedAuth.Kind;
  return k == FeedKind.PayGate || k == FeedKind.Reactivation || k == FeedKind.Hibernated
      || k == FeedKind.WrongActivation || k == FeedKind.SemLicenca;
+}
+
+// ---------- licenca: estado no painel (timer de status da janela principal) ----------
+private Form pb;                                   // janela presa sobre o grafico durante um modo de cliques
+private DateTime UltimaRodadaAvisos = DateTime.MinValue;
+private long fomoAvisadoPara;                      // vencimento (Expires) ja notificado no ultimo dia
+private int expVista = -1;                         // expiracao global que o combo do painel ja mostrou
+private string statusTitulo = "";
+
+// sessao no ar: autorizada E com token (o /data so anda assim)
+bool sessaoAoVivo { get { return feedAuth != null && feedAuth.TemToken; } }
+// licenca liberada pelo /check (com ou sem token ainda)
+bool alvaraLiberado { get { return feedAuth != null && feedAuth.Authorized; } }
+// estado da licenca no titulo do painel: so quando o overlay usa o feed
+bool indicadorInline { get { return useFeed; } }
+
+// texto de estado junto do titulo da janela principal
+string StatusTitulo {
+ get { return statusTitulo; }
+ set {
+  statusTitulo = value ?? "";
+  if (janelaPrincipal == null || janelaPrincipal.IsDisposed) return;
+  string t = I18n.T("win.painel") + (statusTitulo.Length > 0 ? "  —  " + statusTitulo : "");
+  if (janelaPrincipal.Text != t) janelaPrincipal.Text = t;
+ }
+}
+
+// trial liberado pelo servidor (status trial/trial_created ou tipo trial)
+bool TrialEstaLigado() {
+ return alvaraLiberado && (feedAuth.Kind == FeedKind.TrialNovo || feedAuth.Status.Trim().ToLowerInvariant().StartsWith("trial")
+  || string.Equals(feedAuth.Type, "trial", StringComparison.OrdinalIgnoreCase));
+}
+
+// sem sessao no ar: a resposta do /check so vale como estado da licenca com o feed ligado
+bool TrialMostrarComoLicenca() { return useFeed; }
+
+// aba Licença: estado (frase + dias) e detalhe (acao sugerida, mensagem do servidor)
+// st == null: ainda nao consultou
+void REavisarEmbutido(FeedStatus st, string fonte) {
+ if (cfgLicEstado == null || cfgLicEstado.IsDisposed || cfgLicDetalhe == null || cfgLicDetalhe.IsDisposed) return;
+ string estado, detalhe; Color cor;
+ if (st == null) {
+  estado = !useFeed ? I18n.T("lic.feed_desligado") : feedEmail.Length == 0 ? I18n.T("lic.sem_email") : I18n.T("lic.verificando");
+  detalhe = I18n.T("lic.dica_valida"); cor = SystemColors.GrayText;
+ } else {
+  int dias = st.Dias;
+  estado = st.Frase + (st.Authorized && dias >= 0 ? "  (" + I18n.Tf("lic.dias", new { n = dias }) + ")" : "");
+  cor = st.Authorized ? Color.ForestGreen : st.Kind == FeedKind.ErroRede ? Color.DarkOrange : Color.Firebrick;
+  var partes = new List<string>();
+  if (st.Acao.Length > 0) partes.Add(st.Acao);
+  if (st.Message.Length > 0) partes.Add(st.Message);
+  if (fonte == "sem licenca") partes.Add(I18n.T("fonte.semlicenca"));
+  detalhe = string.Join("  —  ", partes);
+ }
+ if (cfgLicEstado.Text != estado) cfgLicEstado.Text = estado;
+ cfgLicEstado.ForeColor = cor;
+ if (cfgLicDetalhe.Text != detalhe) cfgLicDetalhe.Text = detalhe;
+}
+
+// ultimo dia da licenca (menos de 24 h para o vencimento)
+bool ExibeAlvaraFomo() {
+ if (!alvaraLiberado) return false;
+ int d = feedAuth.Dias;
+ return d >= 0 && d <= 1;
+}
+
+// avisa UMA vez por vencimento
+void NotificarFomoVencimento() {
+ if (feedAuth == null || fomoAvisadoPara == feedAuth.Expires) return;
+ fomoAvisadoPara = feedAuth.Expires;
+ Program.Log("licenca: ultimo dia (expira em " + DateTimeOffset.FromUnixTimeSeconds(feedAuth.Expires).LocalDateTime + ")");
+ AvisarCfg(I18n.T("lic.ultimo_dia"));
+}
+
+// licenca caiu num estado de assinatura: o dado do feed sai da tela.
+// Erro de rede nao passa por aqui (PrecisaAssinar nao o conta) e fica a ultima leitura boa.
+void VerificarQuedaComEncerrar() {
+ if (!PrecisaAssinar() || dataSource != "feed") return;
+ Program.Log("licenca: " + feedAuth + " - dados do feed retirados da tela");
+ instruments = new Dictionary<string, Inst>();
+ data = new Inst { Name = Instruments[instrumentIdx], LoadedAt = DateTime.Now, Error = "sem licenca" };
+ dataSource = "sem licenca";
+}
+
+// licenca recusada por assinatura/vencimento: o desenho parou (ui.s4)
+bool ExibeAvisoInline() {
+ return feedAuth != null && !feedAuth.Authorized && (feedAuth.Kind == FeedKind.Expirado || PrecisaAssinar());
+}
+
+// licenca liberada com data: mostra os dias restantes
+bool ExibeAlvara() { return alvaraLiberado && feedAuth.Dias >= 0; }
+
+string InlineDiasNum() { return I18n.Tf("lic.dias", new { n = alvaraLiberado ? feedAuth.Dias : 0 }); }
+
+// feed ligado com e-mail e sem resposta do /check ainda (ui.s3)
+bool ExibeInlineConsulta() { return useFeed && feedEmail.Length > 0 && feedAuth == null; }
+
+// o que impede a sessao de ficar no ar; null = nada
+string ProblemaLicencaAssinatura() {
+ if (feedAuth == null || (sessaoAoVivo && feedAuth.Status != "in_use")) return null;
+ return StatusMotivo(alvaraLiberado);
+}
+
+// motivo em palavras: recusada -> frase do estado; liberada -> em uso em outro computador ou sem sessao
+string StatusMotivo(bool liberado) {
+ if (feedAuth == null) return "";
+ if (feedAuth.Status == "in_use") return I18n.T("feed.emuso");
+ return liberado ? I18n.T("lic.sem_sessao") : feedAuth.Frase;
+}
+
+// algum modo que espera cliques no grafico esta ligado
+bool CaminhoAlinhado() { return calibMode || alignMode || anchorMode || zoneDragMode; }
+
+// a cada 30 s: aviso de versao e lembrete do problema da licenca
+void RodadaDeAvisos() {
+ UltimaRodadaAvisos = DateTime.Now;
+ AtualizarAvisoVersao();
+ string p = indicadorInline ? ProblemaLicencaAssinatura() : null;
+ if (p != null) AvisarCfg(p);
+}
+
+// expiracao global trocada fora do painel (atalho): o combo do escopo Global acompanha
+void MigrarExpiracao() {
+ if (expVista >= 0 && expVista != expiracaoModo && cfgExp != null && !cfgExp.IsDisposed
+  && (cfgEscopo == null || cfgEscopo.SelectedIndex <= 0) && expiracaoModo < cfgExp.Items.Count)
+  cfgExp.SelectedIndex = expiracaoModo;
+ expVista = expiracaoModo;
+}
+
+// painel fechando: grava o que esta nos campos, sem caixa de mensagem
+// (na saida do programa quem decide e SairDoPrograma)
+void SalvarBanco() {
+ if (Program.Encerrando || cfgEmail == null || cfgEmail.IsDisposed) return;
+ bool ok = SalvarConfig(true);
+ Program.Log("painel fechado: configuracoes " + (ok ? "salvas" : "NAO salvas"));
 }
 
 string NomeFonte() {
@@ -435,7 +589,7 @@ void ReloadData() {
     try { mtimeCarregado = File.GetLastWriteTime(p); } catch { }
     if (p != jsonPathUsado) { jsonPathUsado = p; Program.Log("fonte do arquivo (dev): " + p); }
    }
-  } else if (!TemDadosBons()) dataSource = (useFeed && feedEmail.Length > 0) ? "aguardando" : "sem licenca";
+  } else if (!TemDadosBons()) dataSource = (useFeed && feedEmail.Length > 0 && !PrecisaAssinar()) ? "aguardando" : "sem licenca";
  }
  if (instruments.TryGetValue(Instruments[instrumentIdx], out var d)) data = d;
  if (data.Error.Length > 0) { Program.Log("dados(" + dataSource + "): ERRO " + data.Error); return; }

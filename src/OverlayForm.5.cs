@@ -65,6 +65,128 @@ public partial class OverlayForm : Form
 
     string Hk(int id) => hk[id] ?? "?";
 
+    protected override void WndProc(ref Message m)
+    {
+        // Ctrl+Alt+tecla: o id registrado em OnHandleCreated e o id da acao
+        if (m.Msg == WM_HOTKEY)
+        {
+            ExecutarAcao(m.WParam.ToInt32());
+            return;
+        }
+        base.WndProc(ref m);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        for (int id = 1; id < hk.Length; id++) UnregisterHotKey(Handle, id);
+        base.OnFormClosed(e);
+    }
+
+    // o despachante unico: atalhos, botoes do painel e a aba Acoes chegam aqui
+    void ExecutarAcao(int id)
+    {
+        Program.Log("acao " + id + " (" + Hk(Math.Min(id, hk.Length - 1)) + ")");
+        Zone z = ActiveZone();
+        switch (id)
+        {
+            case 1:     // clique atravessa o overlay <-> overlay recebe o mouse
+                interactive = !interactive;
+                long st = GetStyle(Handle).ToInt64();
+                SetStyle(Handle, (IntPtr)(interactive ? st & ~WS_EX_TRANSPARENT : st | WS_EX_TRANSPARENT));
+                Program.Log("interativo: " + (interactive ? "LIGADO (overlay recebe cliques)" : "desligado (cliques atravessam)"));
+                break;
+            case 2: SairDoPrograma(true); return;
+            case 3:     // ativo da zona ativa (sem zona: o ativo padrao)
+                if (z != null)
+                {
+                    z.Instrument = Instruments[(Array.IndexOf(Instruments, z.Instrument) + 1) % Instruments.Length];
+                    z.AtivoIncerto = false;
+                    SaveCalib();
+                    Program.Log("zona " + z.Id + ": ativo -> " + z.Instrument);
+                }
+                else
+                {
+                    instrumentIdx = (instrumentIdx + 1) % Instruments.Length;
+                    ReloadData();
+                }
+                AtualizarListasDeZonas();
+                break;
+            case 4: mtimeCarregado = DateTime.MinValue; ReloadData(); break;
+            case 5: hudSel = (Math.Max(-1, hudSel) + 1) % (monitors.Count + 1); Program.Log("HUD: " + HudSelLabel()); break;
+            case 6: ToggleCalibration(); break;
+            case 7: ToggleAlign(); break;
+            case 8:     // coordenada da zona ativa: futuros -> spot -> manual
+                if (z == null) { coordinateMode = coordinateMode == "futures" ? "spot" : coordinateMode == "spot" ? "manual" : "futures"; break; }
+                string c = CoordinateFor(z.Id);
+                z.Coordinate = c == "futures" ? "spot" : c == "spot" ? "manual" : "futures";
+                z.CoordFixo = true;
+                V(z.Id).Reiniciar();
+                SaveCalib();
+                Program.Log("zona " + z.Id + ": coordenada -> " + z.Coordinate);
+                AtualizarListasDeZonas();
+                break;
+            case 9: ToggleAnchor(); break;
+            case 10:    // filtro (MinCycle); depois do ultimo filtro, a proxima escala
+            {
+                double atual = GexMinFor(z != null ? z.Id : -1);
+                int i = Array.FindIndex(MinCycle, v => v > atual);
+                double filtro = i < 0 ? MinCycle[0] : MinCycle[i];
+                int escala = BarScaleModoFor(z != null ? z.Id : -1);
+                if (i < 0) escala = (escala + 1) % 4;
+                if (z != null) { z.GexMin = filtro; z.BarScale = escala; SaveCalib(); }
+                else { gexMinB = filtro; barScaleModo = escala; SalvarPrefs(); }
+                Program.Log("filtro " + filtro.ToString(Inv) + "B escala " + NomeEscala(escala) + (z != null ? " na zona " + z.Id : ""));
+                AtualizarListasDeZonas();
+                break;
+            }
+            case 11: SelecionarErigirZona(); break;
+            case 12:    // proxima zona vira a ativa
+                if (zones.Count > 0)
+                {
+                    activeZone = zones[(zones.IndexOf(z) + 1) % zones.Count].Id;
+                    Program.Log("zona ativa = " + activeZone);
+                    PreencherGradeZonas();
+                }
+                break;
+            case 13: AutoCalibrateByOcr(false); break;
+            case 14: WriteDiagnostics(); break;
+            case 15: RemoveActiveZone(); break;
+            case 16: ResetModes(); break;
+            case 17: ClearAllZones(); break;
+            case 18:    // expiracao da zona ativa
+                if (z != null) z.Expiracao = Opcoes.ExpNome((ExpFor(z.Id) + 1) % 3);
+                else expiracaoModo = (expiracaoModo + 1) % 3;
+                Program.Log("expiracao: " + ExpNomes[ExpFor(z != null ? z.Id : -1)]);
+                if (z != null) SaveCalib(); else SalvarPrefs();
+                AtualizarListasDeZonas();
+                break;
+            case 19:    // fonte do GEX da zona ativa
+                if (z != null) z.Fonte = Opcoes.FonteNome((FonteFor(z.Id) + 1) % 3);
+                else fonteGex = (fonteGex + 1) % 3;
+                Program.Log("fonte GEX: " + FonteNomes[FonteFor(z != null ? z.Id : -1)]);
+                if (z != null) SaveCalib(); else SalvarPrefs();
+                break;
+            case 20:    // ZG da zona ativa
+                if (z != null) z.ZgModo = Opcoes.FonteNome((ZgFor(z.Id) + 1) % 3);
+                else zgModo = (zgModo + 1) % 3;
+                Program.Log("ZG: " + FonteNomes[ZgFor(z != null ? z.Id : -1)]);
+                if (z != null) SaveCalib(); else SalvarPrefs();
+                break;
+            case 21: AbrirConfig(); break;
+            case 22: AbrirCheckout(); break;
+            default: Program.Log("acao " + id + " desconhecida"); return;
+        }
+        Redraw();
+    }
+
+    // monitor do HUD no texto de ajuda
+    string HudSelLabel()
+    {
+        if (hudSel >= monitors.Count) return I18n.T("hud.todos_monitores");
+        int i = hudSel < 0 ? primaryIdx : hudSel;
+        return I18n.T("hud.monitor") + (i + 1) + (i == primaryIdx ? I18n.T("hud.primario") : "");
+    }
+
     void ToggleCalibration()
     {
         calibMode = !calibMode;

@@ -7,6 +7,104 @@ namespace GammaOverlayNative;
 
 public partial class OverlayForm
 {
+    // um quadro da tela virtual inteira num bitmap ARGB, entregue a janela em camadas
+    // (UpdateLayeredWindow: a opacidade vem do canal alpha de cada pixel)
+    void Redraw()
+    {
+        if (!IsHandleCreated || IsDisposed) return;
+        int w = vsBounds.Width, h = vsBounds.Height;
+        using var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (Graphics g = Graphics.FromImage(bmp))
+        {
+            g.Clear(Color.Transparent);
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            // escondido para uma captura (OCR, Ocultar): quadro vazio, o grafico aparece limpo
+            if (!hideForCapture)
+            {
+                // interativo: um veu quase transparente para a janela receber os cliques
+                if (interactive)
+                    using (var veu = new SolidBrush(Color.FromArgb(2, 0, 0, 0))) g.FillRectangle(veu, 0, 0, w, h);
+                foreach (Zone z in zones)
+                {
+                    if (!calibs.ContainsKey(z.Id)) continue;
+                    viewData = ZoneData(z.Id);      // cada zona desenha o ativo dela
+                    try
+                    {
+                        if (ShowPanoFor(z.Id)) DrawPanoramaBars(g, z.Id);
+                        if (ShowBarsFor(z.Id)) DrawGexBars(g, z.Id);
+                        DrawLevels(g, z.Id);
+                        DrawBiasBox(g, z.Id);
+                    }
+                    catch (Exception ex) { Program.Log("desenho zona " + z.Id + " falhou: " + ex.Message); }
+                    finally { viewData = null; }
+                }
+                DrawStaleBanner(g);
+                if (ocrWorking) DrawWorkingBanner(g);
+                DrawGuiaInicial(g);
+                DrawAnuncioBanner(g);
+                DrawAvisoLicenca(g);
+                DrawAvisoVersao(g);
+                if (!hudNaJanela)
+                {
+                    using var fontMono = new Font("Consolas", 9f);
+                    using var fontTitle = new Font("Consolas", 11f, FontStyle.Bold);
+                    // hudSel = monitors.Count: HUD em todos os monitores
+                    for (int i = 0; i < monitors.Count; i++)
+                        if (hudSel >= monitors.Count || i == (hudSel < 0 ? primaryIdx : hudSel)) DrawHud(g, fontMono, fontTitle, monitors[i]);
+                }
+                DrawMarcasDeClique(g);
+            }
+        }
+        IntPtr telaDc = GetDC(IntPtr.Zero);
+        IntPtr memDc = CreateCompatibleDC(telaDc);
+        IntPtr hBmp = bmp.GetHbitmap(Color.FromArgb(0));
+        IntPtr antigo = SelectObject(memDc, hBmp);
+        try
+        {
+            var tamanho = new SIZE(w, h);
+            var origem = new POINT(0, 0);
+            var destino = new POINT(vsBounds.Left, vsBounds.Top);
+            var mistura = new BLENDFUNCTION { BlendOp = 0, BlendFlags = 0, SourceConstantAlpha = 255, AlphaFormat = AC_SRC_ALPHA };
+            bool ok = UpdateLayeredWindow(Handle, telaDc, ref destino, ref tamanho, memDc, ref origem, 0, ref mistura, ULW_ALPHA);
+            string estado = ok ? "ok" : "FALHOU (erro " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ")";
+            if (estado != lastPushState) { lastPushState = estado; Program.Log("UpdateLayeredWindow: " + estado); }
+        }
+        finally
+        {
+            SelectObject(memDc, antigo);
+            DeleteObject(hBmp);
+            DeleteDC(memDc);
+            ReleaseDC(IntPtr.Zero, telaDc);
+        }
+    }
+
+    // marcas dos modos de clique: mira no mouse, 1o ponto da calibracao e o retangulo da nova zona
+    void DrawMarcasDeClique(Graphics g)
+    {
+        if (!(calibMode || alignMode || anchorMode || zoneDragMode)) return;
+        using var mira = new Pen(Color.FromArgb(220, Program.AccentInteractive), 1f);
+        g.DrawLine(mira, 0, calibMouse.Y, vsBounds.Width, calibMouse.Y);
+        g.DrawLine(mira, calibMouse.X, 0, calibMouse.X, vsBounds.Height);
+        if (calibMode && calibClick1.HasValue)
+        {
+            var p1 = calibClick1.Value;
+            using var marca = new Pen(Color.FromArgb(255, Program.Accent), 2f);
+            g.DrawLine(marca, p1.X - 60, p1.Y, p1.X + 60, p1.Y);
+            g.DrawEllipse(marca, p1.X - 5, p1.Y - 5, 10, 10);
+            using var fonte = new Font("Consolas", 10f, FontStyle.Bold);
+            using var pincel = new SolidBrush(Program.Accent);
+            g.DrawString(calibPrice1.ToString("0.00", Inv), fonte, pincel, p1.X + 64, p1.Y - 8);
+        }
+        if (zoneDragMode && zoneDragging)
+        {
+            Rectangle r = NormalizeRect(zoneDragStart, calibMouse);
+            using var fundo = new SolidBrush(Color.FromArgb(40, Program.AccentInteractive));
+            using var borda = new Pen(Color.FromArgb(255, Program.AccentInteractive), 2f) { DashStyle = DashStyle.Dash };
+            g.FillRectangle(fundo, r);
+            g.DrawRectangle(borda, r);
+        }
+    }
+
     // tarja vermelha sobre a zona cuja escala mudou; o texto segue o estado da recalibracao
     // (desistiu ou sem recalibracao automatica, OCR falhou 3 vezes, recalibrando, ou so aviso)
     void DrawStaleBanner(Graphics g)
@@ -205,7 +303,7 @@ public partial class OverlayForm
             double maiorRaw = 0;
             foreach (var r in rows) { double a = Math.Abs(r.Total); if (a > maiorRaw) maiorRaw = a; }
             string filtro = filtroEfetivo.ToString("0.00", Inv);
-            Program.Log(string.Create(Inv, $"gex zona {monIdx}: {esps.Count} barras | modo {NomeEscala(BarScaleModoFor(monIdx))} filtro={filtro}B referencia={ref0 / 1e9:0.0}B | maior={maiorRaw / 1e9:0.0}B | teto={maxW:0}px | larguras: {string.Join(", ", esps)}"));
+            Program.Log(FormattableString.Invariant($"gex zona {monIdx}: {esps.Count} barras | modo {NomeEscala(BarScaleModoFor(monIdx))} filtro={filtro}B referencia={ref0 / 1e9:0.0}B | maior={maiorRaw / 1e9:0.0}B | teto={maxW:0}px | larguras: {string.Join(", ", esps)}"));
         }
 
         bool fundoAgora = RotuloFundoFor(monIdx);
@@ -402,7 +500,7 @@ public partial class OverlayForm
                     double baseDbg = BaseEfetiva(zoneDbg);
                     // Reconstructs the on-screen price by shifting by the spot minus basis spot
                     // difference, in the direction the coordinate needs; for the log only.
-                    string diagZg = string.Create(Inv, $"zona {monIdx}: coord={CoordinateFor(monIdx)} base={baseDbg:0.00} | {zgTag.Trim()} {zgVal.ToString("0.00", Inv)} espaco={(zgEhVista ? "vista" : "futuro")} na tela={(zgEhVista ? (CoordinateFor(monIdx) == "futures" && zoneDbg != null && zoneDbg.HasBasis ? zgVal + (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal) : (CoordinateFor(monIdx) == "spot" && zoneDbg != null && zoneDbg.HasBasis ? zgVal - (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal)).ToString("0.00", Inv)} y={Math.Round(yZg):0}");
+                    string diagZg = FormattableString.Invariant($"zona {monIdx}: coord={CoordinateFor(monIdx)} base={baseDbg:0.00} | {zgTag.Trim()} {zgVal.ToString("0.00", Inv)} espaco={(zgEhVista ? "vista" : "futuro")} na tela={(zgEhVista ? (CoordinateFor(monIdx) == "futures" && zoneDbg != null && zoneDbg.HasBasis ? zgVal + (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal) : (CoordinateFor(monIdx) == "spot" && zoneDbg != null && zoneDbg.HasBasis ? zgVal - (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal)).ToString("0.00", Inv)} y={Math.Round(yZg):0}");
                     // Logged only when the text changes, so a steady chart does not flood the log.
                     if (diagZg != ultimoDiagZg) { ultimoDiagZg = diagZg; Program.Log("desenho: " + diagZg); }
                     HLine(g, levelFontR, m, yZg, penZg, zgTag + zgVal.ToString("0.00", Inv), Program.ZgCol, monIdx, zgVal);

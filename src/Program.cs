@@ -40,7 +40,7 @@ internal static class Program
         try { File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + msg + Environment.NewLine, Utf8NoBom); } catch { }
     }
 
-    private static Mutex? travaInstancia;
+    internal static Mutex? travaInstancia;
 
 
     // ---------------- cores ----------------

@@ -6,7 +6,8 @@ internal enum FeedKind
 {
     Desconhecido, Ok, TrialNovo, TrialUsado, LimiteAparelhos,
     Expirado, Revogado, PlanoIncompativel, EmailAusente, SemLicenca, EmUso, ErroRede,
-    TrialDominioBloqueado, TrialLimiteTemporal
+    TrialDominioBloqueado, TrialLimiteTemporal,
+    PayGate, Reactivation, Hibernated, WrongActivation
 }
 
 public enum MudancaEscala { Nada, Pan, Zoom }

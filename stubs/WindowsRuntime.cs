@@ -1,0 +1,7 @@
+// Stand-in: namespaces of the Windows Runtime that OverlayForm.7.cs names with `using` and whose
+// types nothing calls here (screen capture, DirectX, imaging, streams, WinRT interop).
+namespace Windows.Graphics.Capture { }
+namespace Windows.Graphics.DirectX { }
+namespace Windows.Graphics.Imaging { }
+namespace Windows.Storage.Streams { }
+namespace WinRT { }

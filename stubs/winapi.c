@@ -1,0 +1,312 @@
+/*
+ * Stand-in: o gerenciador de janelas e o GDI do Windows (user32.dll, gdi32.dll), so os pontos
+ * de entrada que OverlayForm.cs declara, para o overlay rodar com Mono sob X11 (Xvfb).
+ * O App.config mapeia user32.dll e gdi32.dll para esta biblioteca (libwinapi.so), que o
+ * GammaOverlay.csproj compila com gcc (-lX11 -lXext -lgdiplus).
+ *
+ * - Sob Mono, o handle de um Form e a janela X11 "cliente"; a mae dela e a janela de topo.
+ * - Bitmap.GetHbitmap() devolve uma imagem da libgdiplus (GpBitmap*), lida aqui com
+ *   GdipBitmapLockBits; DeleteObject a libera (GdipDisposeImage).
+ * - UpdateLayeredWindow poe os pixels na janela (XPutImage) e recorta a janela de topo (XShape)
+ *   para que so os pixels desenhados (alpha > 0) cubram a tela. Sem compositor, cada pixel com
+ *   alpha > 0 aparece com a sua cor, sem mistura com o que esta por baixo.
+ * - A forma de entrada segue WS_EX_TRANSPARENT do estilo estendido guardado por SetWindowLong:
+ *   com o bit ligado os cliques atravessam. Uma janela sem estilo guardado e tratada como
+ *   atravessavel (o overlay nasce assim: CreateParams liga WS_EX_TRANSPARENT fora do modo
+ *   interativo), e GetWindowLong dela devolve 0 como qualquer indice nunca gravado.
+ * - WindowFromPoint nao acha outra janela (0); GetWindow devolve 0; RegisterHotKey aceita.
+ * Nenhuma verificacao de licenca ou chave vive aqui.
+ */
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include <X11/extensions/shape.h>
+#include <pthread.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+
+typedef struct { int x, y; } PONTO;
+typedef struct { int cx, cy; } TAMANHO;
+typedef struct { int esq, topo, dir, base; } RETANGULO;
+typedef struct { unsigned char op, flags, alfaConst, formato; } MISTURA;
+
+/* libgdiplus (sem cabecalho no Debian): so o que se usa aqui. */
+typedef struct { int X, Y, Width, Height; } GpRect;
+typedef struct { unsigned Width, Height; int Stride; int PixelFormat; void *Scan0; uintptr_t Reserved; } BitmapData;
+extern int GdipBitmapLockBits(void *bmp, const GpRect *r, unsigned flags, int formato, BitmapData *d);
+extern int GdipBitmapUnlockBits(void *bmp, BitmapData *d);
+extern int GdipDisposeImage(void *img);
+#define FORMATO_ARGB32 0x0026200A
+#define LEITURA 1
+
+#define GWL_EXSTYLE (-20)
+#define WS_EX_TRANSPARENT 0x20
+#define MAGICO_DC 0x44433332
+
+typedef struct { int magico; void *objeto; } DC;   /* HDC: o objeto selecionado (GpBitmap*) */
+
+typedef struct { Window w; int indice; intptr_t valor; } LONGO;
+static LONGO longos[256];
+static int nLongos;
+
+static Display *dpy;
+static pthread_mutex_t trava = PTHREAD_MUTEX_INITIALIZER;
+static int erroX;
+static XErrorHandler tratadorAnterior;
+
+/* Erros da propria conexao ficam aqui (janela que sumiu etc.); os do Mono seguem adiante. */
+static int TratarErro(Display *d, XErrorEvent *e)
+{
+    if (d == dpy) { erroX = e->error_code; return 0; }
+    return tratadorAnterior ? tratadorAnterior(d, e) : 0;
+}
+
+/* Abre a conexao na primeira vez, trava e passa a capturar os erros X ate Sair(). */
+static Display *Entrar(void)
+{
+    pthread_mutex_lock(&trava);
+    if (!dpy) dpy = XOpenDisplay(NULL);
+    if (!dpy) { pthread_mutex_unlock(&trava); return NULL; }
+    erroX = 0;
+    tratadorAnterior = XSetErrorHandler(TratarErro);
+    return dpy;
+}
+
+/* Espera o servidor responder (erros chegam antes de soltar) e devolve 1 se nao houve erro. */
+static int Sair(void)
+{
+    XSync(dpy, False);
+    XSetErrorHandler(tratadorAnterior);
+    int ok = erroX == 0;
+    pthread_mutex_unlock(&trava);
+    return ok;
+}
+
+static Window Mae(Display *d, Window w)
+{
+    Window raiz = 0, mae = 0, *filhos = NULL;
+    unsigned n = 0;
+    if (!XQueryTree(d, w, &raiz, &mae, &filhos, &n)) return 0;
+    if (filhos) XFree(filhos);
+    return mae;
+}
+
+/* Janela de topo do Form: a mae da janela cliente (ou a propria, se ja for filha da raiz). */
+static Window Topo(Display *d, Window w)
+{
+    Window m = Mae(d, w);
+    return (m == 0 || m == DefaultRootWindow(d)) ? w : m;
+}
+
+static LONGO *AcharLongo(Window w, int indice, int criar)
+{
+    for (int i = 0; i < nLongos; i++)
+        if (longos[i].w == w && longos[i].indice == indice) return &longos[i];
+    if (!criar || nLongos == (int)(sizeof longos / sizeof longos[0])) return NULL;
+    longos[nLongos].w = w; longos[nLongos].indice = indice; longos[nLongos].valor = 0;
+    return &longos[nLongos++];
+}
+
+/* Forma de entrada da janela de topo: vazia (cliques atravessam) ou igual a forma visivel. */
+static void AplicarEntrada(Display *d, Window w)
+{
+    LONGO *ex = AcharLongo(w, GWL_EXSTYLE, 0);
+    Window topo = Topo(d, w);
+    if (!ex || (ex->valor & WS_EX_TRANSPARENT))
+        XShapeCombineRectangles(d, topo, ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
+    else
+        XShapeCombineMask(d, topo, ShapeInput, 0, 0, None, ShapeSet);
+}
+
+void *WindowFromPoint(PONTO p) { (void)p; return NULL; }
+void *GetWindow(void *h, unsigned cmd) { (void)h; (void)cmd; return NULL; }
+int RegisterHotKey(void *h, int id, int mod, int vk) { (void)h; (void)id; (void)mod; (void)vk; return 1; }
+int UnregisterHotKey(void *h, int id) { (void)h; (void)id; return 1; }
+
+unsigned GetWindowThreadProcessId(void *h, unsigned *pid)
+{
+    (void)h;
+    if (pid) *pid = (unsigned)getpid();
+    return (unsigned)getpid();   /* a thread da interface e a principal: no Linux, tid == pid */
+}
+
+void *GetDesktopWindow(void)
+{
+    Display *d = Entrar();
+    if (!d) return NULL;
+    Window r = DefaultRootWindow(d);
+    Sair();
+    return (void *)r;
+}
+
+/* GA_PARENT (1) = a mae; GA_ROOT (2) e GA_ROOTOWNER (3) = a janela filha da raiz. */
+void *GetAncestor(void *h, unsigned flags)
+{
+    Display *d = Entrar();
+    if (!d) return NULL;
+    Window w = (Window)h, raiz = DefaultRootWindow(d), m = Mae(d, w);
+    if (flags != 1)
+        while (m != 0 && m != raiz) { w = m; m = Mae(d, w); }
+    else w = m;
+    int ok = Sair();
+    return (ok && m != 0 && (Window)h != raiz) ? (void *)w : NULL;
+}
+
+int GetWindowRect(void *h, RETANGULO *r)
+{
+    Display *d = Entrar();
+    if (!d) return 0;
+    XWindowAttributes a;
+    Window filho;
+    int x = 0, y = 0;
+    int ok = XGetWindowAttributes(d, (Window)h, &a)
+        && XTranslateCoordinates(d, (Window)h, DefaultRootWindow(d), 0, 0, &x, &y, &filho);
+    if (!Sair() || !ok) return 0;
+    r->esq = x - a.border_width; r->topo = y - a.border_width;
+    r->dir = x + a.width + a.border_width; r->base = y + a.height + a.border_width;
+    return 1;
+}
+
+/* Mensagem postada do jeito que o driver X11 do Mono entrega na fila do Form. */
+int PostMessage(void *h, int msg, void *w, void *l)
+{
+    Display *d = Entrar();
+    if (!d) return 0;
+    XEvent e;
+    memset(&e, 0, sizeof e);
+    e.xclient.type = ClientMessage;
+    e.xclient.window = (Window)h;
+    e.xclient.message_type = XInternAtom(d, "_SWF_PostMessageAtom", False);
+    e.xclient.format = 32;
+    e.xclient.data.l[0] = (long)h;
+    e.xclient.data.l[1] = msg;
+    e.xclient.data.l[2] = (long)w;
+    e.xclient.data.l[3] = (long)l;
+    XSendEvent(d, (Window)h, False, NoEventMask, &e);
+    return Sair();
+}
+
+void *GetWindowLongPtr(void *h, int i)
+{
+    pthread_mutex_lock(&trava);
+    LONGO *v = AcharLongo((Window)h, i, 0);
+    intptr_t r = v ? v->valor : 0;
+    pthread_mutex_unlock(&trava);
+    return (void *)r;
+}
+#define LONGO32(p) ((void *)(intptr_t)(int32_t)(intptr_t)(p))   /* LONG de 32 bits, com sinal */
+void *GetWindowLong(void *h, int i) { return LONGO32(GetWindowLongPtr(h, i)); }
+
+/* Guarda o valor e devolve o anterior; o estilo estendido ja vale para os cliques. */
+void *SetWindowLongPtr(void *h, int i, void *v)
+{
+    Display *d = Entrar();
+    if (!d) return NULL;
+    LONGO *l = AcharLongo((Window)h, i, 1);
+    intptr_t antes = l ? l->valor : 0;
+    if (l) l->valor = (intptr_t)v;
+    if (l && i == GWL_EXSTYLE) AplicarEntrada(d, (Window)h);
+    Sair();
+    return (void *)antes;
+}
+void *SetWindowLong(void *h, int i, void *v) { return LONGO32(SetWindowLongPtr(h, i, LONGO32(v))); }
+
+static DC *NovoDC(void)
+{
+    DC *dc = calloc(1, sizeof(DC));
+    if (dc) dc->magico = MAGICO_DC;
+    return dc;
+}
+static int LiberarDC(DC *dc)
+{
+    if (!dc || dc->magico != MAGICO_DC) return 0;
+    dc->magico = 0;
+    free(dc);
+    return 1;
+}
+
+void *GetDC(void *h) { (void)h; return NovoDC(); }
+int ReleaseDC(void *h, void *dc) { (void)h; return LiberarDC(dc); }
+void *CreateCompatibleDC(void *dc) { (void)dc; return NovoDC(); }
+int DeleteDC(void *dc) { return LiberarDC(dc); }
+
+void *SelectObject(void *hdc, void *o)
+{
+    DC *dc = hdc;
+    if (!dc || dc->magico != MAGICO_DC) return NULL;
+    void *antes = dc->objeto;
+    dc->objeto = o;
+    return antes;
+}
+
+int DeleteObject(void *o) { return o && GdipDisposeImage(o) == 0; }
+
+/* Cor 0xRRGGBB no formato de pixel da janela (visual que nao seja o comum de 24 bits). */
+static unsigned long Cor(XImage *img, uint32_t p)
+{
+    return ((p >> 16 & 0xff) * img->red_mask / 0xff & img->red_mask)
+        | ((p >> 8 & 0xff) * img->green_mask / 0xff & img->green_mask)
+        | ((p & 0xff) * img->blue_mask / 0xff & img->blue_mask);
+}
+
+/*
+ * Mostra o quadro do bitmap selecionado em src na janela h: pixels em (ps) do bitmap, tamanho s,
+ * no ponto de tela d. A janela nao e movida (o Mono cuida da geometria): o quadro e posto
+ * deslocado de d menos a origem atual da janela.
+ */
+int UpdateLayeredWindow(void *h, void *dst, PONTO *d, TAMANHO *s, void *src, PONTO *ps,
+                        int chave, MISTURA *b, int f)
+{
+    DC *dc = src;
+    (void)dst; (void)chave; (void)f;
+    if (!dc || dc->magico != MAGICO_DC || !dc->objeto || !s || s->cx <= 0 || s->cy <= 0) return 0;
+    int w = s->cx, a = s->cy;
+    GpRect r = { ps ? ps->x : 0, ps ? ps->y : 0, w, a };
+    /* A libgdiplus escreve campos privados depois de Reserved: area folgada. */
+    union { BitmapData bd; unsigned char folga[256]; } u;
+    memset(&u, 0, sizeof u);
+    if (GdipBitmapLockBits(dc->objeto, &r, LEITURA, FORMATO_ARGB32, &u.bd) != 0) return 0;
+
+    Display *x = Entrar();
+    if (!x) { GdipBitmapUnlockBits(dc->objeto, &u.bd); return 0; }
+    Window jan = (Window)h, topo = Topo(x, jan), filho;
+    XWindowAttributes at;
+    int ox = 0, oy = 0, cx = 0, cy = 0, ok = 0;
+    XImage *img = NULL;
+    int linhaMascara = (w + 7) / 8;
+    char *mascara = calloc((size_t)linhaMascara * a, 1);
+    if (mascara && XGetWindowAttributes(x, jan, &at)
+        && XTranslateCoordinates(x, jan, DefaultRootWindow(x), 0, 0, &ox, &oy, &filho)
+        && XTranslateCoordinates(x, jan, topo, 0, 0, &cx, &cy, &filho))
+        img = XCreateImage(x, at.visual, at.depth, ZPixmap, 0, NULL, w, a, 32, 0);
+    if (img && (img->data = malloc((size_t)img->bytes_per_line * a))) {
+        int alfaConst = b ? b->alfaConst : 255;
+        int direto = img->bits_per_pixel == 32 && img->red_mask == 0xff0000
+            && img->green_mask == 0xff00 && img->blue_mask == 0xff && img->byte_order == LSBFirst;
+        for (int y = 0; y < a; y++) {
+            uint32_t *lin = (uint32_t *)((char *)u.bd.Scan0 + (size_t)y * u.bd.Stride);
+            uint32_t *sai = (uint32_t *)(img->data + (size_t)y * img->bytes_per_line);
+            for (int i = 0; i < w; i++) {
+                uint32_t p = lin[i];
+                if ((p >> 24) * alfaConst / 255 == 0) p = 0;   /* transparente: fora da forma */
+                else mascara[(size_t)y * linhaMascara + i / 8] |= (char)(1 << (i % 8));
+                if (direto) sai[i] = p & 0xffffff; else XPutPixel(img, i, y, Cor(img, p));
+            }
+        }
+        int px = (d ? d->x : ox) - ox, py = (d ? d->y : oy) - oy;
+        Pixmap m = XCreateBitmapFromData(x, topo, mascara, w, a);
+        XShapeCombineMask(x, topo, ShapeBounding, cx + px, cy + py, m, ShapeSet);
+        XFreePixmap(x, m);
+        AplicarEntrada(x, jan);
+        GC gc = XCreateGC(x, jan, 0, NULL);
+        XPutImage(x, jan, gc, img, 0, 0, px, py, w, a);
+        XFreeGC(x, gc);
+        ok = 1;
+    }
+    if (img) XDestroyImage(img);   /* libera img->data */
+    free(mascara);
+    ok = Sair() && ok;
+    GdipBitmapUnlockBits(dc->objeto, &u.bd);
+    return ok;
+}
