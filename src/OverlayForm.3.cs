@@ -564,7 +564,7 @@ void AbrirConfig()
     };
     stat.Start();
     f.FormClosing += (s, e) => { stat.Stop(); stat.Dispose(); SalvarBanco(); configAberto = false; };
-    f.FormClosed += (s, e) => { janelaPrincipal = null; };
+    f.FormClosed += (s, e) => { janelaPrincipal = null; statusTitulo = ""; };
     // Carrega os campos ao abrir — fechar e abrir de novo não pode mostrar
     // campos em branco ao lado dos dados novos.
     AtualizarStatusJanela();
@@ -762,9 +762,6 @@ void AtualizarTituloDesenho()
     string titulo = I18n.T("g.desenho") + (z != null ? "  —  " + I18n.T("escopo.zona") + z.Id + " (" + z.Instrument + ")" : "");
     if (cfgGrupoDesenho.Text != titulo) cfgGrupoDesenho.Text = titulo;
     cfgGrupoDesenho.BackColor = z != null ? SystemColors.ControlLight : SystemColors.Control;
-    if (janelaPrincipal != null && !janelaPrincipal.IsDisposed && StatusTitulo.Length > 0
-        && !janelaPrincipal.Text.EndsWith(StatusTitulo))
-        janelaPrincipal.Text = I18n.T("win.painel") + "  —  " + StatusTitulo;
 }
 
 // aba Dados (estado) e rótulos da licença

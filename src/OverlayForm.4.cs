@@ -430,6 +430,7 @@ bool indicadorInline { get { return useFeed; } }
 string StatusTitulo {
  get { return statusTitulo; }
  set {
+  if ((value ?? "") == statusTitulo) return;   // sem mudança: o aviso de AvisarCfg fica no título
   statusTitulo = value ?? "";
   if (janelaPrincipal == null || janelaPrincipal.IsDisposed) return;
   string t = I18n.T("win.painel") + (statusTitulo.Length > 0 ? "  —  " + statusTitulo : "");

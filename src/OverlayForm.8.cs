@@ -632,6 +632,10 @@ public partial class OverlayForm : Form
                 aviso = I18n.T("aviso.trial_usado");
                 break;
             case FeedKind.SemLicenca:
+            case FeedKind.PayGate:
+            case FeedKind.Reactivation:
+            case FeedKind.Hibernated:
+            case FeedKind.WrongActivation:
                 aviso = I18n.T("aviso.sem_licenca");
                 break;
             case FeedKind.LimiteAparelhos:

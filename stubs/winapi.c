@@ -7,9 +7,10 @@
  * - Sob Mono, o handle de um Form e a janela X11 "cliente"; a mae dela e a janela de topo.
  * - Bitmap.GetHbitmap() devolve uma imagem da libgdiplus (GpBitmap*), lida aqui com
  *   GdipBitmapLockBits; DeleteObject a libera (GdipDisposeImage).
- * - UpdateLayeredWindow poe os pixels na janela (XPutImage) e recorta a janela de topo (XShape)
- *   para que so os pixels desenhados (alpha > 0) cubram a tela. Sem compositor, cada pixel com
- *   alpha > 0 aparece com a sua cor, sem mistura com o que esta por baixo.
+ * - UpdateLayeredWindow poe os pixels (XPutImage) como fundo de uma janela filha que cobre a do
+ *   Form e recorta a janela de topo (XShape) para que so os pixels desenhados (alpha > 0) cubram
+ *   a tela. Sem compositor, cada pixel com alpha > 0 aparece com a sua cor, sem mistura com o que
+ *   esta por baixo.
  * - A forma de entrada segue WS_EX_TRANSPARENT do estilo estendido guardado por SetWindowLong:
  *   com o bit ligado os cliques atravessam. Uma janela sem estilo guardado e tratada como
  *   atravessavel (o overlay nasce assim: CreateParams liga WS_EX_TRANSPARENT fora do modo
@@ -242,6 +243,35 @@ void *SelectObject(void *hdc, void *o)
 
 int DeleteObject(void *o) { return o && GdipDisposeImage(o) == 0; }
 
+typedef struct { Window jan, tela; } TELA;
+static TELA telas[16];
+static int proximaTela;
+
+/*
+ * Janela filha (desta conexao) que cobre a janela do Form e mostra o quadro como fundo: o
+ * servidor a repinta sozinho quando exposta, e o Mono, que nao a conhece, nao pinta por cima.
+ * Ela nao escolhe eventos, entao os cliques sobem para a janela do Form.
+ */
+static Window Tela(Display *d, Window jan, XWindowAttributes *at)
+{
+    int n = sizeof telas / sizeof telas[0], i = 0;
+    XWindowAttributes ta;
+    while (i < n && telas[i].jan != jan) i++;
+    if (i < n) {
+        if (XGetWindowAttributes(d, telas[i].tela, &ta)) {
+            if (ta.width != at->width || ta.height != at->height)
+                XResizeWindow(d, telas[i].tela, at->width, at->height);
+            return telas[i].tela;
+        }
+        erroX = 0;   /* sumiu com uma janela antiga de mesmo numero: cria outra */
+    } else i = proximaTela++ % n;
+    telas[i].jan = jan;
+    telas[i].tela = XCreateWindow(d, jan, 0, 0, at->width, at->height, 0, CopyFromParent,
+                                  InputOutput, CopyFromParent, 0, NULL);
+    XMapWindow(d, telas[i].tela);
+    return telas[i].tela;
+}
+
 /* Cor 0xRRGGBB no formato de pixel da janela (visual que nao seja o comum de 24 bits). */
 static unsigned long Cor(XImage *img, uint32_t p)
 {
@@ -295,13 +325,20 @@ int UpdateLayeredWindow(void *h, void *dst, PONTO *d, TAMANHO *s, void *src, PON
             }
         }
         int px = (d ? d->x : ox) - ox, py = (d ? d->y : oy) - oy;
+        Window tela = Tela(x, jan, &at);
+        Pixmap fundo = XCreatePixmap(x, tela, at.width, at.height, at.depth);
+        GC gc = XCreateGC(x, fundo, 0, NULL);
+        XFillRectangle(x, fundo, gc, 0, 0, at.width, at.height);
+        XPutImage(x, fundo, gc, img, 0, 0, px, py, w, a);
+        XSetWindowBackgroundPixmap(x, tela, fundo);
+        XClearWindow(x, tela);
+        XFreeGC(x, gc);
+        XFreePixmap(x, fundo);
+        /* So depois do fundo novo: o que a forma nova expuser ja aparece com o quadro. */
         Pixmap m = XCreateBitmapFromData(x, topo, mascara, w, a);
         XShapeCombineMask(x, topo, ShapeBounding, cx + px, cy + py, m, ShapeSet);
         XFreePixmap(x, m);
         AplicarEntrada(x, jan);
-        GC gc = XCreateGC(x, jan, 0, NULL);
-        XPutImage(x, jan, gc, img, 0, 0, px, py, w, a);
-        XFreeGC(x, gc);
         ok = 1;
     }
     if (img) XDestroyImage(img);   /* libera img->data */
