@@ -48,6 +48,7 @@ void AbrirConfig()
     var tabAparencia = new TabPage(I18n.T("tab.aparencia"));
     var tabPainel = new TabPage(I18n.T("tab.painel"));
     tabs.TabPages.AddRange(new TabPage[] { tabDados, tabLic, tabDesenho, tabAparencia, tabZonas, tabPainel });
+    tabs.SelectedIndexChanged += (s, e) => { if (tabs.SelectedTab == tabZonas) PreencherGradeZonas(); };   // estado da calibração em dia
 
     var lados = PainelDaAba(tabDados, 900);
     var painelLic = PainelDaAba(tabLic, 900);
@@ -178,7 +179,7 @@ void AbrirConfig()
 
     lin = 0; col = 0;   // "Limpar todas as áreas" foi PARA O GRUPO ZONAS, onde estão
     // as outras ações de área (nova, calibrar...). Estava solto depois de Programa.
-    btn(gApp, I18n.T("") + "   " + Hk(1), 1, false);
+    btn(gApp, I18n.T("b.interativo") + "   " + Hk(1), 1, false);
     btn(gApp, I18n.T("b.mover")         + "   " + Hk(5), 5, false);
     btn(gApp, I18n.T("b.reset")         + "   " + Hk(16), 16, false);
     btn(gApp, I18n.T("b.diag")     + "   " + Hk(14), 14, false);
@@ -222,7 +223,7 @@ void AbrirConfig()
         var bP1 = new Button { Text = I18n.T("btn.procurar"), Left = 760, Top = 24, Width = 100, Height = 24 };
         bP1.Click += (s, e) => { string p = SelecionarArquivo(jsonPath, "json"); if (p != null) cfgJson.Text = p; };
         gSeg.Controls.Add(bP1);
-        var bP2 = new Button { Text = I18n.T(""), Left = 760, Top = 54, Width = 100, Height = 24 };
+        var bP2 = new Button { Text = I18n.T("btn.procurar"), Left = 760, Top = 54, Width = 100, Height = 24 };
         bP2.Click += (s, e) => { string p = SelecionarArquivo(jsonPathAlt, "json"); if (p != null) cfgJsonAlt.Text = p; };
         gSeg.Controls.Add(bP2);
         FechaAltura(gSeg);

@@ -63,23 +63,24 @@ static int TratarErro(Display *d, XErrorEvent *e)
     return tratadorAnterior ? tratadorAnterior(d, e) : 0;
 }
 
-/* Abre a conexao na primeira vez, trava e passa a capturar os erros X ate Sair(). */
+/* Trava, abre a conexao se ainda nao ha (NULL sem display) e captura os erros X ate Sair(). */
 static Display *Entrar(void)
 {
     pthread_mutex_lock(&trava);
     if (!dpy) dpy = XOpenDisplay(NULL);
-    if (!dpy) { pthread_mutex_unlock(&trava); return NULL; }
-    erroX = 0;
-    tratadorAnterior = XSetErrorHandler(TratarErro);
+    if (dpy) { erroX = 0; tratadorAnterior = XSetErrorHandler(TratarErro); }
     return dpy;
 }
 
-/* Espera o servidor responder (erros chegam antes de soltar) e devolve 1 se nao houve erro. */
+/* Espera o servidor responder (erros chegam antes de soltar); 1 se havia display e nao houve erro. */
 static int Sair(void)
 {
-    XSync(dpy, False);
-    XSetErrorHandler(tratadorAnterior);
-    int ok = erroX == 0;
+    int ok = 0;
+    if (dpy) {
+        XSync(dpy, False);
+        XSetErrorHandler(tratadorAnterior);
+        ok = erroX == 0;
+    }
     pthread_mutex_unlock(&trava);
     return ok;
 }
@@ -135,8 +136,7 @@ unsigned GetWindowThreadProcessId(void *h, unsigned *pid)
 void *GetDesktopWindow(void)
 {
     Display *d = Entrar();
-    if (!d) return NULL;
-    Window r = DefaultRootWindow(d);
+    Window r = d ? DefaultRootWindow(d) : 0;
     Sair();
     return (void *)r;
 }
@@ -145,7 +145,7 @@ void *GetDesktopWindow(void)
 void *GetAncestor(void *h, unsigned flags)
 {
     Display *d = Entrar();
-    if (!d) return NULL;
+    if (!d) { Sair(); return NULL; }
     Window w = (Window)h, raiz = DefaultRootWindow(d), m = Mae(d, w);
     if (flags != 1)
         while (m != 0 && m != raiz) { w = m; m = Mae(d, w); }
@@ -157,7 +157,7 @@ void *GetAncestor(void *h, unsigned flags)
 int GetWindowRect(void *h, RETANGULO *r)
 {
     Display *d = Entrar();
-    if (!d) return 0;
+    if (!d) { Sair(); return 0; }
     XWindowAttributes a;
     Window filho;
     int x = 0, y = 0;
@@ -173,7 +173,7 @@ int GetWindowRect(void *h, RETANGULO *r)
 int PostMessage(void *h, int msg, void *w, void *l)
 {
     Display *d = Entrar();
-    if (!d) return 0;
+    if (!d) { Sair(); return 0; }
     XEvent e;
     memset(&e, 0, sizeof e);
     e.xclient.type = ClientMessage;
@@ -202,12 +202,11 @@ void *GetWindowLong(void *h, int i) { return LONGO32(GetWindowLongPtr(h, i)); }
 /* Guarda o valor e devolve o anterior; o estilo estendido ja vale para os cliques. */
 void *SetWindowLongPtr(void *h, int i, void *v)
 {
-    Display *d = Entrar();
-    if (!d) return NULL;
+    Display *d = Entrar();   /* sem display o valor fica guardado do mesmo jeito */
     LONGO *l = AcharLongo((Window)h, i, 1);
     intptr_t antes = l ? l->valor : 0;
     if (l) l->valor = (intptr_t)v;
-    if (l && i == GWL_EXSTYLE) AplicarEntrada(d, (Window)h);
+    if (d && l && i == GWL_EXSTYLE) AplicarEntrada(d, (Window)h);
     Sair();
     return (void *)antes;
 }
@@ -299,7 +298,7 @@ int UpdateLayeredWindow(void *h, void *dst, PONTO *d, TAMANHO *s, void *src, PON
     if (GdipBitmapLockBits(dc->objeto, &r, LEITURA, FORMATO_ARGB32, &u.bd) != 0) return 0;
 
     Display *x = Entrar();
-    if (!x) { GdipBitmapUnlockBits(dc->objeto, &u.bd); return 0; }
+    if (!x) { Sair(); GdipBitmapUnlockBits(dc->objeto, &u.bd); return 0; }
     Window jan = (Window)h, topo = Topo(x, jan), filho;
     XWindowAttributes at;
     int ox = 0, oy = 0, cx = 0, cy = 0, ok = 0;
