@@ -9,8 +9,10 @@
  *   GdipBitmapLockBits; DeleteObject a libera (GdipDisposeImage).
  * - UpdateLayeredWindow poe os pixels (XPutImage) como fundo de uma janela filha que cobre a do
  *   Form e recorta a janela de topo (XShape) para que so os pixels desenhados (alpha > 0) cubram
- *   a tela. Sem compositor, cada pixel com alpha > 0 aparece com a sua cor, sem mistura com o que
- *   esta por baixo.
+ *   a tela. Sem compositor, a mistura dos pixels semitransparentes e feita aqui: a cada quadro a
+ *   tela por baixo (XGetImage da raiz) e lida onde o quadro anterior nao cobria e guardada num
+ *   "fundo" por janela; onde cobria vale o ultimo valor visto (supoe-se que o grafico nao mudou
+ *   por baixo do desenho). O pixel mostrado e o do quadro misturado com esse fundo pelo alpha.
  * - A forma de entrada segue WS_EX_TRANSPARENT do estilo estendido guardado por SetWindowLong:
  *   com o bit ligado os cliques atravessam. Uma janela sem estilo guardado e tratada como
  *   atravessavel (o overlay nasce assim: CreateParams liga WS_EX_TRANSPARENT fora do modo
@@ -242,7 +244,12 @@ void *SelectObject(void *hdc, void *o)
 
 int DeleteObject(void *o) { return o && GdipDisposeImage(o) == 0; }
 
-typedef struct { Window jan, tela; } TELA;
+typedef struct {
+    Window jan, tela;
+    uint32_t *fundo;     /* a tela por baixo de cada pixel do quadro (0xRRGGBB) */
+    char *mascara;       /* forma do quadro anterior, 1 bit por pixel: o que ele cobria */
+    int x, y, w, a;      /* posicao na tela e tamanho do quadro a que fundo e mascara se referem */
+} TELA;
 static TELA telas[16];
 static int proximaTela;
 
@@ -251,7 +258,7 @@ static int proximaTela;
  * servidor a repinta sozinho quando exposta, e o Mono, que nao a conhece, nao pinta por cima.
  * Ela nao escolhe eventos, entao os cliques sobem para a janela do Form.
  */
-static Window Tela(Display *d, Window jan, XWindowAttributes *at)
+static TELA *Tela(Display *d, Window jan, XWindowAttributes *at)
 {
     int n = sizeof telas / sizeof telas[0], i = 0;
     XWindowAttributes ta;
@@ -260,15 +267,18 @@ static Window Tela(Display *d, Window jan, XWindowAttributes *at)
         if (XGetWindowAttributes(d, telas[i].tela, &ta)) {
             if (ta.width != at->width || ta.height != at->height)
                 XResizeWindow(d, telas[i].tela, at->width, at->height);
-            return telas[i].tela;
+            return &telas[i];
         }
         erroX = 0;   /* sumiu com uma janela antiga de mesmo numero: cria outra */
     } else i = proximaTela++ % n;
+    free(telas[i].fundo);
+    free(telas[i].mascara);
+    memset(&telas[i], 0, sizeof telas[i]);
     telas[i].jan = jan;
     telas[i].tela = XCreateWindow(d, jan, 0, 0, at->width, at->height, 0, CopyFromParent,
                                   InputOutput, CopyFromParent, 0, NULL);
     XMapWindow(d, telas[i].tela);
-    return telas[i].tela;
+    return &telas[i];
 }
 
 /* Cor 0xRRGGBB no formato de pixel da janela (visual que nao seja o comum de 24 bits). */
@@ -277,6 +287,67 @@ static unsigned long Cor(XImage *img, uint32_t p)
     return ((p >> 16 & 0xff) * img->red_mask / 0xff & img->red_mask)
         | ((p >> 8 & 0xff) * img->green_mask / 0xff & img->green_mask)
         | ((p & 0xff) * img->blue_mask / 0xff & img->blue_mask);
+}
+
+/* O contrario de Cor: componente de 0 a 255 do pixel p sob a mascara m. */
+static uint32_t Canal(unsigned long p, unsigned long m)
+{
+    unsigned long baixo = m & (~m + 1);
+    return m ? (uint32_t)((p & m) / baixo * 255 / (m / baixo)) : 0;
+}
+
+/*
+ * Atualiza o fundo de t para o quadro w x a no ponto de tela (sx, sy): le a raiz (o que a tela
+ * mostra) e copia os pixels que o quadro anterior nao cobria. Sem quadro anterior do mesmo
+ * tamanho e lugar, a janela de topo e recortada a nada antes, para a leitura nao pegar o fundo
+ * nao pintado do Form, e quem esta por baixo ganha um instante para se repintar.
+ */
+static void Fundo(Display *x, TELA *t, Window topo, int sx, int sy, int w, int a)
+{
+    if (!t->fundo || t->w != w || t->a != a || t->x != sx || t->y != sy) {
+        free(t->fundo);
+        free(t->mascara);
+        t->fundo = calloc((size_t)w * a, sizeof(uint32_t));
+        t->mascara = calloc((size_t)(w + 7) / 8 * a, 1);
+        t->x = sx; t->y = sy; t->w = w; t->a = a;
+        if (!t->fundo || !t->mascara) { free(t->fundo); free(t->mascara); t->fundo = NULL; t->mascara = NULL; return; }
+        XShapeCombineRectangles(x, topo, ShapeBounding, 0, 0, NULL, 0, ShapeSet, Unsorted);
+        XSync(x, False);
+        usleep(100000);
+    }
+    int scr = DefaultScreen(x), linhaMascara = (w + 7) / 8;
+    int x0 = sx < 0 ? 0 : sx, y0 = sy < 0 ? 0 : sy;
+    int x1 = sx + w < DisplayWidth(x, scr) ? sx + w : DisplayWidth(x, scr);
+    int y1 = sy + a < DisplayHeight(x, scr) ? sy + a : DisplayHeight(x, scr);
+    if (x1 <= x0 || y1 <= y0) return;
+    XImage *g = XGetImage(x, DefaultRootWindow(x), x0, y0, x1 - x0, y1 - y0, AllPlanes, ZPixmap);
+    if (!g) return;
+    int direto = g->bits_per_pixel == 32 && g->red_mask == 0xff0000
+        && g->green_mask == 0xff00 && g->blue_mask == 0xff && g->byte_order == LSBFirst;
+    for (int y = 0; y < y1 - y0; y++) {
+        int fy = y0 - sy + y, fx = x0 - sx;
+        uint32_t *lido = (uint32_t *)(g->data + (size_t)y * g->bytes_per_line);
+        uint32_t *f = t->fundo + (size_t)fy * w + fx;
+        char *m = t->mascara + (size_t)fy * linhaMascara;
+        for (int i = 0; i < x1 - x0; i++, fx++) {
+            if (m[fx / 8] & (1 << (fx % 8))) continue;   /* coberto pelo quadro anterior */
+            if (direto) f[i] = lido[i] & 0xffffff;
+            else {
+                unsigned long p = XGetPixel(g, i, y);
+                f[i] = Canal(p, g->red_mask) << 16 | Canal(p, g->green_mask) << 8 | Canal(p, g->blue_mask);
+            }
+        }
+    }
+    XDestroyImage(g);
+}
+
+/* O pixel p (ARGB nao pre-multiplicado) com opacidade alfa sobre o fundo f. */
+static uint32_t Misturar(uint32_t p, uint32_t f, unsigned alfa)
+{
+    uint32_t r = 0;
+    for (int s = 0; s < 24; s += 8)
+        r |= (((p >> s & 0xff) * alfa + (f >> s & 0xff) * (255 - alfa) + 127) / 255) << s;
+    return r;
 }
 
 /*
@@ -313,18 +384,24 @@ int UpdateLayeredWindow(void *h, void *dst, PONTO *d, TAMANHO *s, void *src, PON
         int alfaConst = b ? b->alfaConst : 255;
         int direto = img->bits_per_pixel == 32 && img->red_mask == 0xff0000
             && img->green_mask == 0xff00 && img->blue_mask == 0xff && img->byte_order == LSBFirst;
+        int px = (d ? d->x : ox) - ox, py = (d ? d->y : oy) - oy;
+        TELA *t = Tela(x, jan, &at);
+        Fundo(x, t, topo, ox + px, oy + py, w, a);
         for (int y = 0; y < a; y++) {
             uint32_t *lin = (uint32_t *)((char *)u.bd.Scan0 + (size_t)y * u.bd.Stride);
             uint32_t *sai = (uint32_t *)(img->data + (size_t)y * img->bytes_per_line);
             for (int i = 0; i < w; i++) {
                 uint32_t p = lin[i];
-                if ((p >> 24) * alfaConst / 255 == 0) p = 0;   /* transparente: fora da forma */
-                else mascara[(size_t)y * linhaMascara + i / 8] |= (char)(1 << (i % 8));
+                unsigned alfa = (p >> 24) * alfaConst / 255;
+                if (alfa == 0) p = 0;   /* transparente: fora da forma */
+                else {
+                    mascara[(size_t)y * linhaMascara + i / 8] |= (char)(1 << (i % 8));
+                    if (alfa < 255 && t->fundo) p = Misturar(p, t->fundo[(size_t)y * w + i], alfa);
+                }
                 if (direto) sai[i] = p & 0xffffff; else XPutPixel(img, i, y, Cor(img, p));
             }
         }
-        int px = (d ? d->x : ox) - ox, py = (d ? d->y : oy) - oy;
-        Window tela = Tela(x, jan, &at);
+        Window tela = t->tela;
         Pixmap fundo = XCreatePixmap(x, tela, at.width, at.height, at.depth);
         GC gc = XCreateGC(x, fundo, 0, NULL);
         XFillRectangle(x, fundo, gc, 0, 0, at.width, at.height);
@@ -337,6 +414,7 @@ int UpdateLayeredWindow(void *h, void *dst, PONTO *d, TAMANHO *s, void *src, PON
         Pixmap m = XCreateBitmapFromData(x, topo, mascara, w, a);
         XShapeCombineMask(x, topo, ShapeBounding, cx + px, cy + py, m, ShapeSet);
         XFreePixmap(x, m);
+        if (t->fundo) { free(t->mascara); t->mascara = mascara; mascara = NULL; }   /* o que este quadro cobre */
         AplicarEntrada(x, jan);
         ok = 1;
     }
