@@ -248,6 +248,7 @@ void GravarConfigJson(string caminhoJson, string caminhoAlt) {
  o["panoWidthMax"] = Math.Round(largPanoFrac, 3);
  o["useFeed"] = useFeed; o["feedEmail"] = feedEmail; o["machineId"] = feedMachineId; o["affiliate"] = feedAffiliate;
  o["language"] = idiomaPedido;
+ o["hudNaJanela"] = hudNaJanela;   // LoadConfig le esta chave: sem ela o HUD no grafico nao voltava
  var opts = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
  // UTF8Encoding(false) writes the file without a byte order mark.
  File.WriteAllText(path, o.ToJsonString(opts), new UTF8Encoding(false));
@@ -294,13 +295,12 @@ void AbrirCheckout() {
  string url = FeedClient.Base() + "/pay?id=" + Uri.EscapeDataString(mid) + "&email=" + Uri.EscapeDataString(mail) + "&plan=overlay";
  try {
   Program.Log("licenca: abrindo o checkout " + url);
-  Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-  // The payment wait starts only when the browser opened; VerificarPagamento does nothing while
-  // the flag is off.
+  // a espera comeca antes do navegador: sem ele a pessoa abre o link da caixa a mao e paga do mesmo jeito
   aguardandoPagamento = true;                       // vigia por alguns minutos e libera sozinho
   esperaAte = DateTime.Now.AddMinutes(15);
   proximaConsultaPagamento = DateTime.MinValue;
   Program.Log("licenca: aguardando o pagamento (consulta a cada 25 s por ate 15 min)");
+  Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
  } catch (Exception ex) {
   Program.Log("licenca: nao consegui abrir o navegador: " + ex.Message);
   MessageBox.Show(I18n.T("lic.sem_navegador") + url,
@@ -461,7 +461,7 @@ void REavisarEmbutido(FeedStatus st, string fonte) {
   cor = st.Authorized ? Color.ForestGreen : st.Kind == FeedKind.ErroRede ? Color.DarkOrange : Color.Firebrick;
   var partes = new List<string>();
   if (st.Acao.Length > 0) partes.Add(st.Acao);
-  if (st.Message.Length > 0) partes.Add(st.Message);
+  if (st.Message.Length > 0) partes.Add(st.Kind == FeedKind.EmailAusente ? I18n.T("lic.sem_email") : st.Message);   // a recusa local do Check vem em portugues
   if (fonte == "sem licenca") partes.Add(I18n.T("fonte.semlicenca"));
   detalhe = string.Join("  —  ", partes);
  }
@@ -495,9 +495,9 @@ void VerificarQuedaComEncerrar() {
  dataSource = "sem licenca";
 }
 
-// licenca recusada por assinatura/vencimento: o desenho parou (ui.s4)
+// licenca vencida: o desenho parou (ui.s4 diz "vencida"); os outros estados recusados saem pelo motivo (st.off)
 bool ExibeAvisoInline() {
- return feedAuth != null && !feedAuth.Authorized && (feedAuth.Kind == FeedKind.Expirado || PrecisaAssinar());
+ return feedAuth != null && !feedAuth.Authorized && feedAuth.Kind == FeedKind.Expirado;
 }
 
 // licenca liberada com data: mostra os dias restantes

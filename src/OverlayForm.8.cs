@@ -669,7 +669,7 @@ public partial class OverlayForm : Form
 
         using (var fonte = new Font("Consolas", 12f, FontStyle.Bold))
         {
-            SizeF medida = g.MeasureString(aviso, fonte);
+            SizeF medida = g.MeasureString(aviso, fonte, area.Width - 46);   // zona estreita: quebra a linha dentro da caixa
             int w = (int)medida.Width + 26;
             int h = (int)medida.Height + 12;
             if (w > area.Width - 20) w = area.Width - 20;
@@ -685,7 +685,7 @@ public partial class OverlayForm : Form
             }
             using (var pincel = new SolidBrush(Color.FromArgb(255, 255, 210, 210)))
             {
-                g.DrawString(aviso, fonte, pincel, x + 10, y + 5);
+                g.DrawString(aviso, fonte, pincel, new RectangleF(x + 10, y + 5, w - 20, h));
             }
         }
     }

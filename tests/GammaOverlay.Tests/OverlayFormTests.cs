@@ -8,9 +8,9 @@ namespace GammaOverlay.Tests;
 // ExecutarAcao e pelos eventos de mouse. Precisa de X (xvfb-run) e do stubs/winapi.c.
 public class OverlayFormTests
 {
-    static readonly string Raiz = AcharRaiz();
+    internal static readonly string Raiz = AcharRaiz();
 
-    static string AcharRaiz()
+    internal static string AcharRaiz()
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         while (dir != null && !Directory.Exists(Path.Combine(dir, "exemplo"))) dir = Path.GetDirectoryName(dir);
@@ -18,7 +18,7 @@ public class OverlayFormTests
     }
 
     // pasta de trabalho limpa (config.json aponta para o exemplo) e o overlay na tela
-    static OverlayForm NovoOverlay(string calibracao = null, bool dev = true)
+    internal static OverlayForm NovoOverlay(string calibracao = null, bool dev = true)
     {
         foreach (var arq in new[] { "calibration.json", "prefs.json" }) File.Delete(Path.Combine(Program.BaseDir, arq));
         File.WriteAllText(Path.Combine(Program.BaseDir, "config.json"),
@@ -33,18 +33,18 @@ public class OverlayFormTests
         return f;
     }
 
-    static object Campo(object o, string nome) =>
+    internal static object Campo(object o, string nome) =>
         o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-    static object Chamar(object o, string nome, params object[] args) =>
+    internal static object Chamar(object o, string nome, params object[] args) =>
         o.GetType().GetMethod(nome, BindingFlags.NonPublic | BindingFlags.Instance, null,
             args.Select(a => a.GetType()).ToArray(), null).Invoke(o, args);
 
-    static List<Zone> Zonas(OverlayForm f) => (List<Zone>)Campo(f, "zones");
-    static Dictionary<int, double[]> Calibs(OverlayForm f) => (Dictionary<int, double[]>)Campo(f, "calibs");
+    internal static List<Zone> Zonas(OverlayForm f) => (List<Zone>)Campo(f, "zones");
+    internal static Dictionary<int, double[]> Calibs(OverlayForm f) => (Dictionary<int, double[]>)Campo(f, "calibs");
 
     // acao 11 e um arraste do mouse, como o usuario faz
-    static void Arrastar(OverlayForm f, Point de, Point ate)
+    internal static void Arrastar(OverlayForm f, Point de, Point ate)
     {
         Chamar(f, "ExecutarAcao", 11);
         Chamar(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, de.X, de.Y, 0));
