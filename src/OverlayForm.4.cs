@@ -63,7 +63,20 @@ void AtualizarAvisoVersao() {
  } catch { }
 }
 
+// versao nova: faixa discreta no topo da zona ativa (o link fica na aba Licenca)
 void DrawAvisoVersao(Graphics g) {
+ if (versaoNova.Length == 0 || hideForCapture || ocrWorking) return;
+ Rectangle area = activeZone >= 0 ? ZoneRect(activeZone) : primary;
+ if (area.Width < 200) return;
+ string texto = I18n.T("aviso.versao").Replace("{v}", versaoNova);
+ using (var fonte = new Font("Consolas", 10f, FontStyle.Bold))
+ using (var fundo = new SolidBrush(Color.FromArgb(225, 8, 40, 24)))
+ using (var pincel = new SolidBrush(Program.Accent)) {
+  SizeF med = g.MeasureString(texto, fonte);
+  float x = area.Right - med.Width - 16, y = area.Top + 8;
+  g.FillRectangle(fundo, x - 6, y - 3, med.Width + 12, med.Height + 6);
+  g.DrawString(texto, fonte, pincel, x, y);
+ }
 }
 
 // painel vertical com rolagem propria; a aba em si nao rola
