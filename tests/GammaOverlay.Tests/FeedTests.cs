@@ -107,6 +107,26 @@ public class FeedTests
         finally { FeedClient.BaseUrlOverride = ""; http.Close(); }
     }
 
+    // aba e titulo dizem o estado recusado: so a licenca vencida vira "vencida" no titulo (ui.s4);
+    // o e-mail vazio nao vai ao servidor e a aba nao mostra o texto interno do Check
+    [Fact]
+    public void Aba_e_titulo_da_licenca_dizem_o_estado_recusado()
+    {
+        var f = (OverlayForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(OverlayForm));
+        GC.SuppressFinalize(f);
+        void Por(string nome, object valor) => typeof(OverlayForm).GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, valor);
+        bool Vencida(string status) { Por("feedAuth", new FeedStatus { Status = status }); return (bool)OverlayFormTests.Chamar(f, "ExibeAvisoInline"); }
+        Assert.False(Vencida("no_license"));
+        Assert.True(Vencida("expired"));
+        var estado = new System.Windows.Forms.Label(); var detalhe = new System.Windows.Forms.Label();
+        Por("cfgLicEstado", estado); Por("cfgLicDetalhe", detalhe);
+        var st = FeedClient.Check("ID", "", "", 5);
+        OverlayFormTests.Chamar(f, "REavisarEmbutido", st, "");
+        Assert.Equal(FeedKind.EmailAusente, st.Kind);
+        Assert.Equal(st.Frase, estado.Text);
+        Assert.DoesNotContain(st.Message, detalhe.Text);
+    }
+
     [Fact]
     public void ResolveMachineId_forcado_arquivo_gerado()
     {

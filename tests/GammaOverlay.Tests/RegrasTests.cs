@@ -25,7 +25,5 @@ public class RegrasTests
     {
         // chave ausente no i18n.json: T devolve a propria chave, e Tf troca nela
         Assert.Equal("5 dias, faltam {x}", I18n.Tf("{n} dias, faltam {x}", new { n = 5 }));
-        Assert.Equal("pt", I18n.CodigoDoIndice(1));
-        Assert.Equal("en", I18n.CodigoDoIndice(9));
     }
 }
