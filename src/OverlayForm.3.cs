@@ -781,7 +781,7 @@ string StatusLines()
     string idade = quando > DateTime.MinValue ? quando.ToString("HH:mm:ss") + " (" + (int)(DateTime.Now - quando).TotalMinutes + " min)" : "-";
     return I18n.T("st.fonte") + NomeFonte() + (Program.ModoDev && jsonPathUsado.Length > 0 ? "  [" + jsonPathUsado + "]" : "") + "\r\n"
         + I18n.T("st.ativo") + Instruments[instrumentIdx] + "   spot " + d.Spot.ToString("0.00", Inv) + "   ZG " + d.Zg.ToString("0.00", Inv)
-        + (d.Error.Length > 0 ? "   " + I18n.T("hud.erro") + d.Error : "") + "\r\n"
+        + (d.Error.Length > 0 ? "   " + I18n.T("hud.erro") + (d.Error == "loading..." ? I18n.T("hud.carregando") : d.Error) : "") + "\r\n"
         + I18n.T("st.idade") + idade + "   " + I18n.T("st.zonas") + zones.Count + "\r\n"
         + I18n.T("st.salvo") + (ultimoSave > DateTime.MinValue ? ultimoSave.ToString("HH:mm:ss") + " (" + ultimoEscopo + ")" : "-");
 }
