@@ -17,12 +17,17 @@
  *   com o bit ligado os cliques atravessam. Uma janela sem estilo guardado e tratada como
  *   atravessavel (o overlay nasce assim: CreateParams liga WS_EX_TRANSPARENT fora do modo
  *   interativo), e GetWindowLong dela devolve 0 como qualquer indice nunca gravado.
- * - WindowFromPoint nao acha outra janela (0); GetWindow devolve 0; RegisterHotKey aceita.
+ * - RegisterHotKey agarra a tecla com os modificadores na raiz (XGrabKey, tambem com CapsLock e
+ *   NumLock) numa conexao propria, que uma thread espera; cada aperto vira WM_HOTKEY postado a
+ *   janela (PostMessage). Tecla ja agarrada por outro cliente (BadAccess) da 0, como no Windows.
+ * - WindowFromPoint nao acha outra janela (0); GetWindow devolve 0.
  * Nenhuma verificacao de licenca ou chave vive aqui.
  */
 #include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <X11/Xutil.h>
 #include <X11/extensions/shape.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -53,15 +58,15 @@ typedef struct { Window w; int indice; intptr_t valor; } LONGO;
 static LONGO longos[256];
 static int nLongos;
 
-static Display *dpy;
+static Display *dpy, *dpyAtalhos;   /* dpyAtalhos: so os atalhos, lida pela thread Esperar */
 static pthread_mutex_t trava = PTHREAD_MUTEX_INITIALIZER;
 static int erroX;
 static XErrorHandler tratadorAnterior;
 
-/* Erros da propria conexao ficam aqui (janela que sumiu etc.); os do Mono seguem adiante. */
+/* Erros das proprias conexoes ficam aqui (janela que sumiu etc.); os do Mono seguem adiante. */
 static int TratarErro(Display *d, XErrorEvent *e)
 {
-    if (d == dpy) { erroX = e->error_code; return 0; }
+    if (d == dpy || (d && d == dpyAtalhos)) { erroX = e->error_code; return 0; }
     return tratadorAnterior ? tratadorAnterior(d, e) : 0;
 }
 
@@ -125,8 +130,6 @@ static void AplicarEntrada(Display *d, Window w)
 
 void *WindowFromPoint(PONTO p) { (void)p; return NULL; }
 void *GetWindow(void *h, unsigned cmd) { (void)h; (void)cmd; return NULL; }
-int RegisterHotKey(void *h, int id, int mod, int vk) { (void)h; (void)id; (void)mod; (void)vk; return 1; }
-int UnregisterHotKey(void *h, int id) { (void)h; (void)id; return 1; }
 
 unsigned GetWindowThreadProcessId(void *h, unsigned *pid)
 {
@@ -188,6 +191,86 @@ int PostMessage(void *h, int msg, void *w, void *l)
     e.xclient.data.l[3] = (long)l;
     XSendEvent(d, (Window)h, False, NoEventMask, &e);
     return Sair();
+}
+
+#define WM_HOTKEY 0x0312
+
+typedef struct { void *h; int id; KeyCode tecla; unsigned mods; } ATALHO;
+static ATALHO atalhos[64];
+static int nAtalhos;
+static const unsigned travas[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };   /* CapsLock, NumLock */
+
+/* A thread dos atalhos: espera a conexao (sem a trava) e le os eventos com ela. */
+static void *Esperar(void *arg)
+{
+    (void)arg;
+    for (;;) {
+        ATALHO achados[8];
+        int n = 0;
+        pthread_mutex_lock(&trava);
+        while (XPending(dpyAtalhos)) {
+            XEvent e;
+            XNextEvent(dpyAtalhos, &e);
+            if (e.type != KeyPress) continue;
+            unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
+            for (int i = 0; i < nAtalhos && n < 8; i++)
+                if (atalhos[i].tecla == e.xkey.keycode && atalhos[i].mods == mods) achados[n++] = atalhos[i];
+        }
+        pthread_mutex_unlock(&trava);
+        for (int i = 0; i < n; i++) PostMessage(achados[i].h, WM_HOTKEY, (void *)(intptr_t)achados[i].id, NULL);
+        /* Com prazo: um XSync de RegisterHotKey pode ter posto um evento na fila sem acordar o poll. */
+        struct pollfd p = { ConnectionNumber(dpyAtalhos), POLLIN, 0 };
+        poll(&p, 1, 200);
+    }
+    return NULL;
+}
+
+/* Agarra ou solta a combinacao nas quatro variantes de CapsLock/NumLock. */
+static void Agarrar(ATALHO *a, int agarrar)
+{
+    Window raiz = DefaultRootWindow(dpyAtalhos);
+    for (int i = 0; i < 4; i++)
+        if (agarrar) XGrabKey(dpyAtalhos, a->tecla, a->mods | travas[i], raiz, False, GrabModeAsync, GrabModeAsync);
+        else XUngrabKey(dpyAtalhos, a->tecla, a->mods | travas[i], raiz);
+}
+
+/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8; vk de letra, algarismo ou F1..F12. */
+int RegisterHotKey(void *h, int id, int mod, int vk)
+{
+    Display *d = Entrar();
+    if (d && !dpyAtalhos && (dpyAtalhos = XOpenDisplay(NULL))) {
+        pthread_t t;
+        if (pthread_create(&t, NULL, Esperar, NULL) == 0) pthread_detach(t);
+        else { XCloseDisplay(dpyAtalhos); dpyAtalhos = NULL; }
+    }
+    KeySym k = vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A') : vk >= '0' && vk <= '9' ? XK_0 + (vk - '0')
+        : vk >= 0x70 && vk <= 0x7B ? XK_F1 + (vk - 0x70) : NoSymbol;
+    ATALHO a = { h, id, dpyAtalhos && k != NoSymbol ? XKeysymToKeycode(dpyAtalhos, k) : 0,
+                 (mod & 1 ? Mod1Mask : 0) | (mod & 2 ? ControlMask : 0) | (mod & 4 ? ShiftMask : 0) | (mod & 8 ? Mod4Mask : 0) };
+    int ok = a.tecla != 0 && nAtalhos < (int)(sizeof atalhos / sizeof atalhos[0]);
+    for (int i = 0; ok && i < nAtalhos; i++)
+        if (atalhos[i].tecla == a.tecla && atalhos[i].mods == a.mods) ok = 0;   /* ja registrado */
+    if (ok) {
+        Agarrar(&a, 1);
+        XSync(dpyAtalhos, False);
+        if (erroX) { Agarrar(&a, 0); XSync(dpyAtalhos, False); ok = 0; }   /* BadAccess: de outro */
+        else atalhos[nAtalhos++] = a;
+    }
+    return Sair() && ok;
+}
+
+int UnregisterHotKey(void *h, int id)
+{
+    Display *d = Entrar();
+    int achou = 0;
+    for (int i = 0; d && dpyAtalhos && i < nAtalhos; i++)
+        if (atalhos[i].h == h && atalhos[i].id == id) {
+            Agarrar(&atalhos[i], 0);
+            atalhos[i--] = atalhos[--nAtalhos];
+            achou = 1;
+        }
+    if (achou) XSync(dpyAtalhos, False);
+    return Sair() && achou;
 }
 
 void *GetWindowLongPtr(void *h, int i)
