@@ -729,8 +729,8 @@ void AplicarEscopoEm(Zone z)
     z.ZgModo = cfgZg.SelectedIndex == zgModo ? "" : Opcoes.FonteNome(cfgZg.SelectedIndex);
     z.BarScale = sn(cfgEscala.SelectedIndex, barScaleModo);
     z.GexMin = dn((double)cfgGexMin.Value, gexMinB);
-    z.LargBarZ = dn((double)cfgLargGex.Value / 100.0, largBarFrac);
-    z.LargPanoZ = dn((double)cfgLargPano.Value / 100.0, largPanoFrac);
+    z.LargBarZ = dn((double)cfgLargGex.Value / 100.0, Math.Round(largBarFrac * 100) / 100.0);
+    z.LargPanoZ = dn((double)cfgLargPano.Value / 100.0, Math.Round(largPanoFrac * 100) / 100.0);
     z.MostraBarras = bn(cfgBarras.Checked, showBars);
     z.MostraPano = bn(cfgPano.Checked, showPanorama);
     z.MostraLiquidez = bn(cfgLiquidez.Checked, showLiquidez);

@@ -262,6 +262,9 @@ void GravarConfigJson(string caminhoJson, string caminhoAlt) {
  o["useFeed"] = useFeed; o["feedEmail"] = feedEmail; o["machineId"] = feedMachineId; o["affiliate"] = feedAffiliate;
  o["language"] = idiomaPedido;
  o["hudNaJanela"] = hudNaJanela;   // LoadConfig le esta chave: sem ela o HUD no grafico nao voltava
+ o["hudMonitor"] = hudSel >= monitors.Count ? "all" : hudSel < 0 ? "primary" : (hudSel + 1).ToString(Inv);   // LoadConfig: 1, 2... ou "all"
+ o["gexColorEtfPos"] = gexCorEtfPos; o["gexColorEtfNeg"] = gexCorEtfNeg;
+ o["gexColorIdxPos"] = gexCorIdxPos; o["gexColorIdxNeg"] = gexCorIdxNeg;
  var opts = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
  // UTF8Encoding(false) writes the file without a byte order mark.
  File.WriteAllText(path, o.ToJsonString(opts), new UTF8Encoding(false));

@@ -85,7 +85,7 @@ public partial class OverlayForm : Form
     // o despachante unico: atalhos, botoes do painel e a aba Acoes chegam aqui
     void ExecutarAcao(int id)
     {
-        Program.Log("acao " + id + " (" + Hk(Math.Min(id, hk.Length - 1)) + ")");
+        Program.Log("acao " + id + (id < hk.Length ? " (" + Hk(id) + ")" : ""));   // 22 (assinar) nao tem atalho
         Zone z = ActiveZone();
         switch (id)
         {
@@ -116,7 +116,13 @@ public partial class OverlayForm : Form
             case 6: ToggleCalibration(); break;
             case 7: ToggleAlign(); break;
             case 8:     // coordenada da zona ativa: futuros -> spot -> manual
-                if (z == null) { coordinateMode = coordinateMode == "futures" ? "spot" : coordinateMode == "spot" ? "manual" : "futures"; break; }
+                if (z == null)
+                {
+                    coordinateMode = coordinateMode == "futures" ? "spot" : coordinateMode == "spot" ? "manual" : "futures";
+                    // o campo do painel segue (o Salvar le dele)
+                    if (cfgCoordPadrao != null && !cfgCoordPadrao.IsDisposed) cfgCoordPadrao.SelectedIndex = coordinateMode == "spot" ? 1 : coordinateMode == "manual" ? 2 : 0;
+                    break;
+                }
                 string c = CoordinateFor(z.Id);
                 z.Coordinate = c == "futures" ? "spot" : c == "spot" ? "manual" : "futures";
                 z.CoordFixo = true;
@@ -165,12 +171,14 @@ public partial class OverlayForm : Form
                 else fonteGex = (fonteGex + 1) % 3;
                 Program.Log("fonte GEX: " + FonteNomes[FonteFor(z != null ? z.Id : -1)]);
                 if (z != null) SaveCalib(); else SalvarPrefs();
+                AtualizarListasDeZonas();
                 break;
             case 20:    // ZG da zona ativa
                 if (z != null) z.ZgModo = Opcoes.FonteNome((ZgFor(z.Id) + 1) % 3);
                 else zgModo = (zgModo + 1) % 3;
                 Program.Log("ZG: " + FonteNomes[ZgFor(z != null ? z.Id : -1)]);
                 if (z != null) SaveCalib(); else SalvarPrefs();
+                AtualizarListasDeZonas();
                 break;
             case 21: AbrirConfig(); break;
             case 22: AbrirCheckout(); break;
@@ -434,7 +442,7 @@ public partial class OverlayForm : Form
                 AtualizarListasDeZonas();
                 Program.Log(string.Format(Inv, "zona {0}: retangulo {1} | calibrando por OCR...", z.Id, z.Rect));
                 // When OCR fails, manual two-click calibration starts on the new zone.
-                if (!AutoCalibrateByOcr(true))
+                if (!AutoCalibrateByOcrZone(z, true))
                 {
                     Program.Log($"zona {z.Id}: OCR nao conseguiu - entrando na calibracao manual");
                     ToggleCalibration();

@@ -44,7 +44,7 @@ namespace GammaOverlayNative {
         /// This lock guards rotulosDesenhados, the set of junctions already labelled in each zone.
         /// </summary>
         private readonly object trancaLabels = new object();
-        private string ultimoDiagZg = "";
+        private readonly Dictionary<int, string> ultimoDiagZg = new();  // ultima linha de diagnostico do ZG, por zona
         private bool aprenderAliases = true;
         private readonly Dictionary<string, int> aliasCandidatos = new Dictionary<string, int>();
         private readonly Dictionary<string, double> basisManualPorAtivo = new Dictionary<string, double>();

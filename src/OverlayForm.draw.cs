@@ -502,7 +502,7 @@ public partial class OverlayForm
                     // difference, in the direction the coordinate needs; for the log only.
                     string diagZg = FormattableString.Invariant($"zona {monIdx}: coord={CoordinateFor(monIdx)} base={baseDbg:0.00} | {zgTag.Trim()} {zgVal.ToString("0.00", Inv)} espaco={(zgEhVista ? "vista" : "futuro")} na tela={(zgEhVista ? (CoordinateFor(monIdx) == "futures" && zoneDbg != null && zoneDbg.HasBasis ? zgVal + (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal) : (CoordinateFor(monIdx) == "spot" && zoneDbg != null && zoneDbg.HasBasis ? zgVal - (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal)).ToString("0.00", Inv)} y={Math.Round(yZg):0}");
                     // Logged only when the text changes, so a steady chart does not flood the log.
-                    if (diagZg != ultimoDiagZg) { ultimoDiagZg = diagZg; Program.Log("desenho: " + diagZg); }
+                    if (!ultimoDiagZg.TryGetValue(monIdx, out string diagAntes) || diagZg != diagAntes) { ultimoDiagZg[monIdx] = diagZg; Program.Log("desenho: " + diagZg); }
                     HLine(g, levelFontR, m, yZg, penZg, zgTag + zgVal.ToString("0.00", Inv), Program.ZgCol, monIdx, zgVal);
                     if (vxxUsa)
                     {

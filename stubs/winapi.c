@@ -212,7 +212,7 @@ static void *Esperar(void *arg)
             XEvent e;
             XNextEvent(dpyAtalhos, &e);
             if (e.type != KeyPress) continue;
-            unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
+            unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask);
             for (int i = 0; i < nAtalhos && n < 8; i++)
                 if (atalhos[i].tecla == e.xkey.keycode && atalhos[i].mods == mods) achados[n++] = atalhos[i];
         }
@@ -234,7 +234,7 @@ static void Agarrar(ATALHO *a, int agarrar)
         else XUngrabKey(dpyAtalhos, a->tecla, a->mods | travas[i], raiz);
 }
 
-/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8; vk de letra, algarismo ou F1..F12. */
+/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4; vk de letra (o codigo ASCII da maiuscula). */
 int RegisterHotKey(void *h, int id, int mod, int vk)
 {
     Display *d = Entrar();
@@ -243,10 +243,9 @@ int RegisterHotKey(void *h, int id, int mod, int vk)
         if (pthread_create(&t, NULL, Esperar, NULL) == 0) pthread_detach(t);
         else { XCloseDisplay(dpyAtalhos); dpyAtalhos = NULL; }
     }
-    KeySym k = vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A') : vk >= '0' && vk <= '9' ? XK_0 + (vk - '0')
-        : vk >= 0x70 && vk <= 0x7B ? XK_F1 + (vk - 0x70) : NoSymbol;
+    KeySym k = vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A') : NoSymbol;
     ATALHO a = { h, id, dpyAtalhos && k != NoSymbol ? XKeysymToKeycode(dpyAtalhos, k) : 0,
-                 (mod & 1 ? Mod1Mask : 0) | (mod & 2 ? ControlMask : 0) | (mod & 4 ? ShiftMask : 0) | (mod & 8 ? Mod4Mask : 0) };
+                 (mod & 1 ? Mod1Mask : 0) | (mod & 2 ? ControlMask : 0) | (mod & 4 ? ShiftMask : 0) };
     int ok = a.tecla != 0 && nAtalhos < (int)(sizeof atalhos / sizeof atalhos[0]);
     for (int i = 0; ok && i < nAtalhos; i++)
         if (atalhos[i].tecla == a.tecla && atalhos[i].mods == a.mods) ok = 0;   /* ja registrado */

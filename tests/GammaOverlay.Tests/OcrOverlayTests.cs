@@ -20,12 +20,14 @@ public class OcrOverlayTests
         };
         grafico.Show();
         for (int i = 0; i < 10; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+        Arrastar(f, new Point(900, 450), new Point(1250, 750));      // outra zona, em parte sob a nova
+        Cursor.Position = new Point(1060, 500);                      // o arraste termina sobre ela
 
         Chamar(f, "ExecutarAcao", 11);
         Chamar(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 700, 200, 0));
         Chamar(f, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 1060, 500, 0));
 
-        Zone z = Zonas(f).Single();
+        Zone z = Zonas(f).Last();
         Assert.False((bool)Campo(f, "calibMode"));          // sem cair na calibracao manual
         Assert.Equal("futures", z.Coordinate);               // cartao 5,013.25 perto do futuro do exemplo
         // o rotulo 5,020.00 fica em y=165 da figura

@@ -142,6 +142,7 @@ public class OverlayFormTests
         Assert.Equal(0, (int)Chamar(f, "AplicarNaZona", (object)z));
         Assert.Equal(Opcoes.ExpNome((global + 1) % 3), z.Expiracao);
         Assert.Equal(-1, z.MostraBarras);                               // igual ao global: herda
+        Assert.Equal(-1, z.LargBarZ);                                   // 33 % do campo = 1/3 global
         Assert.Equal(global, (int)Campo(f, "expiracaoModo"));
         escopo.SelectedIndex = 0;                                       // Global mostra o global
         Assert.Equal(global, exp.SelectedIndex);
@@ -149,6 +150,41 @@ public class OverlayFormTests
         Assert.Equal((global + 1) % 3, exp.SelectedIndex);
         Assert.True(barras.Checked);
         ((Form)Campo(f, "janelaPrincipal")).Dispose();
+    }
+
+    [Fact]
+    public void Acao_sem_zona_leva_o_painel_junto_e_config_volta_ao_reabrir()
+    {
+        using var f = NovoOverlay();
+        Chamar(f, "AbrirConfig");
+        Chamar(f, "ExecutarAcao", 19);                                   // fonte GEX global
+        Chamar(f, "ExecutarAcao", 8);                                    // coordenada global
+        Chamar(f, "ExecutarAcao", 5);                                    // HUD em todos os monitores
+        f.GetType().GetField("gexCorEtfPos", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, "#FFFF00");
+        Assert.True((bool)Chamar(f, "SalvarConfig", true));             // grava o que esta nos campos
+        ((Form)Campo(f, "janelaPrincipal")).Dispose();
+        Assert.Equal(1, (int)Campo(f, "fonteGex"));
+        Assert.Equal("spot", (string)Campo(f, "coordinateMode"));
+
+        using var g = new OverlayForm(false);                            // le config.json e prefs.json
+        Assert.Equal(1, (int)Campo(g, "fonteGex"));
+        Assert.Equal("#FFFF00", (string)Campo(g, "gexCorEtfPos"));
+        Assert.Equal(Screen.AllScreens.Length, (int)Campo(g, "hudSel"));
+    }
+
+    [Fact]
+    public void Linha_de_diagnostico_do_zg_so_quando_muda_em_cada_zona()
+    {
+        using var f = NovoOverlay("{\"version\":3,\"zones\":[" +
+            "{\"id\":101,\"x\":0,\"y\":0,\"w\":600,\"h\":600,\"instrument\":\"ES\"}," +
+            "{\"id\":102,\"x\":600,\"y\":0,\"w\":600,\"h\":600,\"instrument\":\"ES\"}]," +
+            "\"calibrations\":[{\"zone\":101,\"y1\":100,\"p1\":5040,\"y2\":500,\"p2\":4960}," +
+            "{\"zone\":102,\"y1\":100,\"p1\":5040,\"y2\":500,\"p2\":4960}]}");
+        int Linhas() => File.ReadAllLines(Program.LogPath).Count(l => l.Contains("desenho: zona"));
+        Chamar(f, "Redraw");
+        int antes = Linhas();
+        for (int i = 0; i < 3; i++) Chamar(f, "Redraw");
+        Assert.Equal(antes, Linhas());
     }
 
     [Fact]
