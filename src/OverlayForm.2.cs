@@ -42,7 +42,7 @@ public partial class OverlayForm : Form
                     if (ix >= 0) instrumentIdx = ix;
                 }
                 if (root.TryGetProperty("refreshSeconds", out var r) && r.ValueKind == JsonValueKind.Number)
-                    refreshSeconds = Math.Max(1, r.GetInt32());
+                    refreshSeconds = Math.Max(1, (int)Math.Round(r.GetDouble()));
                 if (root.TryGetProperty("aprenderAliases", out var al) && (al.ValueKind == JsonValueKind.True || al.ValueKind == JsonValueKind.False))
                     aprenderAliases = al.GetBoolean();
                 // "basisManual" escalar = aplica a todos (legado, T).
@@ -75,8 +75,7 @@ public partial class OverlayForm : Form
                     }
                     else if (hm.ValueKind == JsonValueKind.Number)
                     {
-                        int n = hm.GetInt32();
-                        if (n >= 1 && n <= monitors.Count) hudSel = n - 1;
+                        if (hm.TryGetInt32(out int n) && n >= 1 && n <= monitors.Count) hudSel = n - 1;
                     }
                 }
                 if (root.TryGetProperty("coordinate", out var co) && co.ValueKind == JsonValueKind.String)
@@ -310,6 +309,22 @@ public partial class OverlayForm : Form
             string? sb = JsonIn.Str(root, "showBars", ""); if (sb == "true" || sb == "false") showBars = sb == "true";
             string? sp = JsonIn.Str(root, "showPanorama", ""); if (sp == "true" || sp == "false") showPanorama = sp == "true";
             string? sl = JsonIn.Str(root, "showLiquidez", ""); if (sl == "true" || sl == "false") showLiquidez = sl == "true";
+            // as demais chaves que SalvarPrefs grava, com as mesmas faixas do LoadConfig
+            string? ss = JsonIn.Str(root, "showSR", ""); if (ss == "true" || ss == "false") showSr = ss == "true";
+            string? sbb = JsonIn.Str(root, "showBiasBox", ""); if (sbb == "true" || sbb == "false") showBiasBox = sbb == "true";
+            string? rf = JsonIn.Str(root, "labelBackground", ""); if (rf == "true" || rf == "false") rotuloFundo = rf == "true";
+            string? pf = JsonIn.Str(root, "panoLabelBackground", ""); if (pf == "true" || pf == "false") panoRotFundo = pf == "true";
+            string? est = JsonIn.Str(root, "srStyle", ""); if (est.Length > 0) srEstiloModo = est == "dashed" ? 1 : est == "dotted" ? 2 : 0;
+            rotuloFontePt    = (float)Math.Max(6, Math.Min(26, JsonIn.Num(root, "labelFontPt", rotuloFontePt)));
+            panoRotFontePt   = (float)Math.Max(6, Math.Min(26, JsonIn.Num(root, "panoLabelFontPt", panoRotFontePt)));
+            barEspessura     = Math.Max(0, Math.Min(24, JsonIn.Num(root, "barThickness", barEspessura)));
+            panoEspessura    = Math.Max(0, Math.Min(24, JsonIn.Num(root, "panoThickness", panoEspessura)));
+            rotuloCor        = JsonIn.Str(root, "labelColor", rotuloCor);
+            panoRotCor       = JsonIn.Str(root, "panoLabelColor", panoRotCor);
+            gexCorEtfPos     = JsonIn.Str(root, "gexColorEtfPos", gexCorEtfPos);
+            gexCorEtfNeg     = JsonIn.Str(root, "gexColorEtfNeg", gexCorEtfNeg);
+            gexCorIdxPos     = JsonIn.Str(root, "gexColorIdxPos", gexCorIdxPos);
+            gexCorIdxNeg     = JsonIn.Str(root, "gexColorIdxNeg", gexCorIdxNeg);
             // The prefs file stores these modes as bare numbers with no range check on read, so
             // out-of-range values are reset here before they are used to index ExpNomes and
             // FonteNomes in the log line below.

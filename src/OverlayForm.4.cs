@@ -188,7 +188,7 @@ bool SalvarConfig(bool calado = false) {
   SaveCalib();
   if (cfgJson != null) GravarConfigJson(cfgJson.Text.Trim(), cfgJsonAlt.Text.Trim()); // grava os caminhos digitados
   else GravarConfigJson(jsonPath, jsonPathAlt);   // sem campos de caminho: regrava os atuais
-  if (cfgJson != null) { jsonPath = Path.GetFullPath(cfgJson.Text.Trim());
+  if (cfgJson != null) { if (cfgJson.Text.Trim().Length > 0) jsonPath = Path.GetFullPath(cfgJson.Text.Trim());   // vazio: fica o atual
    jsonPathAlt = cfgJsonAlt.Text.Trim().Length > 0 ? Path.GetFullPath(cfgJsonAlt.Text.Trim()) : ""; }
   // A minimum timestamp makes the next cycle treat the file as changed and read it again, even
   // when it was not touched.

@@ -473,9 +473,10 @@ public partial class OverlayForm : Form
     // Captura a tela sob o retangulo com o overlay escondido; grava uma copia PNG para depuracao.
     Bitmap CaptureRect(Rectangle strip, string debugPngName)
     {
+        Bitmap bmp = null;
         try
         {
-            var bmp = new Bitmap(strip.Width, strip.Height, PixelFormat.Format32bppArgb);
+            bmp = new Bitmap(strip.Width, strip.Height, PixelFormat.Format32bppArgb);
             hideForCapture = true;
             Redraw();
             // Gives the overlay time to repaint hidden before the screen is copied. Without it the
@@ -512,6 +513,7 @@ public partial class OverlayForm : Form
             // Also cleared here because the Bitmap constructor can throw before the inner finally
             // runs.
             hideForCapture = false;
+            bmp?.Dispose();
             Program.Log($"CaptureRect({debugPngName}) falhou: {ex.Message}");
             return null;
         }
@@ -520,7 +522,9 @@ public partial class OverlayForm : Form
     // Zona sob o cursor (a menor, se houver varias); null se nenhuma
     Zone ZoneUnderCursor()
     {
+        // Cursor.Position vem em coordenadas de tela; as zonas estao nas do form (origem vsBounds)
         var cur = Cursor.Position;
+        cur.Offset(-vsBounds.Left, -vsBounds.Top);
         Zone melhor = null;
         foreach (var z in zones)
         {

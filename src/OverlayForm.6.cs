@@ -84,9 +84,10 @@ namespace GammaOverlayNative
                 Program.Log(string.Format(Inv,
                     "ocr[{0}{1}]: faixa={2} textos={3} precos={4} inliers={5} a={6:0.00000} erroMax={7:0.0}px",
                     nome, sufixo, strip, ocr.Lines.Count, precos.Count, fit.Inliers, fit.A, fit.MaxResidualPx));
-                // Across all strips and both colour modes, the fit with the most inliers wins. A
-                // later, worse attempt never replaces an earlier one, and ties keep the first.
-                if (fit.Ok && (bestFit == null || fit.Inliers > bestFit.Inliers))
+                // Across all strips and both colour modes, the fit with the most inliers wins,
+                // except that a good fit (which ends the search) always wins. A later, worse
+                // attempt never replaces an earlier one, and ties keep the first.
+                if (fit.Ok && (bestFit == null || fit.Inliers > bestFit.Inliers || Bom(fit)))
                 {
                     bestFit = fit;
                     bestName = nome + sufixo;
@@ -281,8 +282,8 @@ namespace GammaOverlayNative
                         }
                     }
                     // If there is no clear other instrument, the reading is discarded before
-                    // calibs is written. The previous calibration survives, although the offset
-                    // removal and V(z.Id).Reiniciar() above have already happened.
+                    // calibs is written. The previous calibration and its offset survive, although
+                    // V(z.Id).Reiniciar() above has already happened.
                     if (outro != null && distOutro < Math.Abs(meioLeitura) * 0.05 && segundaOutro > distOutro * 2.0)
                     {
                         Program.Log(string.Format(Inv,
@@ -304,6 +305,7 @@ namespace GammaOverlayNative
                                     .Replace("{hk3}", Hk(3)).Replace("{hkO}", Hk(13)),
                                 I18n.T("t.calibrar_ocr"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
+                        if (tinhaOffset) offsetPx[z.Id] = offsetAntigo;
                         return false;
                     }
                 }

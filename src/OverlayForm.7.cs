@@ -599,8 +599,8 @@ public partial class OverlayForm : Form
         {
             string path = Path.Combine(Program.BaseDir, "aliases.json");
             JsonNode root = null;
-            if (File.Exists(path))
-                try { root = JsonNode.Parse(File.ReadAllText(path)); } catch { root = null; }
+            // arquivo com erro de sintaxe: a excecao vai ao catch de fora e o arquivo fica intacto
+            if (File.Exists(path)) root = JsonNode.Parse(File.ReadAllText(path));
             var obj = root as JsonObject;
             if (obj == null) obj = new JsonObject();
             JsonArray arr = obj[code] as JsonArray;

@@ -354,7 +354,7 @@ public partial class OverlayForm
                 // takes the remainder so the two add up to rawBar.
                 float wEtf = (float)(gEtf / tot * rawBar);
                 float wIdx = (float)(rawBar - wEtf);
-                Color cEtf = totalGex >= 0 ? CorGexEtfPos : CorGexEtfNeg;
+                Color cEtf = r.Etf >= 0 ? CorGexEtfPos : CorGexEtfNeg;
                 Color cIdx = r.Idx >= 0 ? CorGexIdxPos : CorGexIdxNeg;
                 using (var b1 = new SolidBrush(Color.FromArgb(alpha, cEtf)))
                     g.FillRectangle(b1, left, top, wEtf, (float)h);

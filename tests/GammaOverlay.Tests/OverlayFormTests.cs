@@ -75,6 +75,21 @@ public class OverlayFormTests
             return c.G > 100 && c.G > c.R;   // verde/azul das barras GEX
         }));
         Assert.True(coloridos > 20, "pixels de barra na linha " + y + ": " + coloridos);
+
+        // linha mista: ETF negativo, indice positivo maior; a parte ETF sai na cor do ETF negativo
+        var es = ((Dictionary<string, Inst>)Campo(f, "instruments"))["ES"];
+        foreach (var l in es.Etf0dte.Where(l => l.Price == 5015)) l.Value = -5000;
+        foreach (var l in es.Idx0dte.Where(l => l.Price == 5015)) l.Value = 40000;
+        f.GetType().GetField("gexCorEtfNeg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, "#FF00FF");
+        Chamar(f, "Redraw");
+        Application.DoEvents(); System.Threading.Thread.Sleep(300);
+        using (var g = Graphics.FromImage(tela)) g.CopyFromScreen(0, 0, 0, 0, tela.Size);
+        int magenta = Enumerable.Range(y - 6, 13).Sum(yy => Enumerable.Range((int)ancora - 300, 300).Count(x =>
+        {
+            var c = tela.GetPixel(x, yy);
+            return c.R > 120 && c.B > 120 && c.G < 80;
+        }));
+        Assert.True(magenta > 0, "parte ETF negativa na linha " + y);
     }
 
     [Fact]
@@ -108,6 +123,11 @@ public class OverlayFormTests
         Chamar(f, "ExecutarAcao", 3);                                    // ativo da zona ativa
         Assert.Equal("NQ", zs[0].Instrument);
         Assert.Equal("ES", zs[1].Instrument);
+
+        // monitor a esquerda do primario: x de tela 350 e o x 550 do form, na segunda zona
+        f.GetType().GetField("vsBounds", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, new Rectangle(-200, 0, 1480, 800));
+        Cursor.Position = new Point(350, 100);
+        Assert.Equal(zs[1].Id, ((Zone)Chamar(f, "ZoneAlvo")).Id);
     }
 
     [Fact]
@@ -170,6 +190,13 @@ public class OverlayFormTests
         Assert.Equal(1, (int)Campo(g, "fonteGex"));
         Assert.Equal("#FFFF00", (string)Campo(g, "gexCorEtfPos"));
         Assert.Equal(Screen.AllScreens.Length, (int)Campo(g, "hudSel"));
+
+        // config.json com refresh fracionario e outra cor: as chaves seguintes valem, e o prefs.json por cima
+        File.WriteAllText(Path.Combine(Program.BaseDir, "config.json"),
+            "{\"refreshSeconds\":2.5,\"coordinate\":\"spot\",\"gexColorEtfPos\":\"#00FF00\"}");
+        using var h = new OverlayForm(false);
+        Assert.Equal("spot", (string)Campo(h, "coordinateMode"));
+        Assert.Equal("#FFFF00", (string)Campo(h, "gexCorEtfPos"));
     }
 
     [Fact]
