@@ -1,4 +1,4 @@
-// Stand-in: the Windows OCR engine (Windows.Media.Ocr, named by a `using` in OverlayForm.7.cs),
+// Stand-in: the Windows OCR engine (Windows.Media.Ocr, named by a `using` in OverlayForm.calibration.cs),
 // reduced to what OcrAxis calls: recognize a bitmap into lines of words, each word with its box
 // in the bitmap's pixels. The reading is done by Debian's `tesseract` CLI (packages tesseract-ocr
 // and tesseract-ocr-eng): the bitmap goes to a temp PNG and tesseract's TSV output gives each word

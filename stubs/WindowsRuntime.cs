@@ -1,4 +1,4 @@
-// Stand-in: namespaces of the Windows Runtime that OverlayForm.7.cs names with `using` and whose
+// Stand-in: namespaces of the Windows Runtime that OverlayForm.calibration.cs names with `using` and whose
 // types nothing calls here (screen capture, DirectX, imaging, streams, WinRT interop).
 namespace Windows.Graphics.Capture { }
 namespace Windows.Graphics.DirectX { }
