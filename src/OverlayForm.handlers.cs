@@ -13,19 +13,19 @@ namespace GammaOverlayNative
     public partial class OverlayForm : Form
     {
         // Handlers do painel principal (botoes, timer de status e fechamento da janela).
-        private sealed partial class ac
+        private sealed partial class HandlersDoPainel
         {
-            internal OverlayForm cd;                        // o overlay
+            internal OverlayForm overlay;                   // o overlay
             internal Form f;                                // o painel
             internal Button bOcultar;                       // botao Ocultar/Mostrar
             internal System.Windows.Forms.Timer stat;       // timer de status do painel
 
             /// <summary>Calibra a zona selecionada; minimiza o painel so se ele cobrir a zona na tela.</summary>
-            internal void df(object s, EventArgs e)
+            internal void CalibrarZonaSelecionada(object s, EventArgs e)
             {
                 // A negative id means no zone is selected; the user is told and nothing is
                 // calibrated.
-                int id = cd.ZonaSelecionada();
+                int id = overlay.ZonaSelecionada();
                 if (id < 0)
                 {
                     MessageBox.Show(I18n.T("m.selecione_zona"), I18n.T("t.zonas"));
@@ -33,13 +33,13 @@ namespace GammaOverlayNative
                 }
                 // The config is saved before calibrating, so calibration reads what the panel
                 // shows; a failed save aborts the whole step.
-                if (!cd.SalvarConfig()) return;
-                Zone zona = cd.ZoneById(id);
+                if (!overlay.SalvarConfig()) return;
+                Zone zona = overlay.ZoneById(id);
                 if (zona == null) return;
-                cd.activeZone = zona.Id;
+                overlay.activeZone = zona.Id;
                 // Zone rectangles are relative to the virtual screen, so vsBounds is added to get
                 // desktop coordinates that can be compared with the panel's Bounds.
-                var alvo = new Rectangle(zona.Rect.X + cd.vsBounds.Left, zona.Rect.Y + cd.vsBounds.Top,
+                var alvo = new Rectangle(zona.Rect.X + overlay.vsBounds.Left, zona.Rect.Y + overlay.vsBounds.Top,
                     zona.Rect.Width, zona.Rect.Height);
                 // A hidden panel cannot cover the chart, so it is minimized only when it is
                 // visible and overlaps the zone that OCR will capture.
@@ -51,64 +51,64 @@ namespace GammaOverlayNative
                 try
                 {
                     if (sobrepoe) f.WindowState = FormWindowState.Minimized;
-                    cd.AutoCalibrateByOcrZone(zona, false);
+                    overlay.AutoCalibrateByOcrZone(zona, false);
                 }
                 finally
                 {
-                    if (sobrepoe) cd.RestaurarPainel();
+                    if (sobrepoe) overlay.RestaurarPainel();
                 }
             }
 
-            internal void dg(object s, EventArgs e)
+            internal void Salvar(object s, EventArgs e)
             {
-                cd.SalvarConfig();
+                overlay.SalvarConfig();
             }
 
             /// <summary>Aplica o escopo da configuracao em todas as zonas.</summary>
-            internal void dh(object s, EventArgs e)
+            internal void AplicarEmTodasAsZonas(object s, EventArgs e)
             {
                 // With no zones there is nothing to apply to, and the status line would report
                 // zero zones.
-                if (cd.zones.Count == 0)
+                if (overlay.zones.Count == 0)
                 {
                     MessageBox.Show(I18n.T("m.sem_zonas"), I18n.T("t.zonas"));
                     return;
                 }
-                foreach (Zone zona in cd.zones)
+                foreach (Zone zona in overlay.zones)
                 {
                     // An empty scope list means there is no scope to copy, so the loop stops
                     // instead of applying an empty one to each zone.
-                    if (cd.cfgEscopo.Items.Count == 0) break;
-                    cd.AplicarEscopoEm(zona);
+                    if (overlay.cfgEscopo.Items.Count == 0) break;
+                    overlay.AplicarEscopoEm(zona);
                 }
                 // The calibration is saved once after the loop rather than once per zone.
-                cd.SaveCalib();
-                cd.ultimoSave = DateTime.Now;
-                cd.ultimoEscopo = "todas as " + cd.zones.Count + " zonas";
+                overlay.SaveCalib();
+                overlay.ultimoSave = DateTime.Now;
+                overlay.ultimoEscopo = "todas as " + overlay.zones.Count + " zonas";
                 // The scope is reloaded after applying, so the panel shows the stored values
                 // instead of the edited ones.
-                cd.CarregarEscopo();
-                cd.AtualizarStatusJanela();
-                cd.Redraw();
-                Program.Log("config: aplicado em todas as " + cd.zones.Count + " zonas");
+                overlay.CarregarEscopo();
+                overlay.AtualizarStatusJanela();
+                overlay.Redraw();
+                Program.Log("config: aplicado em todas as " + overlay.zones.Count + " zonas");
             }
 
-            internal void di(object s, EventArgs e)
+            internal void Diagnostico(object s, EventArgs e)
             {
-                cd.WriteDiagnostics();
+                overlay.WriteDiagnostics();
                 MessageBox.Show(I18n.T("m.diag_ok"), I18n.T("t.diagnostico"));
             }
 
-            internal void dj(object s, EventArgs e)
+            internal void OcultarOuMostrar(object s, EventArgs e)
             {
                 // The button label shows the action the next click will take, so it is the
                 // opposite of the current state.
-                cd.hideForCapture = !cd.hideForCapture;
-                bOcultar.Text = cd.hideForCapture ? I18n.T("bar.mostrar") : I18n.T("bar.ocultar");
-                cd.Redraw();
+                overlay.hideForCapture = !overlay.hideForCapture;
+                bOcultar.Text = overlay.hideForCapture ? I18n.T("bar.mostrar") : I18n.T("bar.ocultar");
+                overlay.Redraw();
             }
 
-            internal void dk(object s, EventArgs e)
+            internal void Minimizar(object s, EventArgs e)
             {
                 // Only the panel is minimized; the overlay keeps drawing, and the log names the
                 // hotkey that reopens it.
@@ -116,31 +116,31 @@ namespace GammaOverlayNative
                 Program.Log("janela minimizada: overlay continua (Ctrl+Alt+P reabre)");
             }
 
-            internal void dl(object s, EventArgs e)
+            internal void Sair(object s, EventArgs e)
             {
                 // The program exits only on an explicit Yes; No or closing the box keeps it
                 // running.
                 if (MessageBox.Show(I18n.T("m.encerrar_titulo"), I18n.T("t.sair"),
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                    cd.SairDoPrograma(true);
+                    overlay.SairDoPrograma(true);
             }
 
-            internal void dm(object s, EventArgs e)
+            internal void AtualizarStatus(object s, EventArgs e)
             {
-                cd.AtualizarStatusJanela();
-                cd.AtualizarPainelJanela();
+                overlay.AtualizarStatusJanela();
+                overlay.AtualizarPainelJanela();
             }
 
-            internal void dn(object s, FormClosingEventArgs e)
+            internal void AoFecharPainel(object s, FormClosingEventArgs e)
             {
                 // During a shutdown already under way the form closes as part of the exit, so
                 // starting the exit again is skipped.
                 if (Program.Encerrando) return;
                 Program.Log("painel: janela fechada pelo X");
-                cd.SairDoPrograma(true);
+                overlay.SairDoPrograma(true);
             }
 
-            internal void dp(object s, FormClosedEventArgs e)
+            internal void AoPainelFechado(object s, FormClosedEventArgs e)
             {
                 // The status timer is stopped before it is disposed, so no tick runs on a closed
                 // form.
@@ -148,63 +148,63 @@ namespace GammaOverlayNative
                 stat.Dispose();
                 // The mail timer may already be null; it is cleared after disposal so a later
                 // close cannot dispose it twice.
-                if (cd.timerEmail != null)
+                if (overlay.timerEmail != null)
                 {
-                    cd.timerEmail.Stop();
-                    cd.timerEmail.Dispose();
-                    cd.timerEmail = null;
+                    overlay.timerEmail.Stop();
+                    overlay.timerEmail.Dispose();
+                    overlay.timerEmail = null;
                 }
                 // The reference is dropped so other code does not touch a disposed form.
-                cd.janelaPrincipal = null;
+                overlay.janelaPrincipal = null;
             }
         }
 
-        private sealed class ad
+        private sealed class ComandoDoBotao
         {
             public int id;
             public bool minimizar;
-            public ac dq;
+            public HandlersDoPainel handlers;
 
             /// <summary>
             /// Holds the zone id and minimize flag captured for one command button, so each button
             /// sends its own values.
             /// </summary>
-            internal void dr(object s, EventArgs e)
+            internal void Executar(object s, EventArgs e)
             {
-                dq.cd.Comando(id, minimizar);
+                handlers.overlay.Comando(id, minimizar);
             }
         }
 
-        private sealed class ae
+        private sealed class ComandoDoMenu
         {
             public int id;
             public bool minimizar;
-            public ac ds;
+            public HandlersDoPainel handlers;
 
-            internal void dt(object s, EventArgs e)
+            internal void Executar(object s, EventArgs e)
             {
-                ds.cd.Comando(id, minimizar);
+                handlers.overlay.Comando(id, minimizar);
             }
         }
 
         // Seletor de cor: abre o ColorDialog e devolve a cor escolhida como "#RRGGBB".
-        private sealed class ag
+        private sealed class SeletorDeCor
         {
-            public Panel p;
+            public Panel amostra;
             public Action<string> aplicar;
-            public ac du;
+            public HandlersDoPainel handlers;
 
-            internal void dv(object s2, EventArgs e2)
+            internal void Escolher(object s2, EventArgs e2)
             {
                 using (var dlg = new ColorDialog())
                 {
                     // The dialog opens on the swatch's current color, so canceling leaves
                     // everything as it was.
-                    dlg.Color = p.BackColor;
+                    dlg.Color = amostra.BackColor;
                     dlg.FullOpen = true;
-                    if (dlg.ShowDialog(du.f) == DialogResult.OK)
+                    if (dlg.ShowDialog(handlers.f) == DialogResult.OK)
                     {
-                        p.BackColor = dlg.Color;
+                        amostra.BackColor = dlg.Color;
                         // The color reaches the callback as "#RRGGBB" with two uppercase hex
                         // digits per channel; alpha is dropped, e.g. RGB(255,128,0) becomes
                         // "#FF8000".

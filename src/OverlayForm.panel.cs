@@ -34,7 +34,7 @@ void AbrirConfig()
     // o mesmo desenho do overlay (não o padrão do Windows)
     f.Icon = this.Icon;
     janelaPrincipal = f;
-    var h = new ac { cd = this, f = f };   // handlers do painel (Ocultar, Salvar em todas, Calibrar selecionada)
+    var h = new HandlersDoPainel { overlay = this, f = f };   // handlers do painel (Ocultar, Salvar em todas, Calibrar selecionada)
 
     // janela principal com ABAS — não a lista de um metro de comprimento de antes.
     // Cada aba tem preenchimento VERTICAL e centrado, como a
@@ -451,7 +451,7 @@ void AbrirConfig()
     {
         var idZ = SelIdZona(); if (string.IsNullOrEmpty(idZ)) { return; }
         AvisarCfg(I18n.T("aviso.calibrando_zona") + ": " + idZ + " — siga as instruções na tela do gráfico");
-        h.df(s, e);
+        h.CalibrarZonaSelecionada(s, e);
     };
     gEspBox.Controls.Add(btCalSel);
     FechaAltura(gEspBox);
@@ -477,7 +477,7 @@ void AbrirConfig()
                 I18n.T("bar.todas_pergunta"),
                 I18n.T("bar.todas_titulo"),
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { return; }
-        h.dh(s, e);   // aplica o escopo em cada zona e grava
+        h.AplicarEmTodasAsZonas(s, e);   // aplica o escopo em cada zona e grava
     };
     var btDiag = new Button { Text = I18n.T("bar.diag"), Width = 110, Height = WS_EX_TRANSPARENT };
     btDiag.Click += (s, e) => { Program.Log("painel: diagnóstico"); RunMini((Action)(() => ExecutarAcao(14)), f); };
@@ -489,7 +489,7 @@ void AbrirConfig()
     // ficava fora das abas todas e ninguém sabia onde mexer.
     var bOcultar = new Button { Text = I18n.T("bar.ocultar"), Width = 130, Height = WS_EX_TRANSPARENT };
     h.bOcultar = bOcultar;
-    bOcultar.Click += h.dj;
+    bOcultar.Click += h.OcultarOuMostrar;
     var btMinimizar = new Button { Text = I18n.T("bar.minimizar"), Width = 170, Height = WS_EX_TRANSPARENT };
     btMinimizar.Click += (s, e) => f.WindowState = FormWindowState.Minimized;
     // Sair = fechar a janela (não "Encerrar!"): cada desmarque fora da caixa grava o
@@ -809,12 +809,12 @@ void AtualizarPainelJanela()
     }
 }
 
-// seletor de cor (classe ag): devolve "#RRGGBB"
+// seletor de cor (classe SeletorDeCor): devolve "#RRGGBB"
 void EditarCorTexto(string atual, Action<string> aplicar)
 {
-    var seletor = new ag { p = new Panel { BackColor = CorDoTexto(atual, Color.White) }, aplicar = aplicar,
-        du = new ac { cd = this, f = janelaPrincipal } };
-    seletor.dv(this, EventArgs.Empty);
+    var seletor = new SeletorDeCor { amostra = new Panel { BackColor = CorDoTexto(atual, Color.White) }, aplicar = aplicar,
+        handlers = new HandlersDoPainel { overlay = this, f = janelaPrincipal } };
+    seletor.Escolher(this, EventArgs.Empty);
 }
 
 // volta a mostrar a amostra da cor do Panorama
