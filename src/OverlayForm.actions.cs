@@ -8,41 +8,41 @@ public partial class OverlayForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        bool captura = RegHot(1, (int)Keys.G, "G");
-        bool calib = RegHot(2, (int)Keys.Q, "Q");
-        bool fOffset = RegHot(3, (int)Keys.I, "I");
-        bool fAnchor = RegHot(4, (int)Keys.R, "R");
-        bool fPano = RegHot(5, (int)Keys.M, "M");
-        bool fAlign = RegHot(6, (int)Keys.K, "K");
-        bool fOcr = RegHot(7, (int)Keys.A, "A");
-        bool fFlip = RegHot(8, (int)Keys.C, "C");
-        bool fFlipB = RegHot(9, (int)Keys.B, "B");
-        bool fTela = RegHot(10, (int)Keys.F, "F");
-        bool fMonitor = RegHot(11, (int)Keys.N, "N");
-        bool fAuto = RegHot(12, (int)Keys.Z, "Z");
-        bool fManter = RegHot(13, (int)Keys.O, "O");
-        bool fRefrescar = RegHot(14, (int)Keys.D, "D");
-        bool fSair = RegHot(15, (int)Keys.X, "X");
-        bool fNovaZona = RegHot(16, (int)Keys.E, "E");
-        bool fInst = RegHotShift(17, (int)Keys.W, "W");
-        bool fSonda = RegHot(18, (int)Keys.T, "T");
-        bool fRotacao = RegHot(19, (int)Keys.S, "S");
-        bool fIA = RegHot(20, (int)Keys.Y, "Y");
-        bool fPython = RegHot(21, (int)Keys.P, "P");
-        Program.Log($"hotkeys: 1={hk[1]}({captura})  2={hk[2]}({calib})  3={hk[3]}({fOffset})  4={hk[4]}({fAnchor})  5={hk[5]}({fPano})  6={hk[6]}({fAlign})  7={hk[7]}({fOcr})  8={hk[8]}({fFlip})  9={hk[9]}({fFlipB})  10={hk[10]}({fTela})  11={hk[11]}({fMonitor})  12={hk[12]}({fAuto})  13={hk[13]}({fManter})  14={hk[14]}({fRefrescar})  15={hk[15]}({fSair})  16={hk[16]}({fNovaZona})  17={hk[17]}({fInst})  18={hk[18]}({fSonda})  19={hk[19]}({fRotacao})  20={hk[20]}({fIA})  21={hk[21]}({fPython})");
+        bool fInterativo = RegHot(1, (int)Keys.G, "G");
+        bool fSair = RegHot(2, (int)Keys.Q, "Q");
+        bool fAtivo = RegHot(3, (int)Keys.I, "I");
+        bool fRecarregar = RegHot(4, (int)Keys.R, "R");
+        bool fMoverHud = RegHot(5, (int)Keys.M, "M");
+        bool fCalib = RegHot(6, (int)Keys.K, "K");
+        bool fAlinhar = RegHot(7, (int)Keys.A, "A");
+        bool fCoord = RegHot(8, (int)Keys.C, "C");
+        bool fAncoras = RegHot(9, (int)Keys.B, "B");
+        bool fFiltro = RegHot(10, (int)Keys.F, "F");
+        bool fNovaZona = RegHot(11, (int)Keys.N, "N");
+        bool fTrocarZona = RegHot(12, (int)Keys.Z, "Z");
+        bool fOcr = RegHot(13, (int)Keys.O, "O");
+        bool fDiag = RegHot(14, (int)Keys.D, "D");
+        bool fRemover = RegHot(15, (int)Keys.X, "X");
+        bool fReset = RegHot(16, (int)Keys.E, "E");
+        bool fLimpar = RegHotShift(17, (int)Keys.W, "W");
+        bool fExpiracao = RegHot(18, (int)Keys.T, "T");
+        bool fFonte = RegHot(19, (int)Keys.S, "S");
+        bool fZg = RegHot(20, (int)Keys.Y, "Y");
+        bool fPainel = RegHot(21, (int)Keys.P, "P");
+        Program.Log($"hotkeys: 1={hk[1]}({fInterativo})  2={hk[2]}({fSair})  3={hk[3]}({fAtivo})  4={hk[4]}({fRecarregar})  5={hk[5]}({fMoverHud})  6={hk[6]}({fCalib})  7={hk[7]}({fAlinhar})  8={hk[8]}({fCoord})  9={hk[9]}({fAncoras})  10={hk[10]}({fFiltro})  11={hk[11]}({fNovaZona})  12={hk[12]}({fTrocarZona})  13={hk[13]}({fOcr})  14={hk[14]}({fDiag})  15={hk[15]}({fRemover})  16={hk[16]}({fReset})  17={hk[17]}({fLimpar})  18={hk[18]}({fExpiracao})  19={hk[19]}({fFonte})  20={hk[20]}({fZg})  21={hk[21]}({fPainel})");
     }
 
     bool RegHot(int id, int vk, string name)
     {
-        // Modifier 3 is MOD_ALT|MOD_CONTROL; 7 adds MOD_SHIFT. If another program already holds
+        // Ctrl+Alt first, then with MOD_SHIFT added. If another program already holds
         // Ctrl+Alt+key, the Shift variant is tried instead. The string stored in hk is what menus
         // and log lines show.
-        if (RegisterHotKey(Handle, id, 3 /* Ctrl+Alt */, vk))
+        if (RegisterHotKey(Handle, id, MOD_ALT | MOD_CONTROL, vk))
         {
             hk[id] = $"Ctrl+Alt+{name}";
             return true;
         }
-        if (RegisterHotKey(Handle, id, 7 /* Ctrl+Alt+Shift */, vk))
+        if (RegisterHotKey(Handle, id, MOD_ALT | MOD_CONTROL | MOD_SHIFT, vk))
         {
             hk[id] = $"Ctrl+Alt+Shift+{name}";
             return true;
@@ -54,7 +54,7 @@ public partial class OverlayForm : Form
     bool RegHotShift(int id, int vk, string name)
     {
         // Only the Shift variant is tried for this id; there is no Ctrl+Alt fallback.
-        if (RegisterHotKey(Handle, id, 7 /* Ctrl+Alt+Shift */, vk))
+        if (RegisterHotKey(Handle, id, MOD_ALT | MOD_CONTROL | MOD_SHIFT, vk))
         {
             hk[id] = $"Ctrl+Alt+Shift+{name}";
             return true;
