@@ -110,9 +110,9 @@ public partial class OverlayForm : Form
         // Dialogo modal: enquanto ele esta aberto, o overlay fica transparente ao mouse
         // (WS_EX_TRANSPARENT) e sai do TopMost, para o prompt aparecer por cima.
         long ew = GetStyle(Handle).ToInt64();
-        // Sets bit 0x20 on the extended style, keeping the other bits, and clears only that bit
-        // again in finally.
-        SetStyle(Handle, (IntPtr)(ew | 0x20L));
+        // Sets WS_EX_TRANSPARENT on the extended style, keeping the other bits, and clears only
+        // that bit again in finally.
+        SetStyle(Handle, (IntPtr)(ew | WS_EX_TRANSPARENT));
         TopMost = false;
         try
         {
@@ -125,7 +125,7 @@ public partial class OverlayForm : Form
             // the overlay never stays hidden behind other windows.
             TopMost = true;
             long ew2 = GetStyle(Handle).ToInt64();
-            SetStyle(Handle, (IntPtr)(ew2 & ~0x20L));
+            SetStyle(Handle, (IntPtr)(ew2 & ~WS_EX_TRANSPARENT));
             Redraw();
         }
     }

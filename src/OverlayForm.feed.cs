@@ -621,7 +621,7 @@ protected override CreateParams CreateParams {
   var cp = base.CreateParams;
   // The window never takes focus and stays out of the taskbar and Alt+Tab; when not interactive
   // the transparent style lets clicks pass through to the chart underneath.
-  cp.ExStyle |= 0x08000000 | 0x00080000 | 0x00000080;   // NOACTIVATE | LAYERED | TOOLWINDOW
+  cp.ExStyle |= WS_EX_NOACTIVATE | WS_EX_LAYERED | WS_EX_TOOLWINDOW;
   if (!interactive) cp.ExStyle |= WS_EX_TRANSPARENT;
   return cp;
  }

@@ -59,13 +59,13 @@ public partial class OverlayForm : Form
         if (alignMode)
         {
             // Fica clicavel temporariamente enquanto calibra
-            SetStyle(Handle, (nint)(exStyle & ~0x20L));
+            SetStyle(Handle, (nint)(exStyle & ~WS_EX_TRANSPARENT));
             interactive = true;
             Program.Log("alinhamento: ATIVO - clique na linha do preco atual (" + Hk(7) + " cancela)");
         }
         else
         {
-            SetStyle(Handle, (nint)(exStyle | 0x20L));
+            SetStyle(Handle, (nint)(exStyle | WS_EX_TRANSPARENT));
             interactive = false;
             Program.Log("alinhamento: encerrado");
         }
@@ -86,13 +86,13 @@ public partial class OverlayForm : Form
         var exStyle = GetStyle(Handle).ToInt64();
         if (anchorMode)
         {
-            SetStyle(Handle, (nint)(exStyle & ~0x20L));
+            SetStyle(Handle, (nint)(exStyle & ~WS_EX_TRANSPARENT));
             interactive = true;
             Program.Log("ancora: ATIVA - 1o clique = GEX, 2o clique = Panorama (" + Hk(9) + " cancela)");
         }
         else
         {
-            SetStyle(Handle, (nint)(exStyle | 0x20L));
+            SetStyle(Handle, (nint)(exStyle | WS_EX_TRANSPARENT));
             interactive = false;
             Program.Log("ancora: encerrada");
         }
@@ -167,7 +167,7 @@ public partial class OverlayForm : Form
             // ToggleAnchor, this path does not call Redraw.
             anchorMode = false;
             var exStyle = GetStyle(Handle).ToInt64();
-            SetStyle(Handle, (nint)(exStyle | 0x20L));
+            SetStyle(Handle, (nint)(exStyle | WS_EX_TRANSPARENT));
             interactive = false;
         }
     }
@@ -250,7 +250,7 @@ public partial class OverlayForm : Form
             mon, d.Name, coord, Math.Round(novo, 2), Math.Round(pontos, 2), d.Spot, d.BasisSpot));
         alignMode = false;
         var exStyle = GetStyle(Handle).ToInt64();
-        SetStyle(Handle, (nint)(exStyle | 0x20L));
+        SetStyle(Handle, (nint)(exStyle | WS_EX_TRANSPARENT));
         interactive = false;
     }
 

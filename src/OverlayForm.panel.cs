@@ -462,14 +462,14 @@ void AbrirConfig()
                                       Width = 720, Padding = new Padding(0, 10, 0, 0) };
     // Salvar JÁ atualizou o gráfico: cada escolha grava na ZONA ATIVA (porta --apply),
     // sem relançar o processo. As linhas antigas --multi salvavam só no arquivo.
-    var btSalvarJ = new Button { Text = I18n.T("bar.salvar"), Width = 130, Height = WS_EX_TRANSPARENT };
+    var btSalvarJ = new Button { Text = I18n.T("bar.salvar"), Width = 130, Height = 32 };
     // feedback FIEL: o botão DIZ quando não salvou — antes engolia o -2 e ninguém via erro de gravar
     btSalvarJ.Click += (s, e) =>
     {
         int rc = AplicarNaZona(null);
         AvisarCfg(rc == 0 ? I18n.T("aviso.salvo") : I18n.T("aviso.falha_salvar") + " (" + rc + ")");
     };
-    var btSalvarTudo = new Button { Text = I18n.T("bar.todas"), Width = 180, Height = WS_EX_TRANSPARENT };
+    var btSalvarTudo = new Button { Text = I18n.T("bar.todas"), Width = 180, Height = 32 };
     // Confirmação expressa do que replica PARA AS OUTRAS ÁREAS (0097).
     btSalvarTudo.Click += (s, e) =>
     {
@@ -479,7 +479,7 @@ void AbrirConfig()
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) { return; }
         h.AplicarEmTodasAsZonas(s, e);   // aplica o escopo em cada zona e grava
     };
-    var btDiag = new Button { Text = I18n.T("bar.diag"), Width = 110, Height = WS_EX_TRANSPARENT };
+    var btDiag = new Button { Text = I18n.T("bar.diag"), Width = 110, Height = 32 };
     btDiag.Click += (s, e) => { Program.Log("painel: diagnóstico"); RunMini((Action)(() => ExecutarAcao(14)), f); };
     // O painel morre na OCULTAÇÃO e reabre do ZERO: com o foco fora do app o SO
     // NÃO chama Tick nem Deactivate, então N aberturas numa sessão empilham N
@@ -487,14 +487,14 @@ void AbrirConfig()
     // viva, restaura e traz para frente; o botão Painel (bandeja) faz a mesma coisa.
     // Opacidade do GRÁFICO saiu da barra: vai para o Desenho — nesta barra
     // ficava fora das abas todas e ninguém sabia onde mexer.
-    var bOcultar = new Button { Text = I18n.T("bar.ocultar"), Width = 130, Height = WS_EX_TRANSPARENT };
+    var bOcultar = new Button { Text = I18n.T("bar.ocultar"), Width = 130, Height = 32 };
     h.bOcultar = bOcultar;
     bOcultar.Click += h.OcultarOuMostrar;
-    var btMinimizar = new Button { Text = I18n.T("bar.minimizar"), Width = 170, Height = WS_EX_TRANSPARENT };
+    var btMinimizar = new Button { Text = I18n.T("bar.minimizar"), Width = 170, Height = 32 };
     btMinimizar.Click += (s, e) => f.WindowState = FormWindowState.Minimized;
     // Sair = fechar a janela (não "Encerrar!"): cada desmarque fora da caixa grava o
     // campo na hora (Autosalvamento), e fechar pela bandeja fica pelo botão X do Windows.
-    var btSair = new Button { Text = I18n.T("bar.sair"), Width = 140, Height = WS_EX_TRANSPARENT };
+    var btSair = new Button { Text = I18n.T("bar.sair"), Width = 140, Height = 32 };
     btSair.Click += (s, e) => f.Close();
     if (tooltips == null) tooltips = new ToolTip();
     tooltips.SetToolTip(btSalvarJ, I18n.T("bar.autosave"));
