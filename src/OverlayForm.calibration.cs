@@ -364,9 +364,9 @@ public partial class OverlayForm : Form
     /// p1=5000 and y2=300 at p2=4990 give scale -20 and intercept 100100, so 4995 maps to y=200.
     /// Returns false when the zone has no calibration or p1 equals p2.
     /// </summary>
-    private bool MapY(int monIdx, double price, out double y)
+    private bool MapY(int zoneId, double price, out double y)
     {
-        y = 0; if (!calibs.TryGetValue(monIdx, out var c)) return false;
+        y = 0; if (!calibs.TryGetValue(zoneId, out var c)) return false;
         if (Math.Abs(c[3] - c[1]) < 1e-9) return false;
         double scale = (c[2] - c[0]) / (c[3] - c[1]);
         double intercept = c[0] - scale * c[1];
@@ -644,10 +644,10 @@ public partial class OverlayForm : Form
     }
 
     // Price at a screen Y (inverse of MapY), in the calibrated-axis space.
-    private bool PriceAtY(int monIdx, double y, out double price)
+    private bool PriceAtY(int zoneId, double y, out double price)
     {
         price = 0;
-        if (!calibs.TryGetValue(monIdx, out var c)) return false;
+        if (!calibs.TryGetValue(zoneId, out var c)) return false;
         if (Math.Abs(c[3] - c[1]) < 1e-9) return false;
         double scale = (c[2] - c[0]) / (c[3] - c[1]);
         // A flat calibration (y1 equal to y2) cannot be inverted, so this returns false instead of

@@ -142,12 +142,12 @@ public partial class OverlayForm
     }
 
     // caixa de bias no canto inferior esquerdo da zona
-    void DrawBiasBox(Graphics g, int monIdx)
+    void DrawBiasBox(Graphics g, int zoneId)
     {
         // No box while data is missing or carries an error.
         if (data == null || data.Error.Length > 0) return;
-        if (!ShowBiasFor(monIdx)) return;
-        Rectangle m = ZoneRect(monIdx);
+        if (!ShowBiasFor(zoneId)) return;
+        Rectangle m = ZoneRect(zoneId);
         // Zones smaller than 260×160 are skipped so the box does not cover the chart.
         if (m.Width < 260 || m.Height < 160) return;
 
@@ -247,27 +247,27 @@ public partial class OverlayForm
         }
     }
 
-    void DrawGexBars(Graphics g, int monIdx)
+    void DrawGexBars(Graphics g, int zoneId)
     {
         // barras do GEX so com calibracao da zona e dados sem erro
-        if (!calibs.TryGetValue(monIdx, out double[] c)) return;
+        if (!calibs.TryGetValue(zoneId, out double[] c)) return;
         if (data.Error.Length > 0) return;
-        var rows = BuildBarRows(monIdx, out bool misturadas);
+        var rows = BuildBarRows(zoneId, out bool misturadas);
         if (rows.Count == 0) return;
 
-        double filtroEfetivo = FiltroEfetivoB(rows, monIdx);
-        double ref0 = BarsMaxAbs(rows, BarScaleModoFor(monIdx), filtroEfetivo);
+        double filtroEfetivo = FiltroEfetivoB(rows, zoneId);
+        double ref0 = BarsMaxAbs(rows, BarScaleModoFor(zoneId), filtroEfetivo);
         if (ref0 <= 0) return;
-        Rectangle m = ZoneRect(monIdx);
-        double anchor = AnchorXFor(monIdx);            // ponta fixa das barras (x em px)
-        double maxW = m.Width * LargBarFor(monIdx);    // teto da barra em px (reduzivel p/ barras nao cobrirem a tela)
+        Rectangle m = ZoneRect(zoneId);
+        double anchor = AnchorXFor(zoneId);            // ponta fixa das barras (x em px)
+        double maxW = m.Width * LargBarFor(zoneId);    // teto da barra em px (reduzivel p/ barras nao cobrirem a tela)
 
         // Pixels per price unit from the two calibration points (c[0],c[1]) and (c[2],c[3]); e.g.
         // 400px between prices 5000 and 5020 gives 20px per point. The denominator is not guarded
         // here, unlike DrawLevels.
         double perPrice = Math.Abs((c[2] - c[0]) / (c[3] - c[1]));
         double h = 4;
-        double esp = BarEspFor(monIdx);   // 0 = automatico pelo preco da plataforma; >0 = manual
+        double esp = BarEspFor(zoneId);   // 0 = automatico pelo preco da plataforma; >0 = manual
         if (esp > 0) h = Math.Max(1, Math.Min(24, esp));
         else if (rows.Count > 2)
         {
@@ -283,7 +283,7 @@ public partial class OverlayForm
             h = Math.Max(2, Math.Min(5, mediana * perPrice / 2d));
         }
 
-        var vigia = V(monIdx);
+        var vigia = V(zoneId);
         // Diagnostic log is throttled to once every 15 seconds per zone, using the watcher's
         // LastLog timestamp.
         if ((DateTime.Now - vigia.LastLog).TotalSeconds >= 15)
@@ -303,13 +303,13 @@ public partial class OverlayForm
             double maiorRaw = 0;
             foreach (var r in rows) { double a = Math.Abs(r.Total); if (a > maiorRaw) maiorRaw = a; }
             string filtro = filtroEfetivo.ToString("0.00", Inv);
-            Program.Log(FormattableString.Invariant($"gex zona {monIdx}: {esps.Count} barras | modo {NomeEscala(BarScaleModoFor(monIdx))} filtro={filtro}B referencia={ref0 / 1e9:0.0}B | maior={maiorRaw / 1e9:0.0}B | teto={maxW:0}px | larguras: {string.Join(", ", esps)}"));
+            Program.Log(FormattableString.Invariant($"gex zona {zoneId}: {esps.Count} barras | modo {NomeEscala(BarScaleModoFor(zoneId))} filtro={filtro}B referencia={ref0 / 1e9:0.0}B | maior={maiorRaw / 1e9:0.0}B | teto={maxW:0}px | larguras: {string.Join(", ", esps)}"));
         }
 
-        bool fundoAgora = RotuloFundoFor(monIdx);
+        bool fundoAgora = RotuloFundoFor(zoneId);
         var numerosDesenhados = new HashSet<int>();
-        using var barFont = new Font("Consolas", RotuloFonteFor(monIdx), FontStyle.Bold);
-        using var numBrush = new SolidBrush(RotuloCorFor(monIdx));
+        using var barFont = new Font("Consolas", RotuloFonteFor(zoneId), FontStyle.Bold);
+        using var numBrush = new SolidBrush(RotuloCorFor(zoneId));
         foreach (var r in rows)
         {
             double totalGex = r.Total;
@@ -318,7 +318,7 @@ public partial class OverlayForm
             double yp;
             // Prices that cannot be mapped to a pixel row are skipped rather than drawn at a
             // guessed position.
-            if (!MapYPx(monIdx, r.Price, out yp)) continue;
+            if (!MapYPx(zoneId, r.Price, out yp)) continue;
             // A 4px tolerance lets a bar whose centre is just outside the zone still show its
             // edge.
             if (yp < m.Top - 4 || yp > m.Bottom + 4) continue;
@@ -391,15 +391,15 @@ public partial class OverlayForm
         }
     }
 
-    void DrawLevels(Graphics g, int monIdx)
+    void DrawLevels(Graphics g, int zoneId)
     {
-        if (!calibs.ContainsKey(monIdx)) return;
-        // Must run before any HLine call, since HLine registers label prices for this monitor
+        if (!calibs.ContainsKey(zoneId)) return;
+        // Must run before any HLine call, since HLine registers label prices for this zone
         // again on every draw.
-        LimpaRotulos(monIdx); // rotulos deste monitor sao registrados de novo a cada desenho
-        Rectangle m = ZoneRect(monIdx);
-        rotuloFundoAgora = RotuloFundoFor(monIdx);
-        Font levelFontR = new Font("Consolas", RotuloFonteFor(monIdx), FontStyle.Bold);
+        LimpaRotulos(zoneId); // rotulos desta zona sao registrados de novo a cada desenho
+        Rectangle m = ZoneRect(zoneId);
+        rotuloFundoAgora = RotuloFundoFor(zoneId);
+        Font levelFontR = new Font("Consolas", RotuloFonteFor(zoneId), FontStyle.Bold);
         try
         {
           {
@@ -411,11 +411,11 @@ public partial class OverlayForm
             if (data.Error.Length == 0)
             {
                 // os 6 niveis ativos de maior notional
-                var top = NiveisAtivos(monIdx); top.Sort((a, b) => Math.Abs(b.Value * b.Price).CompareTo(Math.Abs(a.Value * a.Price)));
+                var top = NiveisAtivos(zoneId); top.Sort((a, b) => Math.Abs(b.Value * b.Price).CompareTo(Math.Abs(a.Value * a.Price)));
                 for (int i = 0; i < Math.Min(6, top.Count); i++)
                 {
                     double yp;
-                    if (!MapYPx(monIdx, top[i].Price, out yp)) continue;
+                    if (!MapYPx(zoneId, top[i].Price, out yp)) continue;
                     if (yp < m.Top || yp > m.Bottom) continue;
                     g.DrawLine(penFaint, m.Left, (float)yp, m.Right, (float)yp);
                     using var c = new SolidBrush(Color.FromArgb(190, 200, 205, 215));
@@ -424,9 +424,9 @@ public partial class OverlayForm
                 }
 
                 // liquidez do book: faixa por preco na propria plataforma, cor pelo sinal do valor
-                if (ShowLiqFor(monIdx) && data.Liquidez != null && data.Liquidez.Count > 0)
+                if (ShowLiqFor(zoneId) && data.Liquidez != null && data.Liquidez.Count > 0)
                 {
-                    double[] cB = calibs[monIdx];
+                    double[] cB = calibs[zoneId];
                     // Pixels per price unit, or 0 when the two calibration prices coincide; the
                     // band then falls back to the 6px minimum.
                     double ppB = Math.Abs(cB[3] - cB[1]) > 1e-9 ? Math.Abs((cB[2] - cB[0]) / (cB[3] - cB[1])) : 0;
@@ -444,7 +444,7 @@ public partial class OverlayForm
                     {
                         var n = data.Liquidez[i];
                         double yp;
-                        if (!MapYPx(monIdx, n.Price, out yp)) continue;
+                        if (!MapYPx(zoneId, n.Price, out yp)) continue;
                         // Tolerance of one band height lets bands partly inside the zone still
                         // draw.
                         if (yp < m.Top - wFaixa || yp > m.Bottom + wFaixa) continue;
@@ -459,51 +459,51 @@ public partial class OverlayForm
                     }
                 }
 
-                if (ShowSrFor(monIdx))
+                if (ShowSrFor(zoneId))
                 {
                     // Style 1 is dash, 2 is dot, anything else solid; both pens share it.
-                    penPos.DashStyle = SrEstiloFor(monIdx) == 1 ? DashStyle.Dash : SrEstiloFor(monIdx) == 2 ? DashStyle.Dot : DashStyle.Solid;
-                    penNeg.DashStyle = SrEstiloFor(monIdx) == 1 ? DashStyle.Dash : SrEstiloFor(monIdx) == 2 ? DashStyle.Dot : DashStyle.Solid;
+                    penPos.DashStyle = SrEstiloFor(zoneId) == 1 ? DashStyle.Dash : SrEstiloFor(zoneId) == 2 ? DashStyle.Dot : DashStyle.Solid;
+                    penNeg.DashStyle = SrEstiloFor(zoneId) == 1 ? DashStyle.Dash : SrEstiloFor(zoneId) == 2 ? DashStyle.Dot : DashStyle.Solid;
                     foreach (var s in data.Sup)
                     {
                         double yp;
-                        if (!MapYPx(monIdx, s.Price, out yp)) continue;
+                        if (!MapYPx(zoneId, s.Price, out yp)) continue;
                         if (yp < m.Top || yp > m.Bottom) continue;
-                        HLine(g, levelFontR, m, yp, penPos, s.Label + " " + s.Price.ToString("0.00", Inv), Program.Pos, monIdx, s.Price);
+                        HLine(g, levelFontR, m, yp, penPos, s.Label + " " + s.Price.ToString("0.00", Inv), Program.Pos, zoneId, s.Price);
                     }
                     foreach (var s in data.Res)
                     {
                         double yp;
-                        if (!MapYPx(monIdx, s.Price, out yp)) continue;
+                        if (!MapYPx(zoneId, s.Price, out yp)) continue;
                         if (yp < m.Top || yp > m.Bottom) continue;
-                        HLine(g, levelFontR, m, yp, penNeg, s.Label + " " + s.Price.ToString("0.00", Inv), Program.Neg, monIdx, s.Price);
+                        HLine(g, levelFontR, m, yp, penNeg, s.Label + " " + s.Price.ToString("0.00", Inv), Program.Neg, zoneId, s.Price);
                     }
                 }
 
                 double zgVal = data.Zg;
                 string zgTag = "ZG ";
-                int zgModo = ZgFor(monIdx);
+                int zgModo = ZgFor(zoneId);
                 bool zgEhVista;
                 // Mode 1 picks the ETF zero-gamma and mode 2 the index one, each only when
                 // positive; a spot-coordinate zone falls back to the index value. These are
                 // spot-space values, flagged so the mapper converts them.
                 if (zgModo == 1 && data.ZgEtf > 0) { zgVal = data.ZgEtf; zgTag = "ZG ETF "; zgEhVista = true; }
                 else if (zgModo == 2 && data.ZgIdx > 0) { zgVal = data.ZgIdx; zgTag = "ZG IDX "; zgEhVista = true; }
-                else if (CoordinateFor(monIdx) == "spot" && data.ZgIdx > 0) { zgVal = data.ZgIdx; zgTag = "ZG IDX "; zgEhVista = true; }
+                else if (CoordinateFor(zoneId) == "spot" && data.ZgIdx > 0) { zgVal = data.ZgIdx; zgTag = "ZG IDX "; zgEhVista = true; }
                 else zgEhVista = false; // ZG padrao, ja no espaco do futuro
                 // Same condition as the bias box's VXX line: cash session open and a non-zero
                 // change.
                 bool vxxUsa = data.CashSessionOpen && Math.Abs(data.Vxx) > 0.001;
-                if (MapYPxEspaco(monIdx, zgVal, zgEhVista, out double yZg) && yZg >= m.Top && yZg <= m.Bottom)
+                if (MapYPxEspaco(zoneId, zgVal, zgEhVista, out double yZg) && yZg >= m.Top && yZg <= m.Bottom)
                 {
-                    var zoneDbg = ZoneData(monIdx);
+                    var zoneDbg = ZoneData(zoneId);
                     double baseDbg = BaseEfetiva(zoneDbg);
                     // Reconstructs the on-screen price by shifting by the spot minus basis spot
                     // difference, in the direction the coordinate needs; for the log only.
-                    string diagZg = FormattableString.Invariant($"zona {monIdx}: coord={CoordinateFor(monIdx)} base={baseDbg:0.00} | {zgTag.Trim()} {zgVal.ToString("0.00", Inv)} espaco={(zgEhVista ? "vista" : "futuro")} na tela={(zgEhVista ? (CoordinateFor(monIdx) == "futures" && zoneDbg != null && zoneDbg.HasBasis ? zgVal + (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal) : (CoordinateFor(monIdx) == "spot" && zoneDbg != null && zoneDbg.HasBasis ? zgVal - (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal)).ToString("0.00", Inv)} y={Math.Round(yZg):0}");
+                    string diagZg = FormattableString.Invariant($"zona {zoneId}: coord={CoordinateFor(zoneId)} base={baseDbg:0.00} | {zgTag.Trim()} {zgVal.ToString("0.00", Inv)} espaco={(zgEhVista ? "vista" : "futuro")} na tela={(zgEhVista ? (CoordinateFor(zoneId) == "futures" && zoneDbg != null && zoneDbg.HasBasis ? zgVal + (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal) : (CoordinateFor(zoneId) == "spot" && zoneDbg != null && zoneDbg.HasBasis ? zgVal - (zoneDbg.Spot - zoneDbg.BasisSpot) : zgVal)).ToString("0.00", Inv)} y={Math.Round(yZg):0}");
                     // Logged only when the text changes, so a steady chart does not flood the log.
-                    if (!ultimoDiagZg.TryGetValue(monIdx, out string diagAntes) || diagZg != diagAntes) { ultimoDiagZg[monIdx] = diagZg; Program.Log("desenho: " + diagZg); }
-                    HLine(g, levelFontR, m, yZg, penZg, zgTag + zgVal.ToString("0.00", Inv), Program.ZgCol, monIdx, zgVal);
+                    if (!ultimoDiagZg.TryGetValue(zoneId, out string diagAntes) || diagZg != diagAntes) { ultimoDiagZg[zoneId] = diagZg; Program.Log("desenho: " + diagZg); }
+                    HLine(g, levelFontR, m, yZg, penZg, zgTag + zgVal.ToString("0.00", Inv), Program.ZgCol, zoneId, zgVal);
                     if (vxxUsa)
                     {
                         string vxxTxt = "VXX " + data.Vxx.ToString("+0.00;-0.00", Inv) + "%";
@@ -522,7 +522,7 @@ public partial class OverlayForm
             }
 
             // marcador de calibracao
-            var cal = calibs[monIdx];
+            var cal = calibs[zoneId];
             using var calPen = new Pen(Color.FromArgb(200, 120, 200, 255), 1f);
             // Circles mark the two calibration pixel rows cal[0] and cal[2], 40px in from the
             // zone's left edge.
@@ -536,34 +536,34 @@ public partial class OverlayForm
         finally { levelFontR.Dispose(); }
     }
 
-    // registra o preco de cada rotulo desenhado, por monitor
-    void RegistraRotulo(int monIdx, double preco)
+    // registra o preco de cada rotulo desenhado, por zona
+    void RegistraRotulo(int zoneId, double preco)
     {
-        // Negative monitors and non-positive prices are never recorded.
-        if (monIdx < 0 || preco <= 0) return;
+        // Negative zone ids and non-positive prices are never recorded.
+        if (zoneId < 0 || preco <= 0) return;
         // The label list is locked because other code may read it from another thread.
         lock (trancaLabels)
         {
-            if (!rotulosDesenhados.TryGetValue(monIdx, out var lista))
+            if (!rotulosDesenhados.TryGetValue(zoneId, out var lista))
             {
                 lista = new List<double>();
-                rotulosDesenhados[monIdx] = lista;
+                rotulosDesenhados[zoneId] = lista;
             }
             lista.Add(preco);
         }
     }
 
-    void LimpaRotulos(int monIdx)
+    void LimpaRotulos(int zoneId)
     {
         lock (trancaLabels)
         {
-            rotulosDesenhados.Remove(monIdx);
+            rotulosDesenhados.Remove(zoneId);
         }
     }
 
-    void HLine(Graphics g, Font font, Rectangle m, double y, Pen pen, string text, Color col, int monIdx, double preco)
+    void HLine(Graphics g, Font font, Rectangle m, double y, Pen pen, string text, Color col, int zoneId, double preco)
     {
-        RegistraRotulo(monIdx, preco);
+        RegistraRotulo(zoneId, preco);
         g.DrawLine(pen, m.Left, (float)y, m.Right, (float)y);
         var sz = g.MeasureString(text, font);
         float tx = m.Right - sz.Width - 16;

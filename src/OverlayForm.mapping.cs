@@ -7,33 +7,33 @@ namespace GammaOverlayNative;
 
 public partial class OverlayForm : Form
 {
-    private bool MapYPx(int monIdx, double price, out double y)
+    private bool MapYPx(int zoneId, double price, out double y)
     {
-        var d  = ZoneData(monIdx);
+        var d  = ZoneData(zoneId);
         // The price is first shifted into the zone's screen reference. The per-zone pixel offset
         // is added only after MapY succeeds, so a zone without calibration yields false with no
         // offset applied.
-        double precoTela = price - PriceShiftForMode(d, CoordinateFor(monIdx));
-        if (!MapY(monIdx, precoTela, out y)) return false;
-        if (offsetPx.TryGetValue(monIdx, out double off)) y += off;
+        double precoTela = price - PriceShiftForMode(d, CoordinateFor(zoneId));
+        if (!MapY(zoneId, precoTela, out y)) return false;
+        if (offsetPx.TryGetValue(zoneId, out double off)) y += off;
         return true;
     }
     /// <summary>Mapeamento SEM passar pela conversao de coordenada: recebe um preco ja expresso
     /// no referencial da tela (spot ou futuro, como a janela esta configurada).</summary>
-    private bool MapYPxCru(int monIdx, double precoTela, out double y)
+    private bool MapYPxCru(int zoneId, double precoTela, out double y)
     {
-        if (!MapY(monIdx, precoTela, out y)) return false;
-        if (offsetPx.TryGetValue(monIdx, out double off)) y += off;
+        if (!MapY(zoneId, precoTela, out y)) return false;
+        if (offsetPx.TryGetValue(zoneId, out double off)) y += off;
         return true;
     }
 
 
     /// Mapeia o preco de um nivel GEX para a tela, convertendo do espaco de origem
     /// (spot ou futuro, que e a chave dos dados) para o espaco de vista da zona (configuracao).
-    private bool MapYPxEspaco(int monIdx, double price, bool espacoVista, out double y)
+    private bool MapYPxEspaco(int zoneId, double price, bool espacoVista, out double y)
     {
-        var d = ZoneData(monIdx);
-        string v = CoordinateFor(monIdx);
+        var d = ZoneData(zoneId);
+        string v = CoordinateFor(zoneId);
         double ef = BaseEfetiva(d);
         double pAlvo = price;
         // Each branch converts only when the source space differs from the zone's view. Spot to
@@ -41,7 +41,7 @@ public partial class OverlayForm : Form
         // string also leaves it unchanged.
         if (v == "spot") { if (!espacoVista) pAlvo = price - ef; }       // origem futuro -> tela spot
         else if (v == "futures") { if (espacoVista) pAlvo = price + ef; } // origem spot -> tela futuro
-        return MapYPxCru(monIdx, pAlvo, out y);
+        return MapYPxCru(zoneId, pAlvo, out y);
     }
     /// Liga/desliga a calibracao por linhas fantasma de preco.
     private void ToggleAlign()
@@ -141,26 +141,26 @@ public partial class OverlayForm : Form
 
     private void HandleAnchorClick(Point p)
     {
-        int mon = ZoneIdAtClick(p);
-        if (mon < 0) { Program.Log("ancora: nenhuma zona ativa"); return; }
-        var m = ZoneRect(mon);
+        int zoneId = ZoneIdAtClick(p);
+        if (zoneId < 0) { Program.Log("ancora: nenhuma zona ativa"); return; }
+        var m = ZoneRect(zoneId);
         if (anchorStep == 0)
         {
             // The absolute X is stored, not a fraction. Moving or resizing the zone therefore does
             // not move the anchor.
-            anchorPx[mon] = p.X;
+            anchorPx[zoneId] = p.X;
             SaveCalib();
             Program.Log(string.Format(Inv, "ancora GEX zona={0}: x={1} | faltam {2}px para a borda direita",
-                mon, p.X, m.Right - p.X));
+                zoneId, p.X, m.Right - p.X));
             anchorStep = 1;
             Redraw();
         }
         else
         {
-            panoAnchorPx[mon] = p.X;
+            panoAnchorPx[zoneId] = p.X;
             SaveCalib();
             Program.Log(string.Format(Inv, "ancora PANORAMA zona={0}: x={1} | {2}px da borda esquerda",
-                mon, p.X, p.X - m.Left));
+                zoneId, p.X, p.X - m.Left));
             // Concluido - sai do modo ancora automaticamente.
             anchorStep = 0;
             // Leaving after the second click mirrors the cancel path of ToggleAnchor. Unlike
@@ -176,40 +176,40 @@ public partial class OverlayForm : Form
     /// Ancora do GEX para uma zona, em pixels absolutos: a medida clicada se existir,
     /// senao a fracao padrao da largura da zona.
     /// </summary>
-    private double AnchorXFor(int mon)
+    private double AnchorXFor(int zoneId)
     {
-        if (anchorPx.TryGetValue(mon, out double px)) return px;
-        var m = ZoneRect(mon);
+        if (anchorPx.TryGetValue(zoneId, out double px)) return px;
+        var m = ZoneRect(zoneId);
         // Without a clicked anchor, the anchor scales with the zone. Example: Left 100, Width 800
         // and a fraction of 0.75 give x = 700.
         return m.Left + m.Width * barAnchorFrac;
     }
 
     /// <summary>Ancora do Panorama: a medida clicada se existir, senao a fracao padrao da largura da zona.</summary>
-    private double PanoAnchorXFor(int mon)
+    private double PanoAnchorXFor(int zoneId)
     {
-        if (panoAnchorPx.TryGetValue(mon, out double px)) return px;
-        var m = ZoneRect(mon);
+        if (panoAnchorPx.TryGetValue(zoneId, out double px)) return px;
+        var m = ZoneRect(zoneId);
         return m.Left + m.Width * panoAnchorFrac;
     }
 
     /// <summary>Alinha a regua Y da zona clicada: o spot passa a cair onde o usuario clicou.</summary>
     private void HandleAlignClick(Point p)
     {
-        int mon = ZoneIdAtClick(p);
-        if (mon < 0) { Program.Log("alinhamento: nenhuma zona ativa"); return; }
-        var d = ZoneData(mon);
+        int zoneId = ZoneIdAtClick(p);
+        if (zoneId < 0) { Program.Log("alinhamento: nenhuma zona ativa"); return; }
+        var d = ZoneData(zoneId);
         if (d == null || d.Spot <= 0)
         {
-            MessageBox.Show(I18n.T("m.zona_prefix") + mon + I18n.T("m.zona_sem_dados_alt").Replace("{nl}", "\r\n").Replace("{hk}", Hk(4)),
+            MessageBox.Show(I18n.T("m.zona_prefix") + zoneId + I18n.T("m.zona_sem_dados_alt").Replace("{nl}", "\r\n").Replace("{hk}", Hk(4)),
                 I18n.T("t.alinhamento"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        var z = ZoneById(mon);
-        string coord = CoordinateFor(mon);
+        var z = ZoneById(zoneId);
+        string coord = CoordinateFor(zoneId);
         // Com a base disponivel, descobre a qual dos dois precos a linha clicada pertence e
         // ajusta a coordenada da zona antes de calcular a correcao.
-        if (d.HasBasis && d.BasisSpot > 0 && PriceAtY(mon, p.Y, out double precoClique))
+        if (d.HasBasis && d.BasisSpot > 0 && PriceAtY(zoneId, p.Y, out double precoClique))
         {
             double dSpot = Math.Abs(precoClique - d.Spot);
             double dFut  = Math.Abs(precoClique - d.BasisSpot);
@@ -220,34 +220,34 @@ public partial class OverlayForm : Form
             if (detectada != coord)
             {
                 if (z != null) z.Coordinate = detectada;
-                Program.Log("alinhamento: coordenada da zona " + mon + " trocada de " + coord + " para " + detectada);
+                Program.Log("alinhamento: coordenada da zona " + zoneId + " trocada de " + coord + " para " + detectada);
                 coord = detectada;
             }
         }
         // Distancia, em pixels de tela, entre onde o SPOT esta na tela e onde o preco que
         // voce clicou ficou. Essa e a correcao.
         double yPreco = d.Spot - PriceShiftForMode(d, coord);
-        if (!MapY(mon, yPreco, out double yTela))
+        if (!MapY(zoneId, yPreco, out double yTela))
         {
-            MessageBox.Show(I18n.T("m.zona_prefix") + mon + I18n.T("m.zona_sem_calib_alt").Replace("{nl}", "\r\n").Replace("{hk}", Hk(6)).Replace("{hk2}", Hk(13)),
+            MessageBox.Show(I18n.T("m.zona_prefix") + zoneId + I18n.T("m.zona_sem_calib_alt").Replace("{nl}", "\r\n").Replace("{hk}", Hk(6)).Replace("{hk2}", Hk(13)),
                 I18n.T("t.alinhamento"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         // The offset is the pixel gap between the clicked Y and the unshifted spot. After this,
         // MapYPx draws the spot exactly at the clicked line.
         double novo = p.Y - yTela;
-        offsetPx[mon] = novo;
+        offsetPx[zoneId] = novo;
         SaveCalib();
-        V(mon).Reiniciar();
+        V(zoneId).Reiniciar();
 
-        var cal = calibs[mon];
+        var cal = calibs[zoneId];
         // The slope comes from the two calibration points. It is used here only to report the
         // offset in price points, and a zero slope reports 0.
         double pxPorPonto = (cal[2] - cal[0]) / (cal[3] - cal[1]);
         double pontos = pxPorPonto != 0 ? novo / pxPorPonto : 0.0;
         Program.Log(string.Format(Inv,
             "alinhamento zona={0} ({1}, {2}): offset={3}px ({4} pontos) | futuro={5} | vista={6}",
-            mon, d.Name, coord, Math.Round(novo, 2), Math.Round(pontos, 2), d.Spot, d.BasisSpot));
+            zoneId, d.Name, coord, Math.Round(novo, 2), Math.Round(pontos, 2), d.Spot, d.BasisSpot));
         alignMode = false;
         var exStyle = GetStyle(Handle).ToInt64();
         SetStyle(Handle, (nint)(exStyle | WS_EX_TRANSPARENT));
@@ -455,8 +455,8 @@ public partial class OverlayForm : Form
         return Math.Max(2, Math.Min(5, mediana * pxPerPoint / 2));
     }
 
-    private void DrawPanoramaBars(Graphics g, int monIdx) {
-        if (!calibs.TryGetValue(monIdx, out var cal)) return;
+    private void DrawPanoramaBars(Graphics g, int zoneId) {
+        if (!calibs.TryGetValue(zoneId, out var cal)) return;
         // The Panorama is skipped when the data carries an error text or has no levels.
         if (data!.Error.Length > 0 || data.Panorama.Count == 0) return;
         var rows = new List<BarRow>();
@@ -466,27 +466,27 @@ public partial class OverlayForm : Form
         if (rows.Count == 0) return;
         // The filter is applied twice, inside BarsMaxAbs and again per bar below. The scale and
         // the drawn set therefore exclude the same rows.
-        double filtro = FiltroEfetivoPanoB(rows, monIdx);
-        double maxAbs = BarsMaxAbs(rows, BarScaleModoFor(monIdx), filtro);
+        double filtro = FiltroEfetivoPanoB(rows, zoneId);
+        double maxAbs = BarsMaxAbs(rows, BarScaleModoFor(zoneId), filtro);
         if (maxAbs <= 0) return;
-        var zr = ZoneRect(monIdx);
+        var zr = ZoneRect(zoneId);
         double filtroB = filtro;
-        double anchorXp = PanoAnchorXFor(monIdx);
-        double widthPx = zr.Width * LargPanoFor(monIdx);
+        double anchorXp = PanoAnchorXFor(zoneId);
+        double widthPx = zr.Width * LargPanoFor(zoneId);
         double pxPerPoint = Math.Abs((cal[2] - cal[0]) / (cal[3] - cal[1])); // pixels por ponto de preco
         double barH = BarHeightFor(rows, pxPerPoint);
-        double esp = PanoEspFor(monIdx);
+        double esp = PanoEspFor(zoneId);
         // A manual thickness overrides the computed one and is clamped to 1..24px.
         if (esp > 0) barH = Math.Max(1, Math.Min(24, esp)); // Espessura manual (px, 1 a 24)
         Color incolor = Color.FromArgb(255, 150, 40);   // laranja
-        bool fundoPano = PanoRotFundoFor(monIdx);
-        using var fontPano = new Font("Consolas", PanoRotFonteFor(monIdx), FontStyle.Bold);
-        using var brushPano = new SolidBrush(PanoRotCorFor(monIdx));
+        bool fundoPano = PanoRotFundoFor(zoneId);
+        using var fontPano = new Font("Consolas", PanoRotFonteFor(zoneId), FontStyle.Bold);
+        using var brushPano = new SolidBrush(PanoRotCorFor(zoneId));
         foreach (var r in rows)
         {
             double v = r.Total;
             if (Math.Abs(v) < filtroB * 1e9) continue; // barra pequena: descarta COMPLETAMENTE (Filtro B)
-            if (!MapYPx(monIdx, r.Price, out var ypos)) continue;
+            if (!MapYPx(zoneId, r.Price, out var ypos)) continue;
             // Rows are allowed up to 4px beyond the zone, matching the ±4px vertical nudge applied
             // to each bar.
             if (ypos < zr.Top - 4 || ypos > zr.Bottom + 4) continue;
