@@ -145,7 +145,7 @@ public partial class OverlayForm : Form
                 AtualizarListasDeZonas();
                 break;
             }
-            case 11: SelecionarErigirZona(); break;
+            case 11: IniciarNovaZona(); break;
             case 12:    // proxima zona vira a ativa
                 if (zones.Count > 0)
                 {

@@ -429,7 +429,7 @@ bool PrecisaAssinar() {
 }
 
 // ---------- licenca: estado no painel (timer de status da janela principal) ----------
-private Form pb;                                   // janela presa sobre o grafico durante um modo de cliques
+private Form janelaPresa;                          // janela presa sobre o grafico durante um modo de cliques
 private DateTime UltimaRodadaAvisos = DateTime.MinValue;
 private long fomoAvisadoPara;                      // vencimento (Expires) ja notificado no ultimo dia
 private int expVista = -1;                         // expiracao global que o combo do painel ja mostrou
@@ -538,7 +538,7 @@ string StatusMotivo(bool liberado) {
 }
 
 // algum modo que espera cliques no grafico esta ligado
-bool CaminhoAlinhado() { return calibMode || alignMode || anchorMode || zoneDragMode; }
+bool ModoDeCliqueLigado() { return calibMode || alignMode || anchorMode || zoneDragMode; }
 
 // a cada 30 s: aviso de versao e lembrete do problema da licenca
 void RodadaDeAvisos() {
@@ -549,7 +549,7 @@ void RodadaDeAvisos() {
 }
 
 // expiracao global trocada fora do painel (atalho): o combo do escopo Global acompanha
-void MigrarExpiracao() {
+void AcompanharExpiracao() {
  if (expVista >= 0 && expVista != expiracaoModo && cfgExp != null && !cfgExp.IsDisposed
   && (cfgEscopo == null || cfgEscopo.SelectedIndex <= 0) && expiracaoModo < cfgExp.Items.Count)
   cfgExp.SelectedIndex = expiracaoModo;
@@ -558,7 +558,7 @@ void MigrarExpiracao() {
 
 // painel fechando: grava o que esta nos campos, sem caixa de mensagem
 // (na saida do programa quem decide e SairDoPrograma)
-void SalvarBanco() {
+void SalvarAoFecharPainel() {
  if (Program.Encerrando || cfgEmail == null || cfgEmail.IsDisposed) return;
  bool ok = SalvarConfig(true);
  Program.Log("painel fechado: configuracoes " + (ok ? "salvas" : "NAO salvas"));

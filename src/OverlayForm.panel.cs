@@ -424,7 +424,7 @@ void AbrirConfig()
     PreencherGradeZonas();
     gEspBox.Controls.Add(cfgZonas);
     var btNew = new Button { Text = I18n.T("b.nova_zona") + "   ", Left = 12, Top = 220, Width = 240, Height = 26 };
-    btNew.Click += (s, e) => RunMini((Action)(() => SelecionarErigirZona()), f); gEspBox.Controls.Add(btNew);
+    btNew.Click += (s, e) => RunMini((Action)(() => IniciarNovaZona()), f); gEspBox.Controls.Add(btNew);
     var btSel = new Button { Text = I18n.T("btn.ativa"), Left = 258, Top = 220, Width = 120, Height = 26 };
     btSel.Click += (s, e) =>
     {
@@ -547,9 +547,9 @@ void AbrirConfig()
             StatusTitulo = I18n.Tf("st.off", new { m = StatusMotivo(alvaraLiberado) });
         else if (!sessaoAoVivo) StatusTitulo = "";    // sem assinatura → sem texto azul no cartão
         cfgStatus.Text = StatusLines();
-        if (CaminhoAlinhado())
+        if (ModoDeCliqueLigado())
         {
-            bool algumPreso = pb != null && !pb.IsDisposed;
+            bool algumPreso = janelaPresa != null && !janelaPresa.IsDisposed;
             try { if (algumPreso) Opacity = 0; } catch { }
             if (configAberto && f.Visible && janelaPrincipal != null && !janelaPrincipal.IsDisposed)
             { janelaPrincipal.WindowState = FormWindowState.Minimized; configAberto = false; }
@@ -559,12 +559,12 @@ void AbrirConfig()
             configAberto = true;
         if ((DateTime.Now - UltimaRodadaAvisos).TotalSeconds > 30)
             RodadaDeAvisos();
-        MigrarExpiracao();
+        AcompanharExpiracao();
         }
         finally { stat.Tag = 0; }
     };
     stat.Start();
-    f.FormClosing += (s, e) => { stat.Stop(); stat.Dispose(); SalvarBanco(); configAberto = false; };
+    f.FormClosing += (s, e) => { stat.Stop(); stat.Dispose(); SalvarAoFecharPainel(); configAberto = false; };
     f.FormClosed += (s, e) => { janelaPrincipal = null; statusTitulo = ""; };
     // Carrega os campos ao abrir — fechar e abrir de novo não pode mostrar
     // campos em branco ao lado dos dados novos.
@@ -605,7 +605,7 @@ void RunMini(Action acao, Form jan)
     if (jan != null && !jan.IsDisposed) jan.WindowState = FormWindowState.Minimized;
     try { acao(); }
     catch (Exception ex) { Program.Log("painel: ação falhou: " + ex); }
-    if (!CaminhoAlinhado()) RestaurarPainel();
+    if (!ModoDeCliqueLigado()) RestaurarPainel();
 }
 
 void RestaurarPainel()
@@ -875,7 +875,7 @@ Image DesenharMarca(int largura, Color cor)
 }
 
 // modo "nova zona": arraste um retângulo sobre o gráfico (o overlay passa a receber o mouse)
-void SelecionarErigirZona()
+void IniciarNovaZona()
 {
     zoneDragMode = true;
     zoneDragging = false;
