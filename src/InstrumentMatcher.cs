@@ -156,9 +156,7 @@ namespace GammaOverlayNative
             {
                 foreach (string a in AliasesDe(i))
                 {
-                    string al = null;
-                    if (HasToken(norm, a)) al = a;
-                    if (al != null) return Codes[i];
+                    if (HasToken(norm, a)) return Codes[i];
                 }
             }
             // 2) match compactado (alias curtos tipo "BTCUSD" dentro de "BTCUSDT")

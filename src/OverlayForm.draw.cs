@@ -435,8 +435,8 @@ public partial class OverlayForm
                     // Band height is 8 ticks in pixels, at least 6px; e.g. 20px/pt × 8 × 0.25 =
                     // 40px.
                     float wFaixa = (float)Math.Max(6, ppB * 8 * tkB); // 8 ticks escalado pelo zoom da plataforma
-                    float faixaLeft = m.Left + (float)m.Width * 0.60f; // a partir de 60% da zona
-                    float faixaRight = m.Left + (float)m.Width * 0.90f; // ate 90%
+                    float faixaLeft = m.Left + m.Width * 0.60f; // a partir de 60% da zona
+                    float faixaRight = m.Left + m.Width * 0.90f; // ate 90%
                     // At most the first five liquidity entries, in the order the data supplies
                     // them.
                     int qtd = Math.Min(5, data.Liquidez.Count);

@@ -402,9 +402,8 @@ namespace GammaOverlayNative
             }
             if (raw.StartsWith("pt")) return TemIdioma("pt") ? "pt" : Padrao;
             if (raw.StartsWith("es")) return TemIdioma("es") ? "es" : Padrao;
-            // Both branches return the default: English is chosen even when the file does not
-            // contain it, and T then shows the keys.
-            return TemIdioma(Padrao) ? Padrao : Padrao;
+            // English is chosen even when the file does not contain it, and T then shows the keys.
+            return Padrao;
         }
 
         public static bool TemIdioma(string idioma)

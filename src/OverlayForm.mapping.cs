@@ -470,7 +470,6 @@ public partial class OverlayForm : Form
         double maxAbs = BarsMaxAbs(rows, BarScaleModoFor(zoneId), filtro);
         if (maxAbs <= 0) return;
         var zr = ZoneRect(zoneId);
-        double filtroB = filtro;
         double anchorXp = PanoAnchorXFor(zoneId);
         double widthPx = zr.Width * LargPanoFor(zoneId);
         double pxPerPoint = Math.Abs((cal[2] - cal[0]) / (cal[3] - cal[1])); // pixels por ponto de preco
@@ -485,7 +484,7 @@ public partial class OverlayForm : Form
         foreach (var r in rows)
         {
             double v = r.Total;
-            if (Math.Abs(v) < filtroB * 1e9) continue; // barra pequena: descarta COMPLETAMENTE (Filtro B)
+            if (Math.Abs(v) < filtro * 1e9) continue; // barra pequena: descarta COMPLETAMENTE (Filtro B)
             if (!MapYPx(zoneId, r.Price, out var ypos)) continue;
             // Rows are allowed up to 4px beyond the zone, matching the ±4px vertical nudge applied
             // to each bar.

@@ -145,8 +145,7 @@ void AbrirConfig()
         };
         bt.Click += (s, e) =>
         {
-            var jan = f;
-            RunMini((Action)(() => ExecutarAcao(idx)), jan);
+            RunMini(() => ExecutarAcao(idx), f);
             if (compCfg) AvisarCfg(I18n.T("aviso.calib_concluida"));
         };
         gp.Controls.Add(bt);
@@ -185,7 +184,7 @@ void AbrirConfig()
     btn(gApp, I18n.T("b.diag")     + "   " + Hk(14), 14, false);
     btn(gApp, I18n.T("lic.assinar_ajuda") + "                    ", 22, false);   // o que faz quando não tem trial NEM chave
     var btDiagZip = new Button { Text = I18n.T("b.diag_zip"), Left = 14 + col * 430, Top = byA + lin * 34, Width = 420, Height = 28 };
-    btDiagZip.Click += (s, e) => { Program.Log("painel: diagnóstico zip"); RunMini((Action)(() => ExportarDiagnostico()), f); };
+    btDiagZip.Click += (s, e) => { Program.Log("painel: diagnóstico zip"); RunMini(() => ExportarDiagnostico(), f); };
     gApp.Controls.Add(btDiagZip);
     col++; if (col >= 2) { col = 0; lin++; }   // grade de 2 colunas — ficava longo
     btn(gApp, I18n.T("b.encerrar")   + "   " + Hk(2), 2, false);
@@ -305,7 +304,7 @@ void AbrirConfig()
     // de dois — Aparência é uma aba própria, com a barra inteira.
     var gApar = Grupo(I18n.T("g.gex_bars"), 880);
     cfgRotFundo = Caixa(gApar, I18n.T("c.fundo"), rotuloFundo, 26);
-    cfgRotFonte = Numero(gApar, I18n.T("n.fonte_num"), (int)Math.Round((double)rotuloFontePt), 6, 26, 56);
+    cfgRotFonte = Numero(gApar, I18n.T("n.fonte_num"), (int)Math.Round(rotuloFontePt), 6, 26, 56);
     cfgRotCor = new Button { Text = I18n.T("b.cor"), Left = 200, Top = 85, Width = 140, Height = 24 };
     cfgRotCorPreview = new Panel { Left = 350, Top = 85, Width = 40, Height = 24,
         BackColor = CorDoTexto(rotuloCor, System.Drawing.Color.White), BorderStyle = BorderStyle.FixedSingle };
@@ -332,10 +331,10 @@ void AbrirConfig()
     var bDG = new Button { Text = I18n.T("status.default"), Left = 380, Top = 175, Width = 140, Height = 24 };
     bDG.Click += (s, e) => { gexCorEtfPos = GEX_ETF_POS; gexCorEtfNeg = GEX_ETF_NEG;
         gexCorIdxPos = GEX_IDX_POS; gexCorIdxNeg = GEX_IDX_NEG;
-        (paineisCorGex[0] as Panel).BackColor = CorDoTexto(GEX_ETF_POS, System.Drawing.Color.White);
-        (paineisCorGex[1] as Panel).BackColor = CorDoTexto(GEX_ETF_NEG, System.Drawing.Color.White);
-        (paineisCorGex[2] as Panel).BackColor = CorDoTexto(GEX_IDX_POS, System.Drawing.Color.White);
-        (paineisCorGex[3] as Panel).BackColor = CorDoTexto(GEX_IDX_NEG, System.Drawing.Color.White);
+        paineisCorGex[0].BackColor = CorDoTexto(GEX_ETF_POS, System.Drawing.Color.White);
+        paineisCorGex[1].BackColor = CorDoTexto(GEX_ETF_NEG, System.Drawing.Color.White);
+        paineisCorGex[2].BackColor = CorDoTexto(GEX_IDX_POS, System.Drawing.Color.White);
+        paineisCorGex[3].BackColor = CorDoTexto(GEX_IDX_NEG, System.Drawing.Color.White);
         AvisarCfg(I18n.T("aviso.cores_ok")); };
     gApar.Controls.Add(bDG);
 
@@ -343,7 +342,7 @@ void AbrirConfig()
     cfgPanoFundo = Caixa(gPano, I18n.T("c.fundo"), panoRotFundo, 26);
     // antes os rótulos do Pano eram fixos em verde (MBO)/laranja; agora têm
     // cor e fonte próprias, como as das barras.
-    cfgPanoFonte = Numero(gPano, I18n.T("n.fonte"), (int)Math.Round((double)panoRotFontePt), 6, 26, 56);
+    cfgPanoFonte = Numero(gPano, I18n.T("n.fonte"), (int)Math.Round(panoRotFontePt), 6, 26, 56);
     cfgPanoCor = new Button { Text = I18n.T("b.cor"), Left = 200, Top = 85, Width = 140, Height = 24 };
     cfgPanoCorPreview = new Panel { Left = 350, Top = 85, Width = 40, Height = 24,
         BackColor = CorDoTexto(panoRotCor, System.Drawing.Color.White), BorderStyle = BorderStyle.FixedSingle };
@@ -424,7 +423,7 @@ void AbrirConfig()
     PreencherGradeZonas();
     gEspBox.Controls.Add(cfgZonas);
     var btNew = new Button { Text = I18n.T("b.nova_zona") + "   ", Left = 12, Top = 220, Width = 240, Height = 26 };
-    btNew.Click += (s, e) => RunMini((Action)(() => IniciarNovaZona()), f); gEspBox.Controls.Add(btNew);
+    btNew.Click += (s, e) => RunMini(() => IniciarNovaZona(), f); gEspBox.Controls.Add(btNew);
     var btSel = new Button { Text = I18n.T("btn.ativa"), Left = 258, Top = 220, Width = 120, Height = 26 };
     btSel.Click += (s, e) =>
     {
@@ -480,7 +479,7 @@ void AbrirConfig()
         h.AplicarEmTodasAsZonas(s, e);   // aplica o escopo em cada zona e grava
     };
     var btDiag = new Button { Text = I18n.T("bar.diag"), Width = 110, Height = 32 };
-    btDiag.Click += (s, e) => { Program.Log("painel: diagnóstico"); RunMini((Action)(() => ExecutarAcao(14)), f); };
+    btDiag.Click += (s, e) => { Program.Log("painel: diagnóstico"); RunMini(() => ExecutarAcao(14), f); };
     // O painel morre na OCULTAÇÃO e reabre do ZERO: com o foco fora do app o SO
     // NÃO chama Tick nem Deactivate, então N aberturas numa sessão empilham N
     // timers 1 Hz + N hooks. A janela em si é a mesma de sempre — AbrirConfig acha a
@@ -617,7 +616,7 @@ void RestaurarPainel()
 
 void Comando(int id, bool minimizar)
 {
-    if (minimizar) RunMini((Action)(() => ExecutarAcao(id)), janelaPrincipal);
+    if (minimizar) RunMini(() => ExecutarAcao(id), janelaPrincipal);
     else ExecutarAcao(id);
 }
 
