@@ -387,7 +387,7 @@ public partial class OverlayForm : Form
     // Valor negativo na zona = sem valor customizado -> usa o global
     private double GexMinFor(int zoneId) { var z = ZoneById(zoneId); return (z != null && z.GexMin >= 0) ? z.GexMin : gexMinB; }
     private double PanoMinFor(int zoneId) { var z = ZoneById(zoneId); return (z != null && z.PanoMin >= 0) ? z.PanoMin : panoMinB; }
-    // 13: filtro por zona. >0 = corte manual usado como esta; senao, corte automatico
+    // filtro por zona. >0 = corte manual usado como esta; senao, corte automatico
     // de 5% da maior barra (em bilhoes), com minimo de 0,01.
     private double FiltroEfetivoB(List<BarRow> rows, int zoneId)
     {
@@ -497,7 +497,7 @@ public partial class OverlayForm : Form
         return CorDoTexto(raw, Color.FromArgb(255, 238, 242, 248));
     }
 
-    // 16: espessura das barras — por zona (override) ou global
+    // espessura das barras — por zona (override) ou global
     private double BarEspFor(int zoneId)
     {
         var z = ZoneById(zoneId);
@@ -510,7 +510,7 @@ public partial class OverlayForm : Form
         return (z != null && z.PanoEspZ >= 0) ? z.PanoEspZ : panoEspessura;
     }
 
-    // 15B: largura da barra e do painel do panorama (fracao) — por zona ou global
+    // largura da barra e do painel do panorama (fracao) — por zona ou global
     private double LargBarFor(int zoneId)
     {
         var z = ZoneById(zoneId);
@@ -523,7 +523,7 @@ public partial class OverlayForm : Form
         return (z != null && z.LargPanoZ > 0) ? z.LargPanoZ : largPanoFrac;
     }
 
-    // 20D-b: rotulos dos niveis do mapa de calor (independente dos da barra)
+    // rotulos dos niveis do mapa de calor (independente dos da barra)
     private bool PanoRotFundoFor(int zoneId)
     {
         var z = ZoneById(zoneId);

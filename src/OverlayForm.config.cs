@@ -205,7 +205,7 @@ public partial class OverlayForm : Form
                  " (de " + monitors.Count + " monitores) | feed=" + (useFeed ? "ligado (" + feedEmail + ")" : "desligado"));
     }
     /// <summary>
-    /// Escolhe qual fonte de JSON usar (espectador, item 7). Sem "jsonPathAlt"
+    /// Escolhe qual fonte de JSON usar. Sem "jsonPathAlt"
     /// ou com ela inexistente, preserva o comportamento original: só usa se o
     /// caminho configurado existir, caso contrário tenta o MT5 instalado. Com
     /// as duas existindo (op recebe o arquivo de outra operação), escolhe o
@@ -242,8 +242,8 @@ public partial class OverlayForm : Form
     }
 
     /// <summary>
-    /// Procura live.json no terminal MetaTrader 5 instalado nesta máquina
-    /// (item 8): varre cada terminal em %APPDATA%\MetaQuotes\Terminal\&lt;id&gt;\
+    /// Procura live.json no terminal MetaTrader 5 instalado nesta máquina:
+    /// varre cada terminal em %APPDATA%\MetaQuotes\Terminal\&lt;id&gt;\
     /// MQL5\Files e devolve o arquivo mais recente encontrado. Qualquer erro
     /// de acesso retorna null em silêncio.
     /// </summary>

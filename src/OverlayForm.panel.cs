@@ -469,7 +469,7 @@ void AbrirConfig()
         AvisarCfg(rc == 0 ? I18n.T("aviso.salvo") : I18n.T("aviso.falha_salvar") + " (" + rc + ")");
     };
     var btSalvarTudo = new Button { Text = I18n.T("bar.todas"), Width = 180, Height = 32 };
-    // Confirmação expressa do que replica PARA AS OUTRAS ÁREAS (0097).
+    // Confirmação expressa do que replica PARA AS OUTRAS ÁREAS.
     btSalvarTudo.Click += (s, e) =>
     {
         if (MessageBox.Show(
@@ -523,14 +523,14 @@ void AbrirConfig()
     stat.Tick += (s, e) => { if (!f.IsHandleCreated || f.IsDisposed) { ((System.Windows.Forms.Timer)s).Stop(); return; }
         // Reentrância: VerificarAoVivo abre uma CAIXA DE MENSAGEM (blocante) e o Tick
         // de 1 s voltava A caixa de mensagem: centenas delas empilhadas no histórico
-        // do Windows (0099) e a interface grudada de novo. Um tick por vez.
+        // do Windows e a interface grudada de novo. Um tick por vez.
         if (stat.Tag is int ocupado && ocupado != 0) return; stat.Tag = 1;
         try {
         VerificarQuedaComEncerrar();
         // FOMO: dia do vencimento — vale mais uma notificação que o trial inteiro.
         if (ExibeAlvaraFomo()) NotificarFomoVencimento();
         // Aviso de ASSINATURA: com o motor do trial no ar, mostrar o que ele diz;
-        // senão (modo assinatura do 0096) a licença lastreada.
+        // senão (modo assinatura) a licença lastreada.
         // A FLAG é a trava real: com a sessão no ar o motor não roda na rajada.
         bool modoTrial = TrialEstaLigado() || sessaoAoVivo;
         if (modoTrial) REavisarEmbutido(feedAuth, dataSource);
