@@ -37,7 +37,7 @@ internal static class Diagnostics
         byte[]? calibRaw, List<object[]> zoneInfo,
         Dictionary<string, string> config,
         string dataSource, string jsonPath,
-        Dictionary<string, Inst> instruments, string feedLine, string[]? holdHotkeys)
+        Dictionary<string, Inst> instruments, string feedLine, string[]? hotkeys)
     {
         var sb = new StringBuilder();
         sb.AppendLine("GammaOverlay - diagnostico");
@@ -55,8 +55,8 @@ internal static class Diagnostics
             L(sb, "monitor " + i, monitors[i]);
 
         Section(sb, "ATALHOS (os que realmente registraram)");
-        if (holdHotkeys != null)
-            foreach (var h in holdHotkeys) sb.AppendLine("  " + h);
+        if (hotkeys != null)
+            foreach (var h in hotkeys) sb.AppendLine("  " + h);
 
         Section(sb, "CONFIG");
         if (config != null)

@@ -116,7 +116,7 @@ internal static class Program
             // on disk.
             AppDomain.CurrentDomain.ProcessExit += (sp, ep) => { try { File.Delete(pidFile); } catch { } };
         }
-        catch (Exception peg) { Log("pid: nao consegui gravar " + pidFile + ": " + peg.Message); }
+        catch (Exception ex) { Log("pid: nao consegui gravar " + pidFile + ": " + ex.Message); }
         Log("--- GammaOrderBook Overlay nativo ---");
         Log("OS=" + Environment.OSVersion + " 64bit=" + Environment.Is64BitProcess
             + " | processando em " + RuntimeInformation.ProcessArchitecture
