@@ -477,7 +477,7 @@ public partial class OverlayForm : Form
         double esp = PanoEspFor(zoneId);
         // A manual thickness overrides the computed one and is clamped to 1..24px.
         if (esp > 0) barH = Math.Max(1, Math.Min(24, esp)); // Espessura manual (px, 1 a 24)
-        Color incolor = Color.FromArgb(255, 150, 40);   // laranja
+        Color corBarra = Color.FromArgb(255, 150, 40);   // laranja
         bool fundoPano = PanoRotFundoFor(zoneId);
         using var fontPano = new Font("Consolas", PanoRotFonteFor(zoneId), FontStyle.Bold);
         using var brushPano = new SolidBrush(PanoRotCorFor(zoneId));
@@ -501,7 +501,7 @@ public partial class OverlayForm : Form
             int alpha = (int)Math.Round(FadeOpacity(distPct, 1.0) * 200.0);
             // Positivas sobem 4px, negativas descem 4px.
             int off = v > 0 ? -4 : 4;
-            using (var sb = new SolidBrush(Color.FromArgb(alpha, incolor)))
+            using (var sb = new SolidBrush(Color.FromArgb(alpha, corBarra)))
                 g.FillRectangle(sb, (float)anchorXp, (float)(ypos + off - barH / 2.0), (float)lenU, (float)barH);
             // Volume a direita da barra, quando a barra e comprida o bastante e o texto cabe na zona.
             if (lenU > 22)
