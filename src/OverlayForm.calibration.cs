@@ -43,12 +43,11 @@ public partial class OverlayForm : Form
             Directory.CreateDirectory(pasta);
             if (diag != null && File.Exists(diag))
                 File.Copy(diag, Path.Combine(pasta, "diagnostico.txt"), true);
-            string lg = Path.Combine(Program.BaseDir, "overlay-native.log");
-            if (File.Exists(lg)) File.Copy(lg, Path.Combine(pasta, "overlay-native.log"), true);
+            if (File.Exists(Program.LogPath)) File.Copy(Program.LogPath, Path.Combine(pasta, "overlay-native.log"), true);
             // OCR frames (all recent ones), to help diagnose reading issues
             foreach (string f in Directory.GetFiles(Program.BaseDir, "ocr-debug*.png"))
                 File.Copy(f, Path.Combine(pasta, Path.GetFileName(f)), true);
-            foreach (string f in new[] { "calibration.json", "config.json", "prefs.json", "aliases.json" })
+            foreach (string f in new[] { CalibFile, "config.json", PrefsFile, "aliases.json" })
             {
                 string src = Path.Combine(Program.BaseDir, f);
                 if (!File.Exists(src)) continue;
