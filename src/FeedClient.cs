@@ -629,7 +629,7 @@ namespace GammaOverlayNative
                     AnuncioMt = Str(doc.RootElement, "announcement_mt", "").Trim();
                     // The result always has these six keys. Missing instruments get an Inst with
                     // Error set instead of being left out.
-                    foreach (string n in new[] { "ES", "NQ", "RTY", "GC", "BTC", "ETH" })
+                    foreach (string n in InstNames)
                     {
                         JsonElement child;
                         if (Obj(doc.RootElement, n, out child))
@@ -643,7 +643,7 @@ namespace GammaOverlayNative
             {
                 string msg = ex.GetType().Name + ": " + ex.Message;
                 // On a parse failure, every instrument carries the same error message.
-                foreach (string n in new[] { "ES", "NQ", "RTY", "GC", "BTC", "ETH" })
+                foreach (string n in InstNames)
                     map[n] = new Inst { Name = n, LoadedAt = DateTime.Now, Error = msg };
             }
             return map;
