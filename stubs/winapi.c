@@ -19,7 +19,9 @@
  *   interativo), e GetWindowLong dela devolve 0 como qualquer indice nunca gravado.
  * - RegisterHotKey agarra a tecla com os modificadores na raiz (XGrabKey, tambem com CapsLock e
  *   NumLock) numa conexao propria, que uma thread espera; cada aperto vira WM_HOTKEY postado a
- *   janela (PostMessage). Tecla ja agarrada por outro cliente (BadAccess) da 0, como no Windows.
+ *   janela (PostMessage) e solta o teclado que o agarre tomou (XUngrabKeyboard), para que as
+ *   solturas seguintes cheguem a janela, como no Windows, que so toma o aperto. Tecla ja
+ *   agarrada por outro cliente (BadAccess) da 0, como no Windows.
  * - WindowFromPoint nao acha outra janela (0); GetWindow devolve 0.
  * Nenhuma verificacao de licenca ou chave vive aqui.
  */
@@ -212,6 +214,7 @@ static void *Esperar(void *arg)
             XEvent e;
             XNextEvent(dpyAtalhos, &e);
             if (e.type != KeyPress) continue;
+            XUngrabKeyboard(dpyAtalhos, e.xkey.time);   /* solturas de Ctrl/Alt vao para a janela */
             unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask);
             for (int i = 0; i < nAtalhos && n < 8; i++)
                 if (atalhos[i].tecla == e.xkey.keycode && atalhos[i].mods == mods) achados[n++] = atalhos[i];
