@@ -20,8 +20,10 @@
  * - RegisterHotKey agarra a tecla com os modificadores na raiz (XGrabKey, tambem com CapsLock e
  *   NumLock) numa conexao propria, que uma thread espera; cada aperto vira WM_HOTKEY postado a
  *   janela (PostMessage) e solta o teclado que o agarre tomou (XUngrabKeyboard), para que as
- *   solturas seguintes cheguem a janela, como no Windows, que so toma o aperto. Tecla ja
- *   agarrada por outro cliente (BadAccess) da 0, como no Windows.
+ *   solturas seguintes cheguem a janela, como no Windows, que so toma o aperto. A janela de topo
+ *   sob o ponteiro no aperto (a que recebeu Ctrl/Alt/Shift) ganha tambem, por XSendEvent, a
+ *   soltura de cada um deles: a soltura real pode ir a raiz (a janela deixou de tomar o mouse)
+ *   ou ao agarre. Tecla ja agarrada por outro cliente (BadAccess) da 0, como no Windows.
  * - WindowFromPoint nao acha outra janela (0); GetWindow devolve 0.
  * Nenhuma verificacao de licenca ou chave vive aqui.
  */
@@ -215,6 +217,17 @@ static void *Esperar(void *arg)
             XNextEvent(dpyAtalhos, &e);
             if (e.type != KeyPress) continue;
             XUngrabKeyboard(dpyAtalhos, e.xkey.time);   /* solturas de Ctrl/Alt vao para a janela */
+            if (e.xkey.subwindow != None) {   /* e a janela que tomou os apertos as recebe mesmo assim */
+                static const struct { unsigned mascara; KeySym tecla; } modificadores[] = {
+                    { ControlMask, XK_Control_L }, { Mod1Mask, XK_Alt_L }, { ShiftMask, XK_Shift_L } };
+                XEvent s = e;
+                s.type = KeyRelease; s.xkey.window = e.xkey.subwindow; s.xkey.subwindow = None;
+                for (int i = 0; i < 3; i++)
+                    if (e.xkey.state & modificadores[i].mascara) {
+                        s.xkey.keycode = XKeysymToKeycode(dpyAtalhos, modificadores[i].tecla);
+                        XSendEvent(dpyAtalhos, s.xkey.window, False, KeyReleaseMask, &s);
+                    }
+            }
             unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask);
             for (int i = 0; i < nAtalhos && n < 8; i++)
                 if (atalhos[i].tecla == e.xkey.keycode && atalhos[i].mods == mods) achados[n++] = atalhos[i];
